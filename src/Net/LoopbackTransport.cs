@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using Steamworks;
+using UnityEngine;
+
+namespace AtomicropsOnline.Net;
+
+public class LoopbackTransport : ITransport
+{
+	private struct Pending
+	{
+		public float DeliverAt;
+
+		public byte[] Data;
+
+		public bool Reliable;
+	}
+
+	public float LatencyMs = 150f;
+
+	public float JitterMs = 30f;
+
+	public float LossPercent = 2f;
+
+	private readonly List<Pending> _queue = new List<Pending>();
+
+	private float _lastReliableAt;
+
+	private int _bytesThisSecond;
+
+	private float _secondStart;
+
+	public int Sent { get; private set; }
+
+	public int Dropped { get; private set; }
+
+	public int BytesPerSecond { get; private set; }
+
+	public static readonly CSteamID FakePeer = new CSteamID(new AccountID_t(1u), EUniverse.k_EUniversePublic, EAccountType.k_EAccountTypeIndividual);
+
+	public event Action<CSteamID, byte[], int> OnPacket;
+
+	public bool Send(CSteamID target, byte[] data, int length, bool reliable)
+	{
+		Sent++;
+		_bytesThisSecond += length;
+		// A dropped unreliable packet still reports success, as a real send would.
+		if (!reliable && UnityEngine.Random.value * 100f < LossPercent)
+		{
+			Dropped++;
+			return true;
+		}
+		// 150 ms ± 30 ms jitter gives a delay of 0.12–0.18 s, clamped at zero.
+		float num = (LatencyMs + UnityEngine.Random.Range(0f - JitterMs, JitterMs)) / 1000f;
+		float num2 = Time.unscaledTime + Mathf.Max(0f, num);
+		if (reliable)
+		{
+			// A reliable packet never lands before an earlier reliable one; unreliable ones may
+			// overtake.
+			num2 = Mathf.Max(num2, _lastReliableAt);
+			_lastReliableAt = num2;
+		}
+		byte[] array = new byte[length];
+		// Copied because the caller may reuse its buffer.
+		Buffer.BlockCopy(data, 0, array, 0, length);
+		_queue.Add(new Pending
+		{
+			DeliverAt = num2,
+			Data = array,
+			Reliable = reliable
+		});
+		return true;
+	}
+
+	public void Poll()
+	{
+		float unscaledTime = Time.unscaledTime;
+		if (unscaledTime - _secondStart >= 1f)
+		{
+			BytesPerSecond = _bytesThisSecond;
+			_bytesThisSecond = 0;
+			_secondStart = unscaledTime;
+		}
+		List<Pending> list = new List<Pending>();
+		// Walks backwards so RemoveAt does not shift unvisited items.
+		for (int num = _queue.Count - 1; num >= 0; num--)
+		{
+			if (_queue[num].DeliverAt <= unscaledTime)
+			{
+				list.Add(_queue[num]);
+				_queue.RemoveAt(num);
+			}
+		}
+		// Collected in reverse, so sorting restores delivery order.
+		list.Sort((Pending a, Pending b) => a.DeliverAt.CompareTo(b.DeliverAt));
+		foreach (Pending item in list)
+		{
+			try
+			{
+				this.OnPacket?.Invoke(FakePeer, item.Data, item.Data.Length);
+			}
+			catch (Exception ex)
+			{
+				Plugin.Log.LogError((object)$"[Loopback] Erro tratando pacote: {ex}");
+			}
+		}
+	}
+
+	public void Close(CSteamID peer)
+	{
+		// Drops every queued packet, whatever the peer.
+		_queue.Clear();
+	}
+}
