@@ -245,6 +245,11 @@ namespace AtomicropsOnline
                 {
                     SpawnDiagPatch.Enabled = true;
                 }
+                else if (arg == "--coop-simulated")
+                {
+                    // Parceiro simulado: o eco dos próprios pacotes, sem Steam nem rede.
+                    _simulated = true;
+                }
             }
         }
 
@@ -979,6 +984,12 @@ namespace AtomicropsOnline
                 Session.HostDirect(DirectPort.Value, _autoHostLoopback);
             }
 
+            if (_simulated && Session.Status == NetStatus.Offline)
+            {
+                _simulated = false;
+                Session.StartSimulated();
+            }
+
             // A command-line join waits until 8 s of unscaled time have passed, and it is tried
             // once.
             if (_autoJoinDirect != null && Session.Status == NetStatus.Offline && Time.unscaledTime > 8f)
@@ -1010,6 +1021,7 @@ namespace AtomicropsOnline
 
         private bool _autoHostDirect;
         private bool _autoHostLoopback;
+        private bool _simulated;
         private string _autoJoinDirect;
         private bool _autoStartRun;
         private bool _godMode;
@@ -1052,7 +1064,7 @@ namespace AtomicropsOnline
             // plugin object is destroyed.
             Session?.Dispose();
             Session = null;
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
 
         private void OnApplicationQuit()

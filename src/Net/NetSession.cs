@@ -530,7 +530,7 @@ namespace AtomicropsOnline.Net
         }
 
         /// <summary>Envia um pacote custom para o peer.</summary>
-        public void SendToPeer(MemoryStream ms, bool reliable)
+        public void SendToPeer(MemoryStream ms, bool reliable = true)
         {
             if (Status == NetStatus.Connected) Send(ms, reliable);
         }

@@ -61,7 +61,7 @@ namespace AtomicropsOnline.Sync
         bool PartnerHere()
         {
             if (!_net.IsConnected || !_net.HasRemoteState) return false;
-            if (RunSync.CurrentSceneKind() == RunSync.SceneKind.Menu) return false;
+            if (RunSync.CurrentSceneKind() == SceneKind.None) return false;
             if (CoopState.IsClient && !RunSync.ClientSceneReady) return false;
             // Both sides must be in the same build-index scene. On the client, that scene must
             // also have finished loading.

@@ -69,7 +69,7 @@ namespace AtomicropsOnline.Sync
             __state = CoopState.Connected;
             if (__state)
             {
-                LocalContact.Enter(restrictToLocal: false);
+                LocalContact.Enter(markMap: false);
             }
         }
 

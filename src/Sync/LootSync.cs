@@ -11,7 +11,6 @@ using Atomicrops.Game.Loot;
 using SharedLib;
 using AtomicropsOnline.Coop;
 using AtomicropsOnline.Net;
-using AtomicropsOnline.Rp;
 
 namespace AtomicropsOnline.Sync;
 

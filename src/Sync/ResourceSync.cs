@@ -94,7 +94,7 @@ namespace AtomicropsOnline.Sync
             _net.OnGamePacket += HandlePacket;
         }
 
-        private static bool InSyncedScene => RunSync.CurrentSceneKind() != RunSync.Scene.Other;
+        private static bool InSyncedScene => RunSync.CurrentSceneKind() != SceneKind.None;
 
         // ===================== leitura / escrita ===================
 

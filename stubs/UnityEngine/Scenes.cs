@@ -92,7 +92,7 @@ namespace UnityEngine.SceneManagement
         // Every object outside DontDestroyOnLoad goes; the new scene becomes active and its builder runs.
         private static void Load(int index)
         {
-            foreach (var g in Object.All.OfType<GameObject>().Where(g => g.transform._parent == null && g._scene != DontDestroy).ToArray()) g.Kill();
+            foreach (var g in Object.All.OfType<GameObject>().Where(g => g.transform._parent == null && g._scene != DontDestroy && g._scene != null).ToArray()) g.Kill();
             Active.Loaded = false;
             var info = StandIn.Scenes.List[index];
             Active = new SceneData { Name = info.Key, BuildIndex = index, Loaded = true };
@@ -137,5 +137,8 @@ namespace UnityEngine.StandIn
 
         // buildIndex = registration order.
         public static void Register(string name, Action build) => List.Add(new KeyValuePair<string, Action>(name, build));
+
+        // The object leaves every scene, as a prefab asset is: kept across loads, its scene not valid.
+        public static void MakeAsset(GameObject go) => go.transform.root.gameObject._scene = null;
     }
 }
