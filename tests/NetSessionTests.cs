@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using AtomicropsOnline;
 using AtomicropsOnline.Net;
 using BepInEx.Logging;
@@ -14,7 +12,7 @@ namespace Tests
     /// <summary>Two sessions in one process over TCP on 127.0.0.1, as the panel's direct-IP buttons start them.</summary>
     public class NetSessionTests : IDisposable
     {
-        private readonly int _port = FreePort();
+        private readonly int _port = CoopPair.FreePort();
         private readonly NetSession _host = NewSession();
         private readonly NetSession _guest = NewSession();
 
@@ -24,15 +22,6 @@ namespace Tests
             if (Plugin.Log == null) Steamworks.SteamAPI.Init();
             Plugin.Log ??= new ManualLogSource("Teste");
             return new NetSession();
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         /// <summary>Runs frames and ticks the sessions until the condition holds (at most 10 s).</summary>

@@ -52,12 +52,12 @@ public static partial class WorldCatalogue
         return d;
     }
 
-    // A prefab: an inactive template kept across scene loads; SimplePool.Spawn makes live copies.
+    // A prefab: an inactive template outside every scene; SimplePool.Spawn makes live copies.
     public static GameObject Prefab(string name, params Type[] components)
     {
         var go = new GameObject(name);
         go.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(go);
+        UnityEngine.StandIn.Scenes.MakeAsset(go);
         go.AddComponent<SpriteRenderer>().sprite = BlankSprite(name);
         foreach (var t in components) go.AddComponent(t);
         return go;
