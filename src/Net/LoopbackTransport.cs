@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Steamworks;
 using UnityEngine;
 
@@ -81,19 +82,11 @@ public class LoopbackTransport : ITransport
 			_bytesThisSecond = 0;
 			_secondStart = unscaledTime;
 		}
-		List<Pending> list = new List<Pending>();
-		// Walks backwards so RemoveAt does not shift unvisited items.
-		for (int num = _queue.Count - 1; num >= 0; num--)
-		{
-			if (_queue[num].DeliverAt <= unscaledTime)
-			{
-				list.Add(_queue[num]);
-				_queue.RemoveAt(num);
-			}
-		}
-		// Collected in reverse, so sorting restores delivery order.
-		list.Sort((Pending a, Pending b) => a.DeliverAt.CompareTo(b.DeliverAt));
-		foreach (Pending item in list)
+		List<Pending> list = _queue.FindAll((Pending p) => p.DeliverAt <= unscaledTime);
+		_queue.RemoveAll((Pending p) => p.DeliverAt <= unscaledTime);
+		// Collected in send order and sorted stably, so packets due at the same time (a reliable
+		// one held back to its predecessor's time) keep their order.
+		foreach (Pending item in list.OrderBy((Pending p) => p.DeliverAt))
 		{
 			try
 			{

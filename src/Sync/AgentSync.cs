@@ -228,6 +228,10 @@ namespace AtomicropsOnline.Sync
         internal void HostRecordRemove(MvaAgentCollection3 coll, MvaAgentModel3 model, bool onlyModel)
         {
             if (!this.HostRecording || !IsWorldCollection(coll)) return;
+            // The slot's HP record leaves with its agent, so the next agent in the slot does not inherit it.
+            int key = Key(coll.GetId(), model._GetIdx());
+            this._offscreenHp.Remove(key);
+            this._hpDirty.Remove(key);
             // Same overflow rule as HostRecordAdd: the census repairs whatever was dropped.
             if (this._queue.Count >= MaxQueuedOps) this._queue.Clear();
             byte kind = onlyModel ? RemoveRetreat : RemovePlain;
@@ -776,7 +780,7 @@ namespace AtomicropsOnline.Sync
                                 try { ke.Kill(dir, knockback, (DamageInfo)null); }
                                 finally { AllowKill = false; }
                             }
-                            if (ke == null || ke.GetIsDead())
+                            else
                             {
                                 if (++_killNoPuppetLogs <= 5)
                                     Plugin.Log.LogInfo("[AgentSync] Morte de " + cid + "/" + idx + " chegou sem boneco vivo na tela (onscreen=" + model.HasOnscreenGo() + ", morto=" + (ke != null && ke.GetIsDead()) + ").");

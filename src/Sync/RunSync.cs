@@ -182,9 +182,9 @@ namespace AtomicropsOnline.Sync
         {
             float until = Time.unscaledTime + delay;
             while (Time.unscaledTime < until) yield return null;
-            // Re-checked after the delay. If the host left or changed scene meanwhile, nothing is
-            // sent here, and the newer scene schedules its own snapshot.
-            if (!CoopState.IsHost || CurrentSceneKind() != kind) yield break;
+            // Re-checked after the delay. If the host left, has no partner or changed scene
+            // meanwhile, nothing is sent here (a partner who connects later gets it from OnConnected).
+            if (!CoopState.IsHost || !CoopState.Connected || CurrentSceneKind() != kind) yield break;
             SendSceneSnapshot(kind);
         }
 

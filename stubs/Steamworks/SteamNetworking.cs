@@ -13,11 +13,13 @@ namespace Steamworks
         {
             public ulong From;
             public int Channel;
+            public long Session;
             public byte[] Data;
         }
 
         private static readonly HashSet<ulong> _accepted = new HashSet<ulong>();
-        private static readonly HashSet<ulong> _asked = new HashSet<ulong>();
+        private static readonly Dictionary<ulong, long> _asked = new Dictionary<ulong, long>();   // user -> their session we were asked about
+        private static readonly Dictionary<ulong, long> _opened = new Dictionary<ulong, long>();  // user -> our session with them
         private static readonly HashSet<ulong> _failed = new HashSet<ulong>();
         private static readonly List<Packet> _held = new List<Packet>();    // from users not accepted yet
         private static readonly List<Packet> _ready = new List<Packet>();   // readable, oldest first
@@ -37,7 +39,7 @@ namespace Steamworks
             Accept(to);
             byte[] data = new byte[cubData];
             Buffer.BlockCopy(pubData, 0, data, 0, (int)cubData);
-            SteamAPI.Mail("p2p", to, $"_{me}_{nChannel}.pkt", data);
+            SteamAPI.Mail("p2p", to, $"_{me}_{nChannel}_{_opened[to]}.pkt", data);
             return true;
         }
 
@@ -92,21 +94,27 @@ namespace Steamworks
             foreach ((string name, byte[] data) in SteamAPI.Take("p2p", "*.pkt"))
             {
                 string[] parts = name.Split('_');
-                var packet = new Packet { From = ulong.Parse(parts[1]), Channel = int.Parse(parts[2]), Data = data };
+                var packet = new Packet { From = ulong.Parse(parts[1]), Channel = int.Parse(parts[2]), Session = long.Parse(parts[3]), Data = data };
                 if (_accepted.Contains(packet.From))
                 {
                     _ready.Add(packet);
                     continue;
                 }
-                _held.Add(packet);
-                if (_asked.Add(packet.From))
+                // Each new session of the sender (it closed and sent again) asks anew; what an unanswered one held is dropped.
+                if (!_asked.TryGetValue(packet.From, out long asked) || asked != packet.Session)
+                {
+                    _held.RemoveAll(p => p.From == packet.From);
+                    _asked[packet.From] = packet.Session;
                     Dispatch.Post(new P2PSessionRequest_t { m_steamIDRemote = new CSteamID(packet.From) });
+                }
+                _held.Add(packet);
             }
         }
 
         private static void Accept(ulong user)
         {
             if (!_accepted.Add(user)) return;
+            _opened[user] = DateTime.UtcNow.Ticks;
             _asked.Remove(user);
             _ready.AddRange(_held.Where(p => p.From == user));
             _held.RemoveAll(p => p.From == user);

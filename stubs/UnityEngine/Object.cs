@@ -156,7 +156,8 @@ namespace UnityEngine
                 t.rotation = r;
                 if (parent == null) t.localScale = s;
             }
-            go._activeSelf = src._activeSelf;
+            // An asset root (a prefab) is kept inactive only so that it never runs; its clones come out active, as in Unity.
+            go._activeSelf = src._activeSelf || st._parent == null && src._scene == null;
             go.Refresh();
             return map[original];
         }

@@ -54,7 +54,8 @@ namespace GameStub
                     : e != null ? (Vector2)e.transform.position - PlayerPos() : p.GunInputs.GetAimDir();
                 var g = gun as Gun;
                 gun.ForceFire(dir.normalized, g != null ? g.MuzzlePosition() : PlayerPos(), DamageLayer.PlayerProjectile, Vector2.zero);
-                Stand.Say("tiro de " + (g != null ? g.name : "arma"));
+                var beam = (gun as BeamGun)?.GetBeam();
+                Stand.Say("tiro de " + (g != null ? g.name : "arma") + (beam != null && beam.Damager != null ? " (raio na camada " + beam.Damager.DamageLayer_ + ")" : ""));
             };
             // kill: the nearest enemy dies (as a killing blow would kill it).
             a["kill"] = args =>
@@ -87,12 +88,13 @@ namespace GameStub
                 nw.StartWaves();
                 Stand.Say("ondas da noite começaram");
             };
-            // bullet: an enemy (the nearest one with a gun, else one out of sight) fires at the player.
+            // bullet [dx dy]: an enemy (the nearest one with a gun, else one out of sight; at dx dy when given) fires at the player.
             a["bullet"] = args =>
             {
-                var shooter = Object.FindObjectsOfType<Enemy>().Where(x => !x.GetIsDead() && x.GetComponentInChildren<Gun>() != null)
+                var shooter = args.Length >= 2 ? null : Object.FindObjectsOfType<Enemy>().Where(x => !x.GetIsDead() && x.GetComponentInChildren<Gun>() != null)
                     .OrderBy(x => ((Vector2)x.transform.position - PlayerPos()).sqrMagnitude).FirstOrDefault();
-                Vector2 from = shooter != null ? (Vector2)shooter.transform.position : PlayerPos() + Vector2.right * 6f;
+                Vector2 from = shooter != null ? (Vector2)shooter.transform.position
+                    : PlayerPos() + (args.Length >= 2 ? new Vector2(Stand.ArgFloat(args, 0, 6f), Stand.ArgFloat(args, 1, 0f)) : Vector2.right * 6f);
                 var gun = shooter != null ? shooter.GetComponentInChildren<Gun>() : null;
                 if (gun != null) gun.ForceFire(PlayerPos() - from, from, DamageLayer.Enemy, Vector2.zero);
                 else
@@ -101,6 +103,19 @@ namespace GameStub
                     go.GetComponent<Projectile>().Init(new ProjectileInitData { Position = from, Direction = PlayerPos() - from, Target = PlayerPos(), Layer = DamageLayer.Enemy }, null, null, null, "bullet");
                 }
                 Stand.Say("bala inimiga de " + (shooter != null ? shooter.name : "fora da tela"));
+            };
+            // friendshot: a friend of the player fires at the nearest enemy (a shot of the player's side, without a gun).
+            a["friendshot"] = args =>
+            {
+                var fm = Object.FindObjectOfType<FriendsManager>();
+                var f = fm != null ? fm.GetSpawnedFriends().Values.FirstOrDefault(x => x != null && x.activeInHierarchy) : null;
+                if (f == null) { Stand.Say("nenhum amigo aqui"); return; }
+                Vector2 from = f.transform.position;
+                var e = Nearest();
+                Vector2 to = e != null ? (Vector2)e.transform.position : from + Vector2.right;
+                var go = SimplePool.Spawn(CombatCatalog.PlayerBullet, from, Quaternion.identity);
+                go.GetComponent<Projectile>().Init(new ProjectileInitData { Position = from, Direction = to - from, Target = to, Layer = DamageLayer.Player }, null, null, null, "friend");
+                Stand.Say("tiro de " + f.name);
             };
             // splat [type] [count]: splats on the ground next to the player.
             a["splat"] = args =>

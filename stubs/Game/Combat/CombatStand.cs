@@ -143,8 +143,6 @@ namespace GameStub
                 var grp = Child(g.gameObject, "UnparentAndConstrain", Vector2.zero, false);
                 g.UnparentAndConstrain = grp;
                 g.ArtPart = Child(grp, "ArtPart", new Vector2(1f, 0f), false).AddComponent<ParticleSystem>();
-                var main = g.ArtPart.main;
-                main.playOnAwake = false;
                 var col = Child(grp, "ColPart", new Vector2(1.5f, 0f), false);
                 var d = col.AddComponent<DamageDealer>();
                 d.Radius = 1f;

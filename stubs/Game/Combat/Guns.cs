@@ -437,13 +437,28 @@ namespace Atomicrops.Game.Player.PlayerGun
         }
     }
 
-    // A flamethrower: while the trigger is held its collision part burns in front of the muzzle and its particles play.
+    // A flamethrower: while the trigger is held its collision part burns in front of the muzzle and its particles
+    // (playing all along) emit at their rate.
     public partial class FlameThrower : GunEveryFrameFire
     {
         public ParticleSystem ArtPart;
         public GameObject ColPart;
         public GameObject UnparentAndConstrain;
         public float Reach = 1.5f;
+        private float _artRate;
+
+        private void Awake()
+        {
+            if (ArtPart != null) _artRate = ArtPart.emission.rateOverTime.constant;
+            Emit(false);
+        }
+
+        private void Emit(bool on)
+        {
+            if (ArtPart == null) return;
+            var e = ArtPart.emission;
+            e.rateOverTime = on ? _artRate : 0f;
+        }
 
         public override void TriggerDown(Vector2 dir, Vector2 origin, DamageLayer layer, Vector2 velocity)
         {
@@ -455,7 +470,7 @@ namespace Atomicrops.Game.Player.PlayerGun
                 if (d != null) { d.DamageLayer_ = layer; d.Source = DamageSource.NormalAttack; if (Def != null) d.Damage = Def.Damage; }
                 ColPart.SetActive(true);
             }
-            if (!was) { if (ArtPart != null) ArtPart.Play(); Shots++; }
+            if (!was) { Emit(true); Shots++; }
             UpdateGun();
         }
 
@@ -463,7 +478,7 @@ namespace Atomicrops.Game.Player.PlayerGun
         {
             base.TriggerUp();
             if (ColPart != null) ColPart.SetActive(false);
-            if (ArtPart != null) ArtPart.Stop();
+            Emit(false);
         }
 
         public override void ForceFire(Vector2 dir, Vector2 origin, DamageLayer layer, Vector2 velocity)

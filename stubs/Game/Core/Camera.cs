@@ -75,3 +75,10 @@ public partial class UiScreenPause : MonoBehaviour
     private void OnEnable() => TimeManager.I?.Pause(this);
     private void OnDisable() => TimeManager.I?.Unpause(this);
 }
+
+// A reward screen (an upgrade or loot to pick; pauses the time with itself as token while shown).
+public partial class UiScreenReward : MonoBehaviour
+{
+    private void OnEnable() => TimeManager.I?.Pause(this);
+    private void OnDisable() => TimeManager.I?.Unpause(this);
+}

@@ -232,7 +232,9 @@ public partial class PlayerArtSetupSwap : MonoBehaviour
 
     public void Apply(bool mounted)
     {
-        foreach (var t in HorseSetup) if (t != null) t.gameObject.SetActive(mounted);
+        // The setup not in use is moved off screen (Z 1000).
+        foreach (var t in HorseSetup)
+            if (t != null) t.localPosition = new Vector3(t.localPosition.x, t.localPosition.y, mounted ? 0f : 1000f);
         foreach (var t in RegularSetupToMoveOffScreen)
             if (t != null) t.localPosition = new Vector3(t.localPosition.x, t.localPosition.y, mounted ? 1000f : 0f);
     }
@@ -261,8 +263,11 @@ public partial class PlayerFlyingArtController : MonoBehaviour
         if (fly == _flying) return;
         _flying = fly;
         foreach (var g in ShowOnlyFlying) if (g != null) g.SetActive(fly);
-        if (RigRoot != null) RigRoot.localPosition = _oOffset + (fly ? new Vector3(0f, FlyingRigRootOffset, 0f) : Vector3.zero);
-        if (HorseRigSetup != null) HorseRigSetup.localPosition = _oHorseOffset + (fly ? new Vector3(0f, FlyingRigRootOffset, 0f) : Vector3.zero);
+        // Only the height changes: flying puts the rig and the horse at the flying offset.
+        void Lift(Transform t, float groundY) =>
+            t.localPosition = new Vector3(t.localPosition.x, fly ? FlyingRigRootOffset : groundY, t.localPosition.z);
+        if (RigRoot != null) Lift(RigRoot, _oOffset.y);
+        if (HorseRigSetup != null) Lift(HorseRigSetup, _oHorseOffset.y);
     }
 }
 

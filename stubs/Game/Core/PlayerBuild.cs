@@ -279,10 +279,11 @@ namespace Atomicrops.Game.Player
             s.GunRotGrp.localPosition = new Vector3(0f, 0.5f, 0f);
             Node("GunGrp", s.GunRotGrp);
             var wings = Node("Wings", rig.transform, false);
-            Sr("WingsSprite", wings.transform, 0.6f);
+            Sr("WingSprite", wings.transform, 0.6f);
             fly.ShowOnlyFlying.Add(wings);
 
-            var horse = Node("HorseSetup", root.transform, false);
+            var horse = Node("HorseSetup", root.transform);
+            horse.transform.localPosition = new Vector3(0f, 0f, 1000f);
             s.HorseFlipper = horse.AddComponent<PlayerHorseDirFlipper>();
             fly.HorseRigSetup = horse.transform;
             s.PlayerHorseBackSpriteAnim = Anim(Sr("HorseBackSprite", horse.transform), false);

@@ -65,6 +65,17 @@ namespace GameStub
             var player = PlayerFactory.Build(GameData.I);
             CameraSystemStandIn.Build(player.transform);
             new GameObject("UiScreenPause").AddComponent<UiScreenPause>().gameObject.SetActive(false);
+            var reward = new GameObject("UiScreenReward");
+            reward.SetActive(false);
+            reward.AddComponent<UiScreenReward>();
+        }
+
+        private static void ToggleScreen<T>(string what) where T : MonoBehaviour
+        {
+            var s = Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(x => x.gameObject.scene.IsValid());
+            if (s == null) { Say("sem tela de " + what); return; }
+            s.gameObject.SetActive(!s.gameObject.activeSelf);
+            Say($"tela de {what} {(s.gameObject.activeSelf ? "aberta" : "fechada")}, escala do tempo {Time.timeScale:0.##}");
         }
 
         private static void RegisterCore()
@@ -119,11 +130,17 @@ namespace GameStub
             {
                 var ui = ChangeYearUi.I;
                 if (ui == null) { Say("sem cartório"); return; }
-                ui.Show();
-                var item = ui.Items.FirstOrDefault(i => i.Year == ArgInt(a, 0, 1));
-                if (item != null) ui.ItemOnOnSelEvent(item);
-                Say($"ano {ProfileModelController.I.Get().CurrentYearSet.Get() + 1}");
+                if (a.Length > 0)
+                {
+                    ui.Show();
+                    var item = ui.Items.FirstOrDefault(i => i.Year == ArgInt(a, 0, 1));
+                    if (item != null) ui.ItemOnOnSelEvent(item);
+                }
+                Say($"ano {ProfileModelController.I.Get().CurrentYearSet.Get() + 1}, placa {UnityEngine.Object.FindObjectOfType<ChangeYearInteractable>()?.Text}");
             };
+            // pause / reward: opens or closes the pause menu or a reward screen.
+            Actions["pause"] = a => ToggleScreen<UiScreenPause>("pausa");
+            Actions["reward"] = a => ToggleScreen<UiScreenReward>("recompensa");
             Actions["lang"] = a => FurySmarterLocalization.FuryLanguageManager.SetLanguage(a.Length > 0 ? a[0] : "en");
             Actions["char"] = a =>
             {
@@ -146,6 +163,24 @@ namespace GameStub
                 sel.SetIdx(ArgInt(a, 1, 0));
                 Say($"{what} {sel.GetIdx()}: {string.Join(", ", sel.Options.ToArray())}");
             };
+            // look <name>: what the screen shows of the scene objects whose name contains the text.
+            Actions["look"] = a =>
+            {
+                var found = Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g != null && g.scene.IsValid()
+                    && g.name.IndexOf(a.Length > 0 ? a[0] : "?", StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(g => !g.activeInHierarchy).Take(12).ToList();
+                if (found.Count == 0) Say("nada com esse nome");
+                foreach (var g in found)
+                {
+                    var p = g.transform.position;
+                    var sr = g.GetComponent<SpriteRenderer>();
+                    var tm = g.GetComponent<TextMesh>();
+                    var ps = g.GetComponent<ParticleSystem>();
+                    Say($"{g.name} em {p.x:0.##},{p.y:0.##},{p.z:0.##}{(g.activeInHierarchy ? "" : " (oculto)")}" +
+                        (sr != null ? $" sprite {(sr.sprite != null ? sr.sprite.name : "-")} alfa {sr.color.a:0.##}{(sr.enabled ? "" : " (desligado)")}" : "") +
+                        (tm != null ? $" texto \"{tm.text}\"" : "") + (ps != null ? (ps.isEmitting ? " emitindo" : " parado") + $" {ps.particleCount}" : ""));
+                }
+            };
+            Actions["screen"] = a => Say($"tela {Screen.width}x{Screen.height} {Screen.fullScreenMode} segundo plano {Application.runInBackground}");
             Actions["state"] = a =>
             {
                 var d = GameData.I;

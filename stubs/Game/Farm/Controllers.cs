@@ -254,6 +254,18 @@ namespace Atomicrops.Game.Crops
         private void Update()
         {
             foreach (var w in GameData.I.Weeds.GetAll()) _ageWeed(w, Time.deltaTime);
+            _forageUnderfoot();
+        }
+
+        // Stepping on a forageable weed forages it: it goes and drops its sprout.
+        private void _forageUnderfoot()
+        {
+            var p = PlayerComp.I;
+            var c = p != null ? GridCollectionUtils.WorldPointToGridCoord(p.transform.position) : default(Int2);
+            var weed = p != null ? GameData.I.Weeds.Get(c) : null;
+            if (weed == null || weed.GetWeedType() != WeedTypeEnum.Forageable) return;
+            GameData.I.Weeds.Remove(weed, WeedRemoveReason.Foraged, WeedCutSource.Step, null, Vector2.zero);
+            LootItemFuncs.DropAutoPickup(WorldCatalogue.Forage, 1, GridCollectionUtils.GridCoordToWorldCoord(c));
         }
 
         private void _ageWeed(WeedModel weed, float dt)

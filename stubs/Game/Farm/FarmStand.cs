@@ -349,7 +349,8 @@ namespace GameStub
                 .FirstOrDefault(u => u != null && string.Equals(u.name, Arg(a, 0), StringComparison.OrdinalIgnoreCase));
             if (def == null)
             {
-                Say("Melhorias: " + string.Join(", ", Resources.FindObjectsOfTypeAll<UpgradeDef>().Select(u => u.name)));
+                Say("Melhorias: " + string.Join(", ", Resources.FindObjectsOfTypeAll<UpgradeDef>().Select(u => u.name)) +
+                    $"; crescimento +{LiveParams.Meta.CropGrowthSpeed:0.##}, escala de tempo {LiveParams.Player.TimeScale:0.##}.");
                 return;
             }
             var ups = GameData.I.Upgrades;

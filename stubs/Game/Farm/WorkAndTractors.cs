@@ -71,8 +71,9 @@ namespace Atomicrops.Crops.Nurture
 
         public override void CompleteWork()
         {
-            var cc = Crops;
-            if (cc != null) cc.HarvestCrop(cc.GetCrop(Coord));
+            // Only a crop with fruits is harvested.
+            var crop = Crops != null ? Crops.GetCrop(Coord) : null;
+            if (crop != null && crop.FruitsCount.Get() > 0) Crops.HarvestCrop(crop);
         }
     }
 

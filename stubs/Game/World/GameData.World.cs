@@ -12,8 +12,8 @@ namespace Atomicrops.Game.Data
     public partial class GameData
     {
         public Dictionary<MvgTypes, MvgWrapperModel> Mvgs = new Dictionary<MvgTypes, MvgWrapperModel>();
-        public ShopModel WeaponShop = new ShopModel();
         public ShopModel SeedShop = new ShopModel();
+        public ShopModel WeaponShop = new ShopModel();
         public EligibleShopCollection EligibleShops = new EligibleShopCollection();
         public FriendCollection Friends = new FriendCollection();
 

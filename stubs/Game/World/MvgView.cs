@@ -331,7 +331,7 @@ namespace Atomicrops.Game.GeoSystem
         protected override void SetupLoot(LootItem li) => li.StartHop();
     }
 
-    // The shepherd's choices stay locked until the shepherd is talked to.
+    // The shepherd's choices stay locked (forced off, nothing else) until the shepherd is talked to.
     public partial class NeutralShepherdMvgViewItem : NeutralCampBase
     {
         protected override void Refresh() => _refresh();
@@ -340,9 +340,13 @@ namespace Atomicrops.Game.GeoSystem
         {
             RefreshLoots();
             var m = _mvgViewItem != null ? _mvgViewItem.GetModel() : null;
-            if (m == null || m.GetState() != MvgModel.States.Activated) return;
+            bool talked = m != null && m.GetState() == MvgModel.States.Activated;
             foreach (var li in _loots)
-                if (li != null) li.DisableForceNoInteraction();
+            {
+                if (li == null) continue;
+                li.EnableInteraction();
+                if (talked) li.DisableForceNoInteraction();
+            }
         }
 
         protected override void SetupLoot(LootItem li) => li.ForceNoInteraction = true;

@@ -66,15 +66,26 @@ namespace GameStub
                 Say($"usando {sel.name} em {Pos(sel.transform.position)}");
                 sel._Interacted();
             };
+            // mvg [<x> <y> | add <def> <x> <y> | del <x> <y>]: lists the map objects, or the one at a cell (after one appears or goes there).
             Actions["mvg"] = a =>
             {
                 var d = GameData.I;
                 var c = d.Mvgs != null && d.Mvgs.TryGetValue(MvgTypes.Main, out var w) ? w.GetCollection() : null;
                 if (c == null) { Say("sem mapa"); return; }
-                foreach (var m in c.GetAllModels())
-                    Say($"{m.Def?.name} {m.Coord} {m.Zone} estado {m.GetState()} fila {m.GetQueuedStateChange()} " +
-                        $"b{(m.Bool1 ? 1 : 0)}{(m.Bool2 ? 1 : 0)}{(m.Bool3 ? 1 : 0)}{(m.Bool4 ? 1 : 0)} int1 {m.Int1} " +
-                        $"loot [{string.Join(",", m.LootDefs.Select(x => x?.name))}] escolhidos {m.UpgradeDefsCheckedOut.Count}{(m.IsVisible() ? " visível" : "")}");
+                Func<MvgModel, string> line = m => $"{m.Def?.name} {m.Coord} {m.Zone} estado {m.GetState()} fila {m.GetQueuedStateChange()} " +
+                    $"b{(m.Bool1 ? 1 : 0)}{(m.Bool2 ? 1 : 0)}{(m.Bool3 ? 1 : 0)}{(m.Bool4 ? 1 : 0)} int1 {m.Int1} " +
+                    $"loot [{string.Join(",", m.LootDefs.Select(x => x?.name))}] escolhidos {m.UpgradeDefsCheckedOut.Count}{(m.IsVisible() ? " visível" : "")}";
+                if (a.Length > 0)
+                {
+                    int i = a[0] == "add" ? 2 : a[0] == "del" ? 1 : 0;
+                    var at = new Int2(ArgInt(a, i, 0), ArgInt(a, i + 1, 0));
+                    var def = WorldCatalogue.MapDefs.FirstOrDefault(m => i == 2 && string.Equals(m.name, a[1], StringComparison.OrdinalIgnoreCase));
+                    if (def != null) c.Add(new MvgModel(def), at, WorldCatalogue.ZoneOf(at));
+                    if (i == 1) c.Remove(c.Get(at));
+                    Say(c.Get(at) != null ? line(c.Get(at)) : $"nada em {at}");
+                    return;
+                }
+                foreach (var m in c.GetAllModels()) Say(line(m));
             };
             Actions["shop"] = a =>
             {
@@ -132,6 +143,7 @@ namespace GameStub
                     Say("efeitos: " + string.Join(", ", FxComp.Playing.Where(f => f != null).Select(f => f.name + (f.IsForever() ? "*" : ""))));
                     Say("sons: " + string.Join(", ", SoundOut.Recent));
                     Say("textos: " + string.Join(", ", FloatingText.Recent));
+                    Say("áreas de perigo: " + Atomicrops.Core.InGameWidget.InGameDangerRect.Shown);
                     return;
                 }
                 if (a[0] == "stop")
