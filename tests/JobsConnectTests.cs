@@ -290,7 +290,8 @@ namespace Tests
             Assert.Empty(Directory.GetFiles(Path.Combine(pair.SteamDir, "lobbies"), "*.lobby"));
         }
 
-        // J07, J19, J16: a guest that quits leaves; +connect_lobby joins the open lobby; a lobby without the tag is refused.
+        // J07, J19, J16, J20: a guest that quits leaves; +connect_lobby joins the open lobby; a lobby without the tag, or a
+        // full one, is refused.
         [Fact]
         public void QuitLeavesAndLaunchArgumentJoinsOnlyTheModsLobby()
         {
@@ -314,6 +315,46 @@ namespace Tests
             duda.WaitFor(@"\[Net\] Esse lobby não é do Atomicrops Online\.");
             duda.WaitFor(@"\[Net\] Offline: Desconectado\.");
             Assert.False(pair.Host.Has("Duda"));
+
+            // The lobby is full now: a third player is turned away at the door.
+            using var eli = new GameProcess(pair.SteamDir, 1005, "Eli", null, "+connect_lobby", lobby);
+            eli.WaitFor(@"\[Net\] Não foi possível entrar no lobby\.");
+            Assert.False(pair.Host.Has("Eli"));
+        }
+    }
+
+    public class JobsConnectFrameTests
+    {
+        // J05: the guest's Steam mail box turns into a file: its net system throws every frame and is warned of once,
+        // while the run system after it goes on (the guest goes down and its centre line says so).
+        [Fact]
+        public void AFailingSystemIsWarnedOnceAndTheOthersGoOn()
+        {
+            using var pair = new CoopPair(JobsConnect.None, JobsConnect.None, connect: false);
+            pair.Host.WaitFor(@"Sessão de rede inicializada\.");
+            pair.Guest.WaitFor(@"Sessão de rede inicializada\.");
+            pair.Host.Send("click Hospedar partida (Steam)");
+            pair.Guest.WaitFor(@"\[Net\] Connected: Conectado a Ana!");
+            pair.Host.Send("start");
+            pair.Guest.WaitFor(@"\[RunSync\] Cena Farm pronta, avisando o host\.");
+
+            var box = Path.Combine(pair.SteamDir, "p2p", JobsConnect.SteamId(1002));
+            for (var i = 0; !File.Exists(box); i++)
+            {
+                Assert.True(i < 50, "a caixa não virou arquivo");
+                try
+                {
+                    Directory.Delete(box, true);
+                    File.WriteAllText(box, "");
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
+            }
+            pair.Guest.WaitFor(@"\[net\] Erro no loop: System\.IO\.\w+Exception");
+            var h = pair.Host.Mark;
+            pair.Guest.Ask("die", @"\[Aviso\] Você caiu!");
+            pair.Host.WaitFor(@"\[Aviso\] Bia caiu!", 10, h);
+            JobsConnect.Until(pair.Guest, "gui", @"^Label: Você caiu! Revive no próximo dia \(se o parceiro sobreviver\)\.$");
+            Assert.Single(JobsRun.Log(pair.Guest), l => l.Contains("Erro no loop"));
         }
     }
 
@@ -378,6 +419,85 @@ namespace Tests
             host.WaitFor(@"\[Net\] WaitingForPlayer: Conexão perdida \(timeout\)\.", 60);
             guest.WaitFor(@"\[Net\] Tempo esgotado esperando o host\.", 60);
             guest.WaitFor(@"\[Net\] Offline: Desconectado\.");
+            silent.Stop();
+        }
+
+        // J27, J56: a world of two chunks from a host on a bare socket: between them the guest shows how much came, then
+        // loads it; a world check that differs twice in a row shows on the guest's panel.
+        [Fact]
+        public void WorldInChunksShowsItsProgressAndADifferingCheckShows()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var guest = new GameProcess(_steamDir, 1002, "Bia", null, "--coop-join-ip", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+            var accept = listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(30000), "o convidado não conectou");
+            using var socket = accept.Result;
+            var stream = socket.GetStream();
+            void Send(PacketType type, Action<BinaryWriter> body)
+            {
+                var w = PacketIO.Begin(type, out var ms);
+                body(w);
+                stream.Write(BitConverter.GetBytes((int)ms.Length).Concat(ms.ToArray()).ToArray());
+            }
+            Send(PacketType.Welcome, w => w.Write("Ana"));
+            guest.WaitFor(@"\[Net\] Connected: Conectado a Ana!");
+
+            // A day-3 world padded to one and a half chunks, sent without GZip as RunSync does when it can't compress.
+            var world = System.Text.Encoding.UTF8.GetBytes("{\"Day\":3" + new string(' ', 307200 - 9) + "}");
+            var meta = new MemoryStream();
+            var mw = new BinaryWriter(meta);
+            mw.Write(5);
+            mw.Write((byte)1);
+            mw.Write(3);
+            mw.Write(false);
+            mw.Write(false);
+            mw.Write(world.Length);
+            Send(PacketType.BlobBegin, w => { w.Write(1); w.Write((byte)1); w.Write(world.Length); w.Write((int)meta.Length); w.Write(meta.ToArray()); });
+            Send(PacketType.BlobChunk, w => { w.Write(1); w.Write(0); w.Write(204800); w.Write(world, 0, 204800); });
+            JobsConnect.Until(guest, "gui", @"^Label: Recebendo mundo do host\.\.\. 66%$");
+            Assert.False(guest.Has(@"Mundo do host recebido"));
+            Send(PacketType.BlobChunk, w => { w.Write(1); w.Write(204800); w.Write(102400); w.Write(world, 204800, 102400); });
+            guest.WaitFor(@"\[RunSync\] Mundo do host recebido \(Farm, dia 3, 300 KB\)\.");
+            guest.WaitFor(@"\[RunSync\] Cena Farm pronta, avisando o host\.");
+            guest.Ask("state", @"cena Farm .* dia 3 ");
+            Assert.False(JobsConnect.Shows(guest, "gui", @"Recebendo mundo"));
+
+            for (var i = 0; i < 2; i++)
+                Send(PacketType.WorldCheck, w => { w.Write((byte)1); w.Write("plantas"); w.Write(99); w.Write(1); });
+            guest.WaitFor(@"\[Divergência\] plantas: host 99 \(código 1\), convidado 0 \(código -?\d+\)\.");
+            JobsConnect.Until(guest, "gui", @"^Label: Diferente do host: plantas$");
+            listener.Stop();
+        }
+
+        // J26: with nobody joined, "Parar de hospedar", "Fechar lobby" (its lobby gone) and "Cancelar" each go back offline.
+        [Fact]
+        public void StopCloseAndCancelGoBackOffline()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var port = CoopPair.FreePort();
+            using var p = new GameProcess(_steamDir, 1005, "Eva", new[] { "[Direct]", "Port = " + port });
+            p.WaitFor(@"Sessão de rede inicializada\.");
+            foreach (var (host, waiting, stop) in new[] { ("Hospedar por IP (porta " + port + ")", "Aguardando conexão direta", "Parar de hospedar"),
+                ("Hospedar partida (Steam)", "Lobby criado", "Fechar lobby") })
+            {
+                var m = p.Mark;
+                p.Send("click " + host);
+                p.WaitFor(@"\[Net\] WaitingForPlayer: " + waiting, 15, m);
+                JobsConnect.Until(p, "gui", "^Button: " + Regex.Escape(stop) + "$");
+                p.Send("click " + stop);
+                p.WaitFor(@"\[Net\] Offline: Desconectado\.", 15, m);
+            }
+            Assert.Empty(Directory.GetFiles(Path.Combine(_steamDir, "lobbies"), "*.lobby"));
+            var mark = p.Mark;
+            p.Send("type 127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
+            p.Send("click Entrar");
+            p.WaitFor(@"\[Net\] Connecting: Conectando a 127\.0\.0\.1", 15, mark);
+            JobsConnect.Until(p, "gui", @"^Button: Cancelar$");
+            p.Send("click Cancelar");
+            p.WaitFor(@"\[Net\] Offline: Desconectado\.", 15, mark);
+            JobsConnect.Until(p, "gui", @"^Button: Entrar$");
             silent.Stop();
         }
 
