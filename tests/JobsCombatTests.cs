@@ -211,6 +211,9 @@ namespace Tests
             var slot = Spawn("LootGoblin", 3, 0);
             JobsCombat.Onscreen(Guest, slot);
             Guest.Ask("kill", @"\[Jogo\] LootGoblin morto: False");
+            // The goblin flees first, so that its coin lands beyond both players' magnet.
+            var hx = JobsCombat.Pos(Host).x;
+            JobsCombat.Until(Host, slot, m => m.Success && JobsCombat.F(m.Groups[2]) - hx >= 7);
             var h0 = JobsCombat.Loot(Host);
             var g0 = JobsCombat.Loot(Guest);
             var mark = Guest.Mark;
@@ -268,7 +271,7 @@ namespace Tests
                 && Math.Abs(JobsCombat.F(m.Groups[3]) - (h.y + 8f)) < 1.5f);
         }
 
-        [Fact] // W09-W12, W14: a boss fight of the host on the guest: start, walls, bar, hits both ways, death and victory
+        [Fact] // W09-W12, W14: a boss fight of the host on the guest: start, walls, place and facing, bar, hits both ways, death and victory
         public void BossFightMirrored()
         {
             var mark = Guest.Mark;
@@ -280,6 +283,22 @@ namespace Tests
             Assert.True(Math.Abs(g.x - h.x - 1f) < 0.5f && Math.Abs(g.y - h.y) < 0.5f, $"convidado em {g}, host em {h}");
             Guest.Ask("gui", @"Label: Coelho Rei 100%");
             Guest.WaitFor(@"Label: Minha primavera, minhas regras!", 5, mark);
+            // W10: both step left; the guest's boss keeps to the host's boss's place and turns left with it.
+            Host.Send("move -6 0");
+            Guest.Send("move -6 0");
+            var end = DateTime.UtcNow.AddSeconds(15);
+            const string boss = @"SpringBoss pos (-?[\d.]+) (-?[\d.]+) vida \d+/\d+ virado à (\w+)";
+            while (true)
+            {
+                var hb = Regex.Match(Host.Ask("enemies", @"^\[Jogo\] .*; $").Value, boss);
+                var gb = Regex.Match(Guest.Ask("enemies", @"^\[Jogo\] .*; $").Value, boss);
+                if (hb.Success && gb.Success && hb.Groups[3].Value == "esquerda" && gb.Groups[3].Value == "esquerda"
+                    && Math.Abs(JobsCombat.F(hb.Groups[1]) - JobsCombat.F(gb.Groups[1])) < 0.5f
+                    && Math.Abs(JobsCombat.F(hb.Groups[2]) - JobsCombat.F(gb.Groups[2])) < 0.5f)
+                    break;
+                if (DateTime.UtcNow > end) throw new XunitException($"chefão fora do passo: host '{hb.Value}', convidado '{gb.Value}'");
+                Thread.Sleep(300);
+            }
             Guest.Ask("hit 10", @"\[Jogo\] SpringBoss vida 110/120");
             JobsCombat.Poll(Host, "bosses", @"principal SpringBoss vida 110/120");
             Host.Ask("hit 20", @"\[Jogo\] SpringBoss vida 90/120");
@@ -328,6 +347,7 @@ namespace Tests
                     if (Math.Abs(JobsCombat.F(m.Groups[1]) - h.x) < 1.5f && Math.Abs(JobsCombat.F(m.Groups[2]) - h.y) < 3f)
                     {
                         JobsCombat.Poll(Guest, "look BloodSplat", Regex.Escape(m.Value));
+                        Host.Ask("bosses", @"principal FallBoss vida 150/150"); // the tire bled, not the boss
                         JobsCombat.Clear(Host);
                         return;
                     }

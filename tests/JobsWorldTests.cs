@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -85,6 +86,16 @@ namespace Tests
         [Fact]
         public void T3_W40_GuestPickupIsGrantedByHost()
         {
+            // The host steps 6 units further from the guest: the guest's drop lands 2.5-3.5 units out, where the host
+            // standing by could take it first.
+            var h = JobsCombat.Pos(_host);
+            var g = JobsCombat.Pos(_guest);
+            float dx = h.x - g.x, dy = h.y - g.y, len = (float)Math.Sqrt(dx * dx + dy * dy);
+            if (len < 0.1f) { dx = 1f; dy = 0f; len = 1f; }
+            float tx = h.x + 6f * dx / len, ty = h.y + 6f * dy / len;
+            _host.Send(string.Format(CultureInfo.InvariantCulture, "move {0} {1}", tx - h.x, ty - h.y));
+            JobsCombat.Poll(_host, "pos", @"\[Jogo\] pos (-?[\d.]+) (-?[\d.]+) cena",
+                m => Math.Abs(JobsCombat.F(m.Groups[1]) - tx) < 0.2f && Math.Abs(JobsCombat.F(m.Groups[2]) - ty) < 0.2f);
             int money = int.Parse(_guest.Ask("state", @"dinheiro (\d+)").Groups[1].Value);
             _guest.Ask("drop Money", "Money caiu perto");
             Thread.Sleep(600);
@@ -114,7 +125,9 @@ namespace Tests
         [Fact]
         public void T7_W43_GuestAsksHostFirst()
         {
-            // Both open the chest at once: the host's copy changed first, so the guest is refused.
+            // Both open the chest at once: the host's copy changed first, so the guest is refused. The chest must be
+            // drawn on the guest first (it comes into view a moment after the guest's last move).
+            JobsWorld.Poll(_guest, "mvg 6 4", @"Chest \(6, 4\) .* visível", 5);
             _host.Send("interact Mvg_Chest");
             _guest.Ask("interact Mvg_Chest", "usando Mvg_Chest");
             _host.WaitFor(@"Convidado pediu para usar Chest em 6,4: negado");

@@ -199,7 +199,9 @@ namespace GameStub
             {
                 var view = e.GetComponent<MvaMonoBehaviour3>();
                 if (view != null && view.GetModel() != null) continue;
-                sb.Append($"{e.name} pos {e.transform.position.x:0.#} {e.transform.position.y:0.#} vida {e.Health}/{e.GetMaxHealth()}{(e.GetIsDead() ? " morto" : "")}; ");
+                var dir = e.GetComponent<Atomicrops.Core.Agent2.AgentDirection>();
+                sb.Append($"{e.name} pos {e.transform.position.x:0.#} {e.transform.position.y:0.#} vida {e.Health}/{e.GetMaxHealth()}{(e.GetIsDead() ? " morto" : "")}" +
+                    (dir != null && dir.GroupToFlip != null ? (dir.GroupToFlip.localScale.x < 0 ? " virado à esquerda" : " virado à direita") : "") + "; ");
             }
             return sb.Length == 0 ? "nenhum inimigo" : sb.ToString();
         }
