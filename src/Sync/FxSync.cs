@@ -293,6 +293,7 @@ namespace AtomicropsOnline.Sync
                             fxs.Stop();
                         }
                     }
+                    continue;
                 }
                 else if (kind == Kind.Fx || kind == Kind.FxStart)
                 {

@@ -229,19 +229,16 @@ namespace AtomicropsOnline.Sync
                 foreach (Transform t in clone.GetComponentsInChildren<Transform>(true))
                 {
 
-                    // Every child with "Wings" in its name starts hidden. These become flight
-                    // parts only when the local lists nothing in ShowOnlyFlying; otherwise the
-                    // listed paths are used instead.
-                    if (t.name.IndexOf("Wings", StringComparison.OrdinalIgnoreCase) < 0)
+                    // When the local lists nothing in ShowOnlyFlying, every child with "Wings"
+                    // in its name starts hidden and becomes a flight part; otherwise only the
+                    // listed paths are (so the parts under a listed wing keep their own flags).
+                    if (flyOnlyPaths.Count > 0 || t.name.IndexOf("Wings", StringComparison.OrdinalIgnoreCase) < 0)
                     {
                         continue;
                     }
 
                     t.gameObject.SetActive(false);
-                    if (flyOnlyPaths.Count == 0)
-                    {
-                        _flyParts.Add(t.gameObject);
-                    }
+                    _flyParts.Add(t.gameObject);
 
                 }
                 foreach (string p in flyOnlyPaths)

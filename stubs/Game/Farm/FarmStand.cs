@@ -201,6 +201,7 @@ namespace GameStub
             Up("AduboMagico", "Meta.CropGrowthSpeed", 0.5f);
             Up("Ampulheta", "Player.TimeScale", -0.1f);
             Up("Botas", "Player.MoveSpeed", 1f);
+            Up("Asas", "Player.IsFlying", 1f);
         }
 
         // ---- helpers of the action lines ----
