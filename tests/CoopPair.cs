@@ -29,6 +29,15 @@ namespace Tests
             Guest.WaitFor(@"\[Net\] Connected: Conectado a Ana!");
         }
 
+        /// <summary>A joined pair, once the guest has loaded the host's farm and the host knows it.</summary>
+        public static CoopPair OnFarm(string[] hostArgs, string[] guestArgs)
+        {
+            var p = new CoopPair(hostArgs, guestArgs);
+            p.Guest.WaitFor(@"\[RunSync\] Cena Farm pronta");
+            p.Host.WaitFor(@"\[RunSync\] Parceiro carregou Farm");
+            return p;
+        }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

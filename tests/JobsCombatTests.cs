@@ -13,14 +13,6 @@ namespace Tests
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        public static CoopPair Start(string[] hostArgs, string[] guestArgs)
-        {
-            var p = new CoopPair(hostArgs, guestArgs);
-            p.Guest.WaitFor(@"\[RunSync\] Cena Farm pronta");
-            p.Host.WaitFor(@"\[RunSync\] Parceiro carregou Farm");
-            return p;
-        }
-
         public static float F(Group g) => float.Parse(g.Value, Inv);
 
         // Sends the line again until its answer matches the pattern and the check passes.
@@ -128,7 +120,7 @@ namespace Tests
     // A host and a guest on the farm, both in godmode (the monsters bite).
     public sealed class JobsCombatPair : IDisposable
     {
-        public readonly CoopPair P = JobsCombat.Start(new[] { "--coop-autostart", "--coop-godmode" }, new[] { "--coop-godmode" });
+        public readonly CoopPair P = CoopPair.OnFarm(new[] { "--coop-autostart", "--coop-godmode" }, new[] { "--coop-godmode" });
         public void Dispose() => P.Dispose();
     }
 
@@ -436,7 +428,7 @@ namespace Tests
     // with a kill every 8 s; the guest takes the first beam gun and shoots at what is near.
     public sealed class JobsCombatFlagsPair : IDisposable
     {
-        public readonly CoopPair P = JobsCombat.Start(
+        public readonly CoopPair P = CoopPair.OnFarm(
             new[] { "--coop-autostart", "--coop-godmode", "--coop-testboss", "Summer", "--coop-testloot", "--coop-spawndiag" },
             new[] { "--coop-godmode", "--coop-testgun", "*Beam", "--coop-testshoot", "--coop-spawndiag" });
         public void Dispose() => P.Dispose();

@@ -13,14 +13,6 @@ namespace Tests
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        public static CoopPair Start(string[] hostArgs, string[] guestArgs)
-        {
-            var p = new CoopPair(hostArgs, guestArgs);
-            p.Guest.WaitFor(@"\[RunSync\] Cena Farm pronta");
-            p.Host.WaitFor(@"\[RunSync\] Parceiro carregou Farm");
-            return p;
-        }
-
         // The answer to a console line: its first line and what follows within 100 ms.
         public static List<string> Answer(GameProcess p, string line)
         {
@@ -51,24 +43,17 @@ namespace Tests
         // A `look` line of an object with that name, shown (not "(oculto)"); groups 1 x, 2 y.
         public static string Shown(string name) => $@"\[Jogo\] {name} em (-?[\d.]+),(-?[\d.]+),-?[\d.]+(?![\d.])(?! \(oculto\))";
 
-        public static float F(Group g) => float.Parse(g.Value, Inv);
-
-        public static (float x, float y) Pos(GameProcess p)
-        {
-            var m = p.Ask("pos", @"\[Jogo\] pos (-?[\d.]+) (-?[\d.]+) cena");
-            return (F(m.Groups[1]), F(m.Groups[2]));
-        }
 
         // Moves the player by (dx, dy) and waits until it is there.
         public static (float x, float y) Walk(GameProcess p, float dx, float dy)
         {
-            var s = Pos(p);
+            var s = JobsCombat.Pos(p);
             float x = s.x + dx, y = s.y + dy;
             p.Send(string.Format(Inv, "move {0} {1}", dx, dy));
             var end = DateTime.UtcNow.AddSeconds(15);
             while (true)
             {
-                var now = Pos(p);
+                var now = JobsCombat.Pos(p);
                 if (Math.Abs(now.x - x) < 0.01f && Math.Abs(now.y - y) < 0.01f) return now;
                 if (DateTime.UtcNow > end) throw new XunitException($"{p.Name} não chegou a {x} {y}");
                 Thread.Sleep(200);
@@ -93,7 +78,7 @@ namespace Tests
     public sealed class JobsPartnerPair : IDisposable
     {
         // The host is in godmode; the guest is not, so that hits on its avatar can hurt it.
-        public readonly CoopPair P = JobsPartner.Start(new[] { "--coop-autostart", "--coop-godmode" }, new string[0]);
+        public readonly CoopPair P = CoopPair.OnFarm(new[] { "--coop-autostart", "--coop-godmode" }, new string[0]);
         public void Dispose() => P.Dispose();
     }
 
@@ -180,12 +165,12 @@ namespace Tests
         [Fact] // J54, W18: the guest's shot flies on the host and flashes at its avatar's gun (the host never shoots)
         public void T05_J54_W18_PartnerShotAndMuzzleFlash()
         {
-            var g = JobsPartner.Pos(_guest);
+            var g = JobsCombat.Pos(_guest);
             _guest.Ask("shoot 1 0", @"tiro de Gun_Pistol");
             JobsPartner.Poll(_host, "look PlayerBullet", JobsPartner.Shown("PlayerBullet"), 3);
             var flash = JobsPartner.Poll(_host, "look MuzzleFlash", @"\[Jogo\] MuzzleFlash em (-?[\d.]+),(-?[\d.]+),", 3);
-            Assert.InRange(JobsPartner.F(flash.Groups[1]), g.x - 1.5f, g.x + 1.5f);
-            Assert.InRange(JobsPartner.F(flash.Groups[2]), g.y - 0.5f, g.y + 1.5f);
+            Assert.InRange(JobsCombat.F(flash.Groups[1]), g.x - 1.5f, g.x + 1.5f);
+            Assert.InRange(JobsCombat.F(flash.Groups[2]), g.y - 0.5f, g.y + 1.5f);
         }
 
         [Fact] // J51: the guest's tilling puts the dig square on its cell, its watering streams at the crop
@@ -202,8 +187,8 @@ namespace Tests
         [Fact] // J55: the host's monster biting the guest's avatar hurts the guest
         public void T07_J55_HitOnAvatarHurtsGuest()
         {
-            var h = JobsPartner.Pos(_host);
-            var g0 = JobsPartner.Pos(_guest);
+            var h = JobsCombat.Pos(_host);
+            var g0 = JobsCombat.Pos(_guest);
             var g = JobsPartner.Walk(_guest, h.x + 4 - g0.x, h.y - g0.y);
             var (now, _) = JobsPartner.Health(_guest);
             _host.Ask(string.Format(CultureInfo.InvariantCulture, "spawn Mole {0} {1}", g.x - h.x, g.y - h.y + 0.5f), @"inimigo Mole em");
@@ -259,7 +244,7 @@ namespace Tests
 
     public sealed class JobsPartnerFlagsPair : IDisposable
     {
-        public readonly CoopPair P = JobsPartner.Start(new[] { "--coop-autostart", "--coop-testminimap", "--coop-testchar", "Lavradora" },
+        public readonly CoopPair P = CoopPair.OnFarm(new[] { "--coop-autostart", "--coop-testminimap", "--coop-testchar", "Lavradora" },
             new[] { "--coop-testeffects" });
         public void Dispose() => P.Dispose();
     }
@@ -310,8 +295,8 @@ namespace Tests
             _host.WaitFor(@"\[Mapa\] Ícone do parceiro criado no mapa\.", 5);
             _host.WaitFor(@"\[Teste\] Mapa: tela fechada\.", 25);
             // The partner's icon sits off the host's own by three times their distance (one cell is 3 on the map).
-            var h = JobsPartner.Pos(_host);
-            var g = JobsPartner.Pos(_guest);
+            var h = JobsCombat.Pos(_host);
+            var g = JobsCombat.Pos(_guest);
             var lines = string.Join("\n", JobsPartner.Answer(_host, "minimap"));
             _host.Send("minimap");
             var own = Regex.Match(lines, @"PlayerIcon (-?\d+),(-?\d+)");

@@ -11,34 +11,10 @@ namespace Tests
     internal static class JobsRun
     {
         /// <summary>Sends the line (an unknown "fim" after it marks the end of its answer); true when an answer line matches.</summary>
-        public static bool Shows(GameProcess p, string line, string pattern)
-        {
-            var mark = p.Mark;
-            p.Send(line);
-            p.Send("fim");
-            p.WaitFor(@"^\[Jogo\] \? fim$", 10, mark);
-            try
-            {
-                p.WaitFor(pattern, 0, mark);
-                return true;
-            }
-            catch (Xunit.Sdk.XunitException)
-            {
-                return false;
-            }
-        }
+        public static bool Shows(GameProcess p, string line, string pattern) => JobsConnect.Shows(p, line, pattern);
 
         /// <summary>Repeats the line until an answer matches (bounded) and returns the match.</summary>
-        public static Match Until(GameProcess p, string line, string pattern, int seconds = 20)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (true)
-            {
-                var mark = p.Mark;
-                if (Shows(p, line, pattern) || DateTime.UtcNow > end) return p.WaitFor(pattern, 0, mark);
-                Thread.Sleep(250);
-            }
-        }
+        public static Match Until(GameProcess p, string line, string pattern, int seconds = 20) => JobsConnect.Until(p, line, pattern, seconds);
 
         /// <summary>The guest joins by the panel (address typed, "Entrar") once the host listens.</summary>
         public static void Join(CoopPair pair)

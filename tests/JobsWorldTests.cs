@@ -30,14 +30,9 @@ namespace Tests
             }
         }
 
-        public static CoopPair Start(string[] hostArgs, string[] guestArgs)
-        {
-            var pair = new CoopPair(new[] { "--coop-autostart", "--coop-godmode" }.Concat(hostArgs).ToArray(),
+        public static CoopPair Start(string[] hostArgs, string[] guestArgs) =>
+            CoopPair.OnFarm(new[] { "--coop-autostart", "--coop-godmode" }.Concat(hostArgs).ToArray(),
                 new[] { "--coop-godmode" }.Concat(guestArgs).ToArray());
-            pair.Guest.WaitFor(@"\[RunSync\] Cena Farm pronta");
-            pair.Host.WaitFor(@"\[RunSync\] Parceiro carregou Farm");
-            return pair;
-        }
     }
 
     public sealed class JobsWorldFarmPair : IDisposable
