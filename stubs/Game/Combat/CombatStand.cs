@@ -36,19 +36,11 @@ namespace GameStub
         public static GameObject BloodSplat, Corpse, MuzzleFlash, PlayerBullet, EnemyBullet, Grenade, LaserBeam;
         public static GameObject SunbeamPart, TirePart, HolePart, BunnyPart;
         private static GunDef _enemyGun;
-        private static readonly Dictionary<string, Sprite> Sprites = new Dictionary<string, Sprite>();
 
         public static Sprite Blank => Sprite("Blank");
 
-        // Blank art: one small empty sprite per name.
-        public static Sprite Sprite(string name)
-        {
-            if (Sprites.TryGetValue(name, out var s) && s != null) return s;
-            var tex = new Texture2D(8, 8) { name = name };
-            s = UnityEngine.Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
-            s.name = name;
-            return Sprites[name] = s;
-        }
+        // Blank art: one small empty sprite per name (the world catalogue's).
+        public static Sprite Sprite(string name) => WorldCatalogue.BlankSprite(name);
 
         // What an enemy may drop when it dies (a boss: a heart too).
         public static List<ILootDef> LootFor(Enemy e)
@@ -68,16 +60,7 @@ namespace GameStub
             : list.FirstOrDefault(d => d != null && d.name.Equals(name, StringComparison.OrdinalIgnoreCase))
               ?? list.FirstOrDefault(d => d != null && d.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
 
-        // A prefab: an inactive object outside every scene (its clones come out active from the pool).
-        private static GameObject Prefab(string name, params Type[] components)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            UnityEngine.StandIn.Scenes.MakeAsset(go);
-            go.AddComponent<SpriteRenderer>().sprite = Sprite(name);
-            foreach (var t in components) go.AddComponent(t);
-            return go;
-        }
+        private static GameObject Prefab(string name, params Type[] components) => WorldCatalogue.Prefab(name, components);
 
         private static GameObject Child(GameObject parent, string name, Vector2 local, bool sprite = true)
         {
