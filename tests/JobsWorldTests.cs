@@ -184,6 +184,10 @@ namespace Tests
             var g = _guest.WaitFor(@"\[Teste\] Pisando no broto de erva em (-?\d+),(-?\d+)\.", 60);
             _host.WaitFor($@"\[FarmSync\] Erva removida pelo parceiro em {g.Groups[1]},{g.Groups[2]}\.");
             _host.WaitFor(@"\[LootSync\] Item \w+ do parceiro criado aqui \(WildSprout\)");
+            // The sprout lies anywhere on the farm: the guest walks back to the middle, so that the map objects there
+            // are on its screen when the interaction test runs (J74, at 40 s).
+            var at = JobsCombat.Pos(_guest);
+            _guest.Send(string.Format(CultureInfo.InvariantCulture, "move {0} {1}", 2f - at.x, 2f - at.y));
         }
 
         [Fact]
