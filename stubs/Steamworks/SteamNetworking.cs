@@ -21,6 +21,8 @@ namespace Steamworks
         private static readonly Dictionary<ulong, long> _asked = new Dictionary<ulong, long>();   // user -> their session we were asked about
         private static readonly Dictionary<ulong, long> _opened = new Dictionary<ulong, long>();  // user -> our session with them
         private static readonly HashSet<ulong> _failed = new HashSet<ulong>();
+        private static readonly Dictionary<ulong, DateTime> _gone = new Dictionary<ulong, DateTime>();  // user -> since when sends find no one
+        private const double TimeoutSeconds = 10;
         private static readonly List<Packet> _held = new List<Packet>();    // from users not accepted yet
         private static readonly List<Packet> _ready = new List<Packet>();   // readable, oldest first
 
@@ -30,10 +32,13 @@ namespace Steamworks
             if (cubData > MaxPacket || cubData > pubData.Length) return false;
             if (!SteamAPI.Registered(to))
             {
-                if (_failed.Add(to))
+                // As in Steam, what goes to a user who is gone is lost, and the session fails once it has timed out.
+                if (!_gone.TryGetValue(to, out DateTime since)) _gone[to] = since = DateTime.UtcNow;
+                if ((DateTime.UtcNow - since).TotalSeconds >= TimeoutSeconds && _failed.Add(to))
                     Dispatch.Post(new P2PSessionConnectFail_t { m_steamIDRemote = steamIDRemote, m_eP2PSessionError = (byte)EP2PSessionError.k_EP2PSessionErrorTimeout });
                 return true;
             }
+            _gone.Remove(to);
             _failed.Remove(to);
             // Sending to a user accepts their packets, as in Steam.
             Accept(to);
