@@ -30,7 +30,7 @@ namespace Tests
             var end = DateTime.UtcNow.AddSeconds(10);
             while (!until())
             {
-                Assert.True(DateTime.UtcNow < end, "tempo esgotado");
+                Assert.True(DateTime.UtcNow < end, "tempo esgotado: " + string.Join("; ", sessions.Select(s => s.Status + " " + s.LastMessage)));
                 Frames.Step();
                 foreach (var s in sessions) s.Tick();
                 System.Threading.Thread.Sleep(5);
