@@ -300,8 +300,12 @@ namespace Tests
             pair.Guest.WaitFor(@"\[Net\] Connected: Conectado a Ana!");
             pair.Host.WaitFor(@"\[Net\] Connected: Bia entrou!");
             var h = pair.Host.Mark;
+            var g = pair.Guest.Mark;
             pair.Guest.Send("quit");
             pair.Host.WaitFor(@"\[Net\] WaitingForPlayer: Bia (saiu do lobby|desconectou)\.", 15, h);
+            // Steam is still up while the plug-in says goodbye.
+            pair.Guest.WaitFor(@"\[Net\] Offline: Desconectado\.", 10, g);
+            Assert.False(pair.Guest.Has("Steam não iniciada"));
 
             var lobby = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(pair.SteamDir, "lobbies"), "*.lobby").Single());
             const string foreign = "109775240917200001";

@@ -108,6 +108,8 @@ namespace Tests
             var g = JobsPartner.Walk(_guest, 2, 1);
             var at = Regex.Escape(string.Format(CultureInfo.InvariantCulture, "{0:0.##},{1:0.##},", g.x, g.y));
             JobsPartner.Poll(_host, "look AtomicropsOnline_RemotePlayer", @"\[Jogo\] AtomicropsOnline_RemotePlayer em " + at);
+            // The guest's steps sound on the guest, and the avatar's on the host (which has not moved).
+            foreach (var p in new[] { _guest, _host }) JobsPartner.Poll(p, "fx", @"sons: .*event:/Player/Footstep");
         }
 
         [Fact] // W32, W33, W34: the partner's effects (an endless one started and stopped), sounds and texts play here
@@ -182,6 +184,17 @@ namespace Tests
             _guest.Ask("plant Milho 2 1", @"Plantar Milho em \(2, 1\)");
             _guest.Ask("water 2 1", @"Regar em \(2, 1\): .* regada");
             JobsPartner.Poll(_host, "look WaterStream", JobsPartner.Shown("WaterStream"), 2);
+            // Mining shows the avatar's pickaxe alone: the one hoe shown is the host's own.
+            var end = DateTime.UtcNow.AddSeconds(10);
+            List<string> look;
+            do
+            {
+                if (DateTime.UtcNow > end) throw new XunitException("a picareta do avatar não apareceu");
+                _guest.Send("crust break");
+                look = JobsPartner.Answer(_host, "look eSprite");
+            }
+            while (!look.Exists(l => Regex.IsMatch(l, @"PickaxeSprite em [-\d.,]+ sprite \S+ alfa [\d.]+$")));
+            Assert.Single(look, l => Regex.IsMatch(l, @"HoeSprite em [-\d.,]+ sprite \S+ alfa [\d.]+$"));
         }
 
         [Fact] // J55: the host's monster biting the guest's avatar hurts the guest
@@ -199,6 +212,10 @@ namespace Tests
                 Thread.Sleep(200);
             }
             _host.Ask("kill", @"Mole morto: True");
+            // The dead Mole bites no more.
+            var (left, _) = JobsPartner.Health(_guest);
+            Thread.Sleep(1800);
+            Assert.Equal(left, JobsPartner.Health(_guest).now);
             _guest.Ask("heal 4", @"vida \d+");
         }
 

@@ -291,6 +291,8 @@ namespace Tests
             Guest.WaitFor(@"\[RunSync\] Saindo da partida co-op: Fim de jogo: os dois caíram\.", 10, g);
             Guest.WaitFor(@"\[RunSync\] Fora da partida co-op; saves liberados de novo\.", 20, g);
             JobsRun.Until(Host, "state", @"cena MainMenu estado Lost emRun False");
+            // Out of the run nobody is down any more, on the host as on the guest.
+            Assert.False(JobsRun.Shows(Host, "gui", @"Revive no próximo dia|Sobreviva até o amanhecer"));
         }
 
         // J36, J37: the host leaving its run sends the guest home.

@@ -141,6 +141,18 @@ namespace Tests
         {
             _guest.Ask("well", "jogador no poço");
             JobsWorld.Poll(_host, "fx", @"sons: .*event:/Farm/WellBucket \(-4, 2\)", 10);
+            // Both pour at once, then each leaves and pours again: a pour restarted by the partner's still ends.
+            JobsPartner.Walk(_guest, 3, 0);
+            int h = _host.Mark, g = _guest.Mark;
+            _host.Send("well");
+            _guest.Send("well");
+            foreach (var (p, mark) in new[] { (_host, h), (_guest, g) })
+            {
+                int pours = int.Parse(p.WaitFor(@"jogador no poço \(água \d+, usos (\d+)\)", 10, mark).Groups[1].Value);
+                JobsPartner.Walk(p, 3, 0);
+                p.Ask("well", $@"usos {pours + 1}\)");
+                JobsWorld.Poll(p, "well", $@"usos {pours + 2}\)", 5);
+            }
         }
 
         [Fact]
@@ -149,6 +161,8 @@ namespace Tests
             Assert.Matches(@"áreas de perigo: 0", _guest.Ask("fx", @"áreas de perigo: \d+").Value);
             _host.Ask("boss SummerBoss", "chefão SummerBoss começou");
             JobsWorld.Poll(_guest, "fx", @"áreas de perigo: [1-9]", 20);
+            // The guest's copy of the ray has its art.
+            Assert.False(_guest.Has("Sprite não encontrado"));
         }
     }
 
@@ -264,6 +278,10 @@ namespace Tests
         {
             var shelf = _host.Ask("restock SeedShop", @"SeedShop: (.*)").Groups[1].Value;
             JobsWorld.Poll(_guest, "shop SeedShop", "SeedShop: " + Regex.Escape(shelf) + "$", 10);
+            // The guest's restocks fill its shelves too (the gun shop's is its reroll's, which stays local); the seeds reach the host.
+            foreach (var key in new[] { "WeaponShop", "SeedShop" })
+                Assert.DoesNotContain(": -", shelf = _guest.Ask("restock " + key, key + ": (.*)").Groups[1].Value);
+            JobsWorld.Poll(_host, "shop SeedShop", "SeedShop: " + Regex.Escape(shelf) + "$", 10);
             _guest.Ask("money 100", "dinheiro");
             _guest.Ask("buy 2 SeedShop", @"dinheiro \d+ -> \d+");
             JobsWorld.Poll(_host, "shop SeedShop", @"SeedShop: .* \| 2: - \|", 10);

@@ -409,25 +409,6 @@ namespace AtomicropsOnline.Sync
             // Tool sprites are picked again only when the work type changes.
             if (!became) return;
 
-
-            if (_swappable != null && _isWorking)
-            {
-
-                bool pickaxe = next == PlayerGridWorkType.Mine;
-                bool gator = next == PlayerGridWorkType.Gator;
-                if (_swappable.HoeSpriteRenderer != null)
-                {
-                    // The hoe shows for every work type except mining and the gator. The pickaxe
-                    // shows only for mining.
-                    _swappable.HoeSpriteRenderer.enabled = !pickaxe && !gator;
-                }
-
-                if (_swappable.PickaxeSpriteRenderer != null)
-                {
-                    _swappable.PickaxeSpriteRenderer.enabled = pickaxe;
-                }
-            }
-
             ApplyArmState();
             ApplyBackArm();
         }
@@ -508,6 +489,22 @@ namespace AtomicropsOnline.Sync
                 if (r != null)
                 {
                     r.enabled = tool && !gator;
+                }
+            }
+
+            // After the tool loop, which turns every tool on: the hoe shows for every work type
+            // except mining and the gator, the pickaxe only for mining.
+            if (_swappable != null && _isWorking)
+            {
+                bool pickaxe = _work == PlayerGridWorkType.Mine;
+                if (_swappable.HoeSpriteRenderer != null)
+                {
+                    _swappable.HoeSpriteRenderer.enabled = !pickaxe && !gator;
+                }
+
+                if (_swappable.PickaxeSpriteRenderer != null)
+                {
+                    _swappable.PickaxeSpriteRenderer.enabled = pickaxe;
                 }
             }
 

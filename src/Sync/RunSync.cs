@@ -537,15 +537,15 @@ namespace AtomicropsOnline.Sync
         /// <summary>Qualquer cena começou; fora da partida co-op, nada de mundo do host.</summary>
         internal void OnNonRunSceneStarted()
         {
+            // All per-run flags reset once a non-run scene starts, so the next run begins
+            // clean, on the host as on the guest.
+            RunSyncState.LocalDowned = false;
+            RunSyncState.PartnerDowned = false;
             if (CoopState.ClientInRun)
             {
-                // All per-run flags reset once a non-run scene starts, so the next run begins
-                // clean.
                 CoopState.ClientInRun = false;
                 _clientLeaving = false;
                 _savedPermanentProgress = false;
-                RunSyncState.LocalDowned = false;
-                RunSyncState.PartnerDowned = false;
                 Plugin.Log.LogInfo("[RunSync] Fora da partida co-op; saves liberados de novo.");
             }
         }

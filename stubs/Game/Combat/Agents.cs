@@ -460,22 +460,6 @@ namespace Atomicrops.Core.ModelViewAgent2
         protected virtual void UpdateEveryFrame() { }
     }
 
-    // A simple enemy brain without a tree: walks at the player (or away, for a fleeing one) when aggro.
-    public partial class SimpleChaser : GameMonoBehaviour
-    {
-        public bool Flee;
-
-        protected override void UpdateEveryFrame()
-        {
-            var move = GetComponent<Atomicrops.Core.Agent2.MoveController>();
-            var enemy = GetComponent<Enemy>();
-            if (move == null || (enemy != null && enemy.GetIsDead())) return;
-            Vector2 target = AiWorldQuery.GetPlayerOrCameraPosition();
-            if (!AgentAggro.IsAggro(gameObject)) move.Stop();
-            else move.MoveToward(Flee ? 2f * (Vector2)transform.position - target : target);
-        }
-    }
-
     public static partial class AgentAggro
     {
         public const float Radius = 6f;

@@ -384,6 +384,8 @@ namespace Atomicrops.Game.EnemySystem
     {
         public SharedFloat Seconds = 2f;
         public SharedFloat StopDistance = 1f;
+        // Walks away from the player instead.
+        public bool Flee;
         private float _until;
 
         public override void OnStart() => _until = Time.time + Seconds.Value;
@@ -404,7 +406,7 @@ namespace Atomicrops.Game.EnemySystem
                 move.Stop();
                 return TaskStatus.Success;
             }
-            move.MoveToward(target);
+            move.MoveToward(Flee ? 2f * (Vector2)transform.position - target : target);
             return TaskStatus.Running;
         }
 

@@ -110,6 +110,9 @@ namespace GameStub
             HolePart = Part<FlowBunnyHole>("FlowBunnyHole", 0f, false, p => p.LifeSeconds = 6f);
             BunnyPart = Part<FlowBunnyAgent>("FlowBunny", 0.35f, true, p => { p.Chases = true; p.ChaseSpeed = 2.5f; p.LifeSeconds = 10f; p.Hp = 2; });
             RegisterPrograms();
+            // The danger ray's and the warp hole's art exist from the start, as the game's sprites do.
+            Sprite("DangerRect");
+            Sprite("MoleHole");
 
             AddGun<Gun>("Pistol", PlayerGunDef.HoldingType.ShortAim, 2, 0.35f, PlayerBullet, Flight(16f, 14f));
             AddGun<Gun>("Shotgun", PlayerGunDef.HoldingType.LongAim, 2, 0.7f, PlayerBullet, Flight(14f, 9f), g => { g.ProjectilesPerShot = 3; g.Spread = 10f; });
@@ -248,8 +251,8 @@ namespace GameStub
             d.Radius = r;
             d.HitInterval = 0.8f;
             d.Source = DamageSource.NormalAttack;
-            if (program != null) go.AddComponent<BehaviorTree>().Program = program;
-            else go.AddComponent<SimpleChaser>().Flee = flee;
+            // A simple brain is a tree too ("chase", or "flee" for a fleeing one).
+            go.AddComponent<BehaviorTree>().Program = program ?? (flee ? "flee" : "chase");
             if (!gun) return;
             var g = Child(go, "Gun", new Vector2(0f, boss ? 1f : 0.5f), false).AddComponent<Gun>();
             g.ProjectilePrefab = EnemyBullet;
@@ -303,6 +306,8 @@ namespace GameStub
                 new ChaseTarget { Seconds = 1.5f, StopDistance = 6f },
                 Wrap(AnimEvents.Shoot, new ShootAtTarget()),
                 new Wait { WaitTime = 1.2f });
+            Behavior.Programs["chase"] = () => Seq(new ChaseTarget { Seconds = 1f, StopDistance = 0f });
+            Behavior.Programs["flee"] = () => Seq(new ChaseTarget { Seconds = 1f, StopDistance = 0f, Flee = true });
             Behavior.Programs["boss"] = () => BossProgram();
             Behavior.Programs["boss-summer"] = () => BossProgram(new SpawnBossPart { Prefab = SunbeamPart });
             Behavior.Programs["boss-fall"] = () => BossProgram(new SpawnBossPart { Prefab = TirePart, Speed = 4f });

@@ -53,6 +53,7 @@ namespace Atomicrops.Game.EnemySystem
         {
             _isDead = false;
             _health = GetMaxHealth();
+            foreach (var d in GetComponentsInChildren<DamageDealer>(true)) d.EnableDealingDamage();
         }
 
         private void OnDisable()
@@ -106,6 +107,11 @@ namespace Atomicrops.Game.EnemySystem
                 HasEnemy = true,
                 Enemy = this
             });
+            // A dead monster stops where it is and deals no more damage (until the pool brings it back).
+            foreach (var b in GetComponents<BehaviorDesigner.Runtime.Behavior>()) b.DisableBehavior();
+            var move = GetComponent<MoveController>();
+            if (move != null) move.Stop();
+            foreach (var d in GetComponentsInChildren<DamageDealer>(true)) d.DisableDealingDamage();
             DropLoot();
             if (isActiveAndEnabled) StartCoroutine(PutAway());
         }

@@ -301,10 +301,22 @@ public partial class SoundMapEntry
     public string Surface = "Default";
 }
 
-// Footstep sounds per ground type.
+// Footstep sounds per ground type. While the player walks, its update plays the step sound and the run dust.
 public partial class SoundFootSteps : MonoBehaviour
 {
-    public List<SoundMapEntry> SoundsMap = new List<SoundMapEntry> { new SoundMapEntry() };
+    public List<SoundMapEntry> SoundsMap = new List<SoundMapEntry> { new SoundMapEntry { Sound_ = Sounds.Get(Sounds.Footstep) } };
+    private float _nextStep;
+
+    private void Update()
+    {
+        var player = GetComponentInParent<Atomicrops.Game.Player.PlayerComp>();
+        if (player == null || !player.GetMoveInputs().IsMoving()) { _nextStep = 0f; return; }
+        if (Time.time < _nextStep) return;
+        _nextStep = Time.time + 0.4f;
+        Vector2 at = (Vector2)player.transform.position + new Vector2(0f, 0.25f);
+        if (Fx.Db != null && Fx.Db.RunDustGeneric != null) Fx.Play(Fx.Db.RunDustGeneric, at);
+        if (SoundsMap.Count > 0 && SoundsMap[0].Sound_ != null) SoundsMap[0].Sound_.PlayOneShot(at);
+    }
 }
 
 // Sorts the sprites under it by height on screen (lower = in front).

@@ -82,11 +82,15 @@ namespace GameStub
             if (Initialized) Steamworks.SteamAPI.RunCallbacks();
         }
 
+        // Steam stays up until every object's quit and destroy have run, so it shuts down as the process exits.
         private void OnApplicationQuit()
         {
             if (!Initialized) return;
-            Initialized = false;
-            Steamworks.SteamAPI.Shutdown();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                Initialized = false;
+                Steamworks.SteamAPI.Shutdown();
+            };
         }
     }
 }

@@ -14,19 +14,24 @@ namespace Atomicrops.Game.Scenes.Farm.Devices
     {
         public float ClipLength = 0.6f;
         public string Current = "Idle";
+        private Action _pending;
 
         public void Play(string anim) => Play(anim, null);
 
         public void Play(string anim, Action onComplete)
         {
             StopAllCoroutines();
+            // A clip restarted before its end still ends as it would have: its callback runs with the new one's.
+            if (anim == Current) onComplete = _pending + onComplete;
             Current = anim;
+            _pending = onComplete;
             if (onComplete != null) StartCoroutine(_end(onComplete));
         }
 
         private IEnumerator _end(Action onComplete)
         {
             yield return new WaitForSeconds(ClipLength);
+            _pending = null;
             onComplete();
         }
     }

@@ -218,6 +218,7 @@ public static partial class Sounds
     public const string Drop = "event:/Loot/Drop";
     public const string Pickup = "event:/Loot/Pickup";
     public const string Bucket = "event:/Farm/WellBucket";
+    public const string Footstep = "event:/Player/Footstep";
     private static readonly Dictionary<string, SoundItem> Items = new Dictionary<string, SoundItem>();
 
     public static SoundItem Get(string path)

@@ -126,6 +126,9 @@ public static partial class WorldCatalogue
         SeedShopDef = Def<ShopDef>("SeedShop");
         SeedShopDef.Slots = 4;
         SeedShopDef.BaseCost = 5;
+        // The stock exists from the start on both sides (the farm and combat catalogues come first).
+        GunShopDef.Stock = Resources.FindObjectsOfTypeAll<Atomicrops.Game.Player.PlayerGun.PlayerGunDef>().OrderBy(g => g.name).Cast<SoDb2Item>().ToList();
+        SeedShopDef.Stock = Resources.FindObjectsOfTypeAll<Atomicrops.Crops.CropDef>().OrderBy(c => c.name).Cast<SoDb2Item>().ToList();
         ToolShopDef = Def<ShopDef>("ToolShop");
         ToolShopDef.Stock = new List<SoDb2Item> { Heart, HeartPiece, Fert, TractorWacker };
     }
@@ -150,8 +153,6 @@ public static partial class WorldCatalogue
             main.GetCollection().Add(new MvgModel(MapDefs[i]), MapCells[i], ZoneOf(MapCells[i]));
         d.Mvgs = new Dictionary<MvgTypes, MvgWrapperModel> { [MvgTypes.Main] = main };
 
-        GunShopDef.Stock = Resources.FindObjectsOfTypeAll<Atomicrops.Game.Player.PlayerGun.PlayerGunDef>().OrderBy(g => g.name).Cast<SoDb2Item>().ToList();
-        SeedShopDef.Stock = Resources.FindObjectsOfTypeAll<Atomicrops.Crops.CropDef>().OrderBy(c => c.name).Cast<SoDb2Item>().ToList();
         d.WeaponShop = new ShopModel(GunShopDef);
         d.WeaponShop.Restock();
         d.SeedShop = new ShopModel(SeedShopDef);
