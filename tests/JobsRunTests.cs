@@ -196,10 +196,12 @@ namespace Tests
             Host.Send("farm");
             Guest.WaitFor(@"\[RunSync\] Mundo do host recebido \(Farm, dia 2, ", 20, g);
             Guest.WaitFor(@"\[RunSync\] Cena Farm pronta, avisando o host\.", 30, g);
-            var weeds = @"ervas (\d+) .* crosta (\d+),";
-            var h = Host.Ask("farminfo", weeds);
-            var c = Guest.Ask("farminfo", weeds);
-            Assert.Equal(h.Groups[1].Value + "/" + h.Groups[2].Value, c.Groups[1].Value + "/" + c.Groups[2].Value);
+            // The same weeds and crust on both sides, once what changed while the guest loaded has crossed (the host's grid
+            // digest, every 2 s, mends what a single change missed).
+            string Weeds(GameProcess p) => string.Join("/", p.Ask("farminfo", @"ervas (\d+) .* crosta (\d+),").Groups.Values.Skip(1));
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (Weeds(Host) != Weeds(Guest) && DateTime.UtcNow < end) Thread.Sleep(250);
+            Assert.Equal(Weeds(Host), Weeds(Guest));
         }
     }
 
@@ -229,14 +231,20 @@ namespace Tests
             _pair = fixture.Pair;
         }
 
-        /// <summary>Both connected and in the host's run on the farm (the host starts a new run when it has none).</summary>
+        /// <summary>
+        /// Both connected and in the host's run on the farm (the host starts a new run when it has none), once the host
+        /// knows the guest is there: before that, the host's own fall would end the run.
+        /// </summary>
         private void InRun()
         {
             if (JobsRun.Shows(Guest, "gui", @"^Button: Entrar$")) JobsRun.Join(_pair);
-            if (JobsRun.Shows(Host, "state", @"emRun True")) return;
-            var g = Guest.Mark;
-            Host.Send("start");
-            Guest.WaitFor(@"\[RunSync\] Cena Farm pronta, avisando o host\.", 30, g);
+            if (!JobsRun.Shows(Host, "state", @"emRun True"))
+            {
+                var g = Guest.Mark;
+                Host.Send("start");
+                Guest.WaitFor(@"\[RunSync\] Cena Farm pronta, avisando o host\.", 30, g);
+            }
+            JobsRun.Until(Host, "gui", @"^Label: Você é o host\. Parceiro no mesmo mundo\.$", 30);
         }
 
         // J34, J69: the downed host comes back at half health on the way to town; --coop-autonext leads both back.

@@ -121,11 +121,22 @@ namespace Tests
         public void T7_W43_GuestAsksHostFirst()
         {
             // Both open the chest at once: the host's copy changed first, so the guest is refused. The chest must be
-            // drawn on the guest first (it comes into view a moment after the guest's last move).
-            JobsWorld.Poll(_guest, "mvg 6 4", @"Chest \(6, 4\) .* visível", 5);
-            _host.Send("interact Mvg_Chest");
-            _guest.Ask("interact Mvg_Chest", "usando Mvg_Chest");
-            _host.WaitFor(@"Convidado pediu para usar Chest em 6,4: negado");
+            // drawn on the guest first (it comes into view a moment after the guest's last move). Which press the host
+            // takes first is up to the two processes: a host slow to read its own line takes the guest's request
+            // first and rightly grants it. Then a new chest takes the opened one's place and both try again.
+            for (int tries = 1; ; tries++)
+            {
+                JobsWorld.Poll(_guest, "mvg 6 4", @"Chest \(6, 4\) .* b0\d{3} .* visível", 5);
+                int first = _host.Mark;
+                _host.Send("interact Mvg_Chest");
+                _guest.Ask("interact Mvg_Chest", "usando Mvg_Chest");
+                if (_host.WaitFor(@"Convidado pediu para usar Chest em 6,4: (negado|liberado)", 60, first).Groups[1].Value == "negado") break;
+                Assert.True(tries < 3, "o pedido do convidado chegou antes do toque do host três vezes");
+                // The grant keeps the host out of the cell, and lets the guest in without asking, for 3 s.
+                Thread.Sleep(3000);
+                _host.Ask("mvg del 6 4", @"nada em \(6, 4\)");
+                _host.Ask("mvg add Chest 6 4", @"Chest \(6, 4\)");
+            }
             JobsWorld.Poll(_guest, "fx", @"textos: .*O parceiro foi mais rápido", 5);
             // The guest is granted the golden chest; the host is kept out while the guest opens it.
             int mark = _host.Mark;
@@ -149,9 +160,14 @@ namespace Tests
             foreach (var (p, mark) in new[] { (_host, h), (_guest, g) })
             {
                 int pours = int.Parse(p.WaitFor(@"jogador no poço \(água \d+, usos (\d+)\)", 10, mark).Groups[1].Value);
-                JobsPartner.Walk(p, 3, 0);
-                p.Ask("well", $@"usos {pours + 1}\)");
-                JobsWorld.Poll(p, "well", $@"usos {pours + 2}\)", 5);
+                // A well rests while its pour plays: each leaves and comes back until it pours again.
+                for (var end = DateTime.UtcNow.AddSeconds(15); ; )
+                {
+                    JobsPartner.Walk(p, 3, 0);
+                    p.Ask("well", "jogador no poço");
+                    if (p.Ask("well", @"usos (\d+)\)").Groups[1].Value == (pours + 2).ToString()) break;
+                    Assert.True(DateTime.UtcNow < end, p.Name + ": o poço não despejou de novo");
+                }
             }
         }
 

@@ -39,6 +39,10 @@ namespace Tests
 
         private void Connect()
         {
+            // The game starts a session inside a frame, so the clock it reads is this frame's. Without a frame first it
+            // is the last test's frame, or none, perhaps over 45 s old, and a guest whose connect hasn't completed by
+            // its first tick times out at once.
+            Frames.Step();
             _host.HostDirect(_port, true);
             _guest.JoinDirect("127.0.0.1", _port);
             Pump(() => _host.IsConnected && _guest.IsConnected, _host, _guest);
