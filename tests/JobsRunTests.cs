@@ -200,8 +200,9 @@ namespace Tests
             // digest, every 2 s, mends what a single change missed).
             string Weeds(GameProcess p) => string.Join("/", p.Ask("farminfo", @"ervas (\d+) .* crosta (\d+),").Groups.Values.Skip(1));
             var end = DateTime.UtcNow.AddSeconds(10);
-            while (Weeds(Host) != Weeds(Guest) && DateTime.UtcNow < end) Thread.Sleep(250);
-            Assert.Equal(Weeds(Host), Weeds(Guest));
+            string h, c;
+            while ((h = Weeds(Host)) != (c = Weeds(Guest)) && DateTime.UtcNow < end) Thread.Sleep(250);
+            Assert.Equal(h, c);
         }
     }
 
