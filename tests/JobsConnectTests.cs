@@ -223,10 +223,10 @@ namespace Tests
         {
             foreach (var (me, other, dx) in new[] { (_pair.Host, _pair.Guest, 3), (_pair.Guest, _pair.Host, -2) })
             {
-                me.Send($"move {dx} 1");
-                var pos = me.Ask("pos", @"pos (\S+) (\S+) cena Farm");
+                // The walk takes some frames: the avatar must stand where it ends.
+                var (x, y) = JobsPartner.Walk(me, dx, 1);
                 JobsConnect.Until(other, "look AtomicropsOnline_RemotePlayer",
-                    $@"AtomicropsOnline_RemotePlayer em {Regex.Escape(pos.Groups[1].Value)},{Regex.Escape(pos.Groups[2].Value)},");
+                    FormattableString.Invariant($@"AtomicropsOnline_RemotePlayer em {x:0.##},{y:0.##},"));
             }
         }
 
