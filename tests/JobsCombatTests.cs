@@ -361,8 +361,16 @@ namespace Tests
         [Fact] // W20: a friend's gunless shot shows on the partner's screen
         public void FriendShotMirrored()
         {
+            int mark = Guest.Mark;
             Host.Ask("friendshot", @"\[Jogo\] tiro de Friend_");
-            JobsCombat.UntilActive(Guest, "PlayerBullet", true, 3);
+            // The shot lives under a second: the guest is asked all through it, not once an answer is read.
+            const string shown = @"^\[Jogo\] \S*PlayerBullet\S* em [-\d.,]+($| [^(])";
+            for (int i = 0; i < 30 && !JobsConnect.Seen(Guest, shown, mark); i++)
+            {
+                Guest.Send("look PlayerBullet");
+                Thread.Sleep(100);
+            }
+            Guest.WaitFor(shown, 2, mark);
         }
 
         [Fact] // W21: the guest's dandelions break the host's enemy bullets near the guest
