@@ -87,10 +87,13 @@ namespace Tests
             return found;
         }
 
-        // The active objects with that name (`look` marks pooled, inactive ones as hidden).
+        // A `look` line of an active object with that name (`look` marks pooled, inactive ones as hidden).
+        public static string ActiveLine(string name) => @"^\[Jogo\] \S*" + name + @"\S* em [-\d.,]+($| [^(])";
+
+        // The active objects with that name.
         public static List<string> Look(GameProcess p, string name) =>
             Lines(p, "look " + name, @"\[Jogo\] (nada com esse nome|\S*" + name + ")")
-                .FindAll(l => Regex.IsMatch(l, @"^\[Jogo\] \S*" + name + @"\S* em [-\d.,]+($| [^(])"));
+                .FindAll(l => Regex.IsMatch(l, ActiveLine(name)));
 
         public static bool Active(GameProcess p, string name) => Look(p, name).Count > 0;
 
@@ -364,7 +367,7 @@ namespace Tests
             int mark = Guest.Mark;
             Host.Ask("friendshot", @"\[Jogo\] tiro de Friend_");
             // The shot lives under a second: the guest is asked all through it, not once an answer is read.
-            const string shown = @"^\[Jogo\] \S*PlayerBullet\S* em [-\d.,]+($| [^(])";
+            var shown = JobsCombat.ActiveLine("PlayerBullet");
             for (int i = 0; i < 30 && !JobsConnect.Seen(Guest, shown, mark); i++)
             {
                 Guest.Send("look PlayerBullet");
