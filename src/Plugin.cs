@@ -1509,7 +1509,9 @@ namespace AtomicropsOnline
             var host = text;
             var port = DirectPort.Value;
             var colon = text.LastIndexOf(':');
-            if (colon > 0 && int.TryParse(text.Substring(colon + 1), out var parsedPort))
+            // A bare IPv6 address has more than one colon: only a single one, or one after "]", sets a port.
+            if (colon > 0 && (text.IndexOf(':') == colon || text[colon - 1] == ']')
+                && int.TryParse(text.Substring(colon + 1), out var parsedPort))
             {
                 host = text.Substring(0, colon);
                 port = parsedPort;

@@ -181,6 +181,11 @@ namespace Tests
             _guest.Ask("till 2 1", @"Arar em \(2, 1\): terra arada");
             // Shown while the work lasts, the square stays where it was put.
             JobsPartner.Poll(_host, "look AtomicropsOnline_PartnerDigSquare", @"AtomicropsOnline_PartnerDigSquare em 2,1,");
+            // A weed cut that goes straight on to the next cell takes the avatar's cut loop along.
+            _guest.Send("weed cut 5 1");
+            Thread.Sleep(150);
+            _guest.Ask("weed cut 7 1", @"Cortar erva em \(7, 1\)");
+            JobsPartner.Poll(_host, "look WeedCutFx", @"WeedCutFx em 7,1,");
             _guest.Ask("plant Milho 2 1", @"Plantar Milho em \(2, 1\)");
             _guest.Ask("water 2 1", @"Regar em \(2, 1\): .* regada");
             JobsPartner.Poll(_host, "look WaterStream", JobsPartner.Shown("WaterStream"), 2);

@@ -39,6 +39,7 @@ namespace AtomicropsOnline.Sync
         private float _nextDealerCheck;
         private bool _hidden;
         private Renderer[] _renderers;
+        private readonly HashSet<Renderer> _hiddenHere = new HashSet<Renderer>();
         private float _nextRendererScan;
 
         public bool Active { get; private set; }
@@ -145,7 +146,12 @@ namespace AtomicropsOnline.Sync
                 }
                 foreach (Renderer rend in _renderers)
                 {
-                    if (rend != null && rend.enabled == hide) rend.enabled = !hide;
+                    // Only what was hidden here is shown again; parts the game turned off stay off.
+                    if (rend != null && rend.enabled == hide && (hide || _hiddenHere.Remove(rend)))
+                    {
+                        rend.enabled = !hide;
+                        if (hide) _hiddenHere.Add(rend);
+                    }
                 }
                 _hidden = hide;
             }

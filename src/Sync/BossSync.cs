@@ -745,12 +745,14 @@ namespace AtomicropsOnline.Sync
 
         UnityEngine.GameObject SpawnPuppet(UnityEngine.GameObject prefab, Vector3 pos, int id, int hp, int max)
         {
-            // The flag is set on the prefab's own BehaviorTree before spawning, so the puppet's
-            // tree does not start on its own. This changes the prefab, so it holds for every later
-            // spawn of it as well.
+            // The flag is cleared on the prefab's own BehaviorTree while spawning, so the puppet's
+            // tree does not start on its own, and put back after, so a real boss of this prefab
+            // still starts its tree.
             var tree = prefab.GetComponent<BehaviorTree>();
+            bool startWhenEnabled = tree != null && tree.StartWhenEnabled;
             if (tree != null) tree.StartWhenEnabled = false;
             var go = SimplePool.Spawn(prefab, pos, Quaternion.identity);
+            if (tree != null) tree.StartWhenEnabled = startWhenEnabled;
             if (go == null) return null;
             var puppet = go.GetComponent<BossPuppet>();
             // A pooled object may already carry a BossPuppet from an earlier spawn, and it is

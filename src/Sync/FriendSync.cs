@@ -26,7 +26,8 @@ namespace AtomicropsOnline.Sync
     {
         const float SendInterval = 0.1f;
         const float FullInterval = 1f;
-        const float MirrorTimeout = 1f;
+        // Longer than FullInterval, so a boss part that only gets full packets is kept.
+        const float MirrorTimeout = 2f;
 
         const byte FlagVisible = 1;
         const byte FlagFlipX = 2;

@@ -487,7 +487,7 @@ namespace AtomicropsOnline.Sync
         }
         private void ApplyAsk(MvgCollection coll, Int2 coord, int defId, Rec theirs)
         {
-            var m = At(coll, coord, defId);
+            var m = coll != null ? At(coll, coord, defId) : null;
             long k = Key(coord);
             float now = Time.unscaledTime;
             bool ok = m != null && Read(m).Equals(theirs);
@@ -679,7 +679,8 @@ namespace AtomicropsOnline.Sync
                         {
                             int def = r.ReadInt32();
                             Rec rec = new Rec { State = r.ReadByte(), Flags = r.ReadUInt16(), Int1 = r.ReadInt32(), Lists = r.ReadInt32() };
-                            if (CoopState.IsHost && coll != null) ApplyAsk(coll, coord, def, rec);
+                            // Without a live collection the host still answers, with a refusal.
+                            if (CoopState.IsHost) ApplyAsk(coll, coord, def, rec);
                             break;
                         }
                         case Op.Answer:

@@ -443,6 +443,9 @@ namespace AtomicropsOnline.Sync
                 _weedCut = null;
             }
 
+            // A cut that goes on at another cell takes the loop along.
+            if (_weedCut != null) _weedCut.transform.position = at;
+
             if (cutting && _isWorking && _weedCut == null && _weedCutPrefab != null && isActiveAndEnabled)
             {
                 try { _weedCut = Fx.PlayForever(_weedCutPrefab, at); }
@@ -1371,12 +1374,14 @@ namespace AtomicropsOnline.Sync
             var partner = _partnerDef != null && _partnerDef.SwappablePrefab != null
                 ? _partnerDef.SwappablePrefab.GetComponent<PlayerArtSwappable>() : null;
 
-            if (partner == null || _swappable == null)
+            // Without the partner's prefab the avatar's own boost effects still show; only the
+            // partner's aura particles are left out.
+            if (_swappable == null)
             {
                 return;
             }
 
-            var root = partner.transform;
+            var root = partner != null ? partner.transform : null;
             // Uses the same '#rig' format as ParticlePath, relative to the partner prefab's
             // swappable, so the keys match what BuildMirrorParticle expects.
             string RigPath(Transform t) => t == root ? "#rig" : "#rig/" + RelativePath(root, t);
@@ -1397,7 +1402,7 @@ namespace AtomicropsOnline.Sync
             _flagParticles.Clear();
             // Flag particles are rebuilt from scratch on every change. Turning energy off or
             // stopping work drops them, and ApplyParticles then stops their emitters.
-            if (energized && partner.BoostFx != null)
+            if (energized && partner != null && partner.BoostFx != null)
             {
                 foreach (var o in partner.BoostFx)
                 {
@@ -1420,7 +1425,7 @@ namespace AtomicropsOnline.Sync
                     }
                 }
             }
-            if (energized && working && partner.ToolPart != null
+            if (energized && working && partner != null && partner.ToolPart != null
                 && partner.ToolPart.transform.IsChildOf(root))
             {
                 _flagParticles.Add(RigPath(partner.ToolPart.transform));
@@ -1428,7 +1433,7 @@ namespace AtomicropsOnline.Sync
             ApplyParticles();
 
             // rajada única do ParticleInitBurster na subida
-            if (rising && partner.ParticleInitBurster != null
+            if (rising && partner != null && partner.ParticleInitBurster != null
                 && partner.ParticleInitBurster.transform.IsChildOf(root))
             {
                 string bp = RigPath(partner.ParticleInitBurster.transform);

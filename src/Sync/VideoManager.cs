@@ -52,9 +52,9 @@ internal static class VideoManager
         {
             Plugin.Log.LogInfo($"[Video] Aplicando resolução: {width}x{height} ({mode})");
             Screen.SetResolution(width, height, mode);
-            // Here the cameras are told in the same frame as the request, while the menu path
-            // below waits two frames first.
-            CameraHelper.DoResolutionChanged();
+            // The cameras are told two frames later, once the new size applies, as on the menu
+            // path below.
+            Plugin.Instance.StartCoroutine(ResolutionChangedLater());
 
             // Persist to PlayerPrefs (so a restart keeps the setting)
             PlayerPrefs.SetInt("Screenmanager Resolution Width", width);
@@ -72,6 +72,13 @@ internal static class VideoManager
             // place with nothing saved and no toast.
             Plugin.Log.LogError("[Video] Erro ao aplicar resolução: " + e.Message);
         }
+    }
+
+    private static IEnumerator ResolutionChangedLater()
+    {
+        yield return null;
+        yield return null;
+        CameraHelper.DoResolutionChanged();
     }
 }
 
