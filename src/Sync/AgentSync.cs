@@ -150,18 +150,18 @@ namespace AtomicropsOnline.Sync
 
         internal static bool IsWorldCollection(MvaAgentCollection3 coll)
         {
-            if ((object)coll == null) return false;
+            if (coll == null) return false;
             System.Collections.Generic.Dictionary<MvwTypes, MvaWrapperModel> mvas =
-                (UnityEngine.Object)CoopState.Data != (UnityEngine.Object)null ? CoopState.Data.Mvas : null;
+                CoopState.Data != null ? CoopState.Data.Mvas : null;
             if (mvas == null) return false;
             // Cache das coleções do mundo, refeito quando o dicionário muda.
-            if ((object)mvas != (object)_cachedMvas || mvas.Count != _cachedCount || !_worldCollections.Contains(coll))
+            if (mvas != _cachedMvas || mvas.Count != _cachedCount || !_worldCollections.Contains(coll))
             {
                 _cachedMvas   = mvas;
                 _cachedCount  = mvas.Count;
                 _worldCollections.Clear();
                 foreach (MvaWrapperModel w in mvas.Values)
-                    if ((object)w != null && (object)w.GetCollection() != null)
+                    if (w != null && w.GetCollection() != null)
                         _worldCollections.Add(w.GetCollection());
             }
             return _worldCollections.Contains(coll);
@@ -173,7 +173,7 @@ namespace AtomicropsOnline.Sync
 
         internal static bool IsWorldAgent(MvaAgentModel3 model)
         {
-            return (object)model != null && model.IsAlive() && IsWorldCollection(model.GetCollection());
+            return model != null && model.IsAlive() && IsWorldCollection(model.GetCollection());
         }
 
         internal static bool TryGetWorldModel(Component c, out MvaAgentModel3 model)
@@ -204,7 +204,7 @@ namespace AtomicropsOnline.Sync
         internal static GameObject FindOnscreen(int key)
         {
             MvaAgentModel3 m = Find((MvwTypes)(key >> 16), key & 0xFFFF);
-            if ((object)m == null || !m.HasOnscreenGo() || m._GetOnscreenComp() == null) return null;
+            if (m == null || !m.HasOnscreenGo() || m._GetOnscreenComp() == null) return null;
             return m._GetOnscreenComp().gameObject;
         }
 
@@ -238,7 +238,7 @@ namespace AtomicropsOnline.Sync
             // KillingModel is set by HandleRemoteDamage only around DoKilled, so a Remove arriving
             // while it matches is the kill itself, and the Offscreen flag turns it into
             // RemoveKilledClientLoot. Retreats (onlyModel) are never tagged as kills.
-            if (!onlyModel && (object)KillingModel == (object)model) kind = KillingModelOffscreen ? RemoveKilledClientLoot : RemoveKilled;
+            if (!onlyModel && KillingModel == model) kind = KillingModelOffscreen ? RemoveKilledClientLoot : RemoveKilled;
             this._queue.Add(new HostOp { Kind = OpRemove, Cid = coll.GetId(), Idx = model._GetIdx(), RemoveKind = kind,
                 Dir = kind == RemoveKilled || kind == RemoveKilledClientLoot ? KillDir : UnityEngine.Vector2.zero, Knockback = kind == RemoveKilled || kind == RemoveKilledClientLoot ? KillKnockback : 0f });
             // A removed agent leaves _forced, so ReleaseForced never touches it afterwards.
@@ -248,13 +248,13 @@ namespace AtomicropsOnline.Sync
         internal static int CountWorldAgents()
         {
             System.Collections.Generic.Dictionary<MvwTypes, MvaWrapperModel> mvas =
-                (UnityEngine.Object)CoopState.Data != (UnityEngine.Object)null ? CoopState.Data.Mvas : null;
+                CoopState.Data != null ? CoopState.Data.Mvas : null;
             if (mvas == null) return 0;
             int n = 0;
             foreach (MvaWrapperModel w in mvas.Values)
             {
                 MvaAgentCollection3 c = w == null ? null : w.GetCollection();
-                if ((object)c != null) n += c.GetCount();
+                if (c != null) n += c.GetCount();
             }
             return n;
         }
@@ -268,7 +268,7 @@ namespace AtomicropsOnline.Sync
             // within StreamRadius of the guest are queued for sending.
             this._offscreenHp[key] = enemy.Health;
             UnityEngine.Vector2 pos; if (!TryGetRemotePos(out pos)) return;
-            if (((UnityEngine.Vector2)enemy.transform.position - pos).sqrMagnitude > (double)StreamRadius * StreamRadius) return;
+            if (((UnityEngine.Vector2)enemy.transform.position - pos).sqrMagnitude > StreamRadius * StreamRadius) return;
             this._hpDirty[key] = enemy.Health;
         }
 
@@ -334,12 +334,12 @@ namespace AtomicropsOnline.Sync
             foreach (MvaWrapperModel w in CoopState.Data.Mvas.Values)
             {
                 MvaAgentCollection3 coll = w == null ? null : w.GetCollection();
-                if ((object)coll == null) continue;
+                if (coll == null) continue;
                 foreach (MvaAgentModel3 m in coll.GetCollection())
                 {
                     // Agents already AlwaysOnscreen are skipped, so ones the game set itself never
                     // enter _forced and are never switched off here.
-                    if ((object)m == null || m.GetAlwaysOnscreen()) continue;
+                    if (m == null || m.GetAlwaysOnscreen()) continue;
                     if ((m.GetPosition() - rp).sqrMagnitude > ForceRadius * ForceRadius) continue;
                     m.SetAlwaysOnscreen(true);
                     this._forced.Add(m);
@@ -368,7 +368,7 @@ namespace AtomicropsOnline.Sync
         private void ReleaseForced()
         {
             foreach (MvaAgentModel3 m in this._forced)
-                if ((object)m != null && m.IsAlive()) m.SetAlwaysOnscreen(false);
+                if (m != null && m.IsAlive()) m.SetAlwaysOnscreen(false);
             this._forced.Clear();
         }
 
@@ -396,7 +396,7 @@ namespace AtomicropsOnline.Sync
                         // An add is dropped if the model died, or its slot now holds a different
                         // agent, since it was queued. A later remove or the census covers that
                         // case.
-                        if ((object)m == null || !m.IsAlive() || m._GetIdx() != op.Idx || m.GetCollectionId() != op.Cid) continue;
+                        if (m == null || !m.IsAlive() || m._GetIdx() != op.Idx || m.GetCollectionId() != op.Cid) continue;
                         WriteAdd(w, m);
                     }
                     else
@@ -430,8 +430,8 @@ namespace AtomicropsOnline.Sync
             if (m.GetAlwaysOnscreen()) flags |= FlagAlwaysOnscreen;
             if (m.IsAlwaysAggro()) flags |= FlagForceAggro;
             if (m.IsCalculatedAggro()) flags |= FlagCalcAggro;
-            if ((object)m.GetGroup() != null) flags |= FlagHasGroup;
-            if ((object)save.pm != null) flags |= FlagHasParentMvg;
+            if (m.GetGroup() != null) flags |= FlagHasGroup;
+            if (save.pm != null) flags |= FlagHasParentMvg;
             w.Write(OpAdd);
             w.Write((byte)m.GetCollectionId());
             w.Write((ushort)m._GetIdx());
@@ -451,12 +451,12 @@ namespace AtomicropsOnline.Sync
             foreach (MvaWrapperModel wrap in CoopState.Data.Mvas.Values)
             {
                 MvaAgentCollection3 coll = wrap == null ? null : wrap.GetCollection();
-                if ((object)coll == null) continue;
+                if (coll == null) continue;
                 MvaAgentModel3[] models = coll.GetCollection();
                 for (int i = 0; i < models.Length; i++)
                 {
                     MvaAgentModel3 m = models[i];
-                    if ((object)m == null) continue;
+                    if (m == null) continue;
                     // The puppet's transform is used when present, because it can differ from the
                     // model position.
                     UnityEngine.Vector2 pos = m.HasOnscreenGo() && m._GetOnscreenComp() != null
@@ -522,7 +522,7 @@ namespace AtomicropsOnline.Sync
             {
                 MvaAgentCollection3 coll = kv.Value == null ? null : kv.Value.GetCollection();
                 w.Write((byte)kv.Key);
-                if ((object)coll == null)
+                if (coll == null)
                 {
                     w.Write((ushort)0);
                     continue;
@@ -535,7 +535,7 @@ namespace AtomicropsOnline.Sync
                 for (int i = 0; i < models.Length && written < coll.GetCount(); i++)
                 {
                     MvaAgentModel3 m = models[i];
-                    if ((object)m == null) continue;
+                    if (m == null) continue;
                     w.Write((ushort)i);
                     w.Write(m.GetDef().GetId());
                     written++;
@@ -567,7 +567,7 @@ namespace AtomicropsOnline.Sync
         private void HandleRemoteDamage(MvwTypes cid, int idx, int amount, float knockback, UnityEngine.Vector2 dir)
         {
             MvaAgentModel3 model = Find(cid, idx);
-            if ((object)model == null)
+            if (model == null)
             {
                 if (++_lostLogs <= 5)
                     Plugin.Log.LogInfo("[AgentSync] Dano do convidado em " + cid + "/" + idx + ": monstro inexistente no host. Mandando remover do cliente.");
@@ -627,7 +627,7 @@ namespace AtomicropsOnline.Sync
                 {
                     // Cleared only if it still names this model, so this finally block never wipes
                     // a value set for a different agent.
-                    if ((object)KillingModel == (object)model)
+                    if (KillingModel == model)
                     {
                         KillingModel = null;
                         KillingModelOffscreen = false;
@@ -777,7 +777,7 @@ namespace AtomicropsOnline.Sync
                                 // AllowKill is raised only around this Kill call and reset in
                                 // finally, so the guest's puppet dies only on the host's order.
                                 AllowKill = true;
-                                try { ke.Kill(dir, knockback, (DamageInfo)null); }
+                                try { ke.Kill(dir, knockback, null); }
                                 finally { AllowKill = false; }
                             }
                             else
@@ -822,7 +822,7 @@ namespace AtomicropsOnline.Sync
                 MvaAgentModel3 m = Find(cid, idx);
                 // Only agents without a puppet are moved directly. Puppets are left to readers of
                 // TryGetTarget. Targets are stored even for slots not yet present locally.
-                if ((object)m != null && !m.HasOnscreenGo()) m.SetPostion(pos);
+                if (m != null && !m.HasOnscreenGo()) m.SetPostion(pos);
             }
         }
 
@@ -835,7 +835,7 @@ namespace AtomicropsOnline.Sync
                 int hp = r.ReadInt32();
                 this._lastHp[key] = hp;
                 MvaAgentModel3 m = Find((MvwTypes)(key >> 16), key & 0xFFFF);
-                if ((object)m == null || !m.HasOnscreenGo() || m._GetOnscreenComp() == null) continue;
+                if (m == null || !m.HasOnscreenGo() || m._GetOnscreenComp() == null) continue;
                 Atomicrops.Game.EnemySystem.Enemy enemy = m._GetOnscreenComp().GetComponent<Atomicrops.Game.EnemySystem.Enemy>();
                 if (enemy == null || enemy.GetIsDead()) continue;
                 int oldHp = enemy.Health;
@@ -872,7 +872,7 @@ namespace AtomicropsOnline.Sync
                     for (int s = 0; s < models.Length; s++)
                     {
                         MvaAgentModel3 m = models[s];
-                        if ((object)m == null) continue;
+                        if (m == null) continue;
                         int defId;
                         // Local agents in slots the host lacks, or with a different def, are
                         // removed.
@@ -882,7 +882,7 @@ namespace AtomicropsOnline.Sync
                     foreach (KeyValuePair<int, int> kv in hostDefs)
                     {
                         // A host slot beyond the local array also counts as missing.
-                        if ((object)(kv.Key < models.Length ? models[kv.Key] : null) == null)
+                        if ((kv.Key < models.Length ? models[kv.Key] : null) == null)
                             missing.Add(new KeyValuePair<MvwTypes, int>(cid, kv.Key));
                     }
                 }
@@ -912,7 +912,7 @@ namespace AtomicropsOnline.Sync
                 // Only slots still occupied on the host are re-sent, and Flush validates them
                 // again.
                 MvaAgentModel3 m = Find(cid, idx);
-                if ((object)m != null)
+                if (m != null)
                     this._queue.Add(new HostOp { Kind = OpAdd, Cid = cid, Idx = idx, Model = m });
             }
             Flush();
@@ -983,7 +983,7 @@ namespace AtomicropsOnline.Sync
         internal static MvaAgentModel3 Find(MvwTypes cid, int idx)
         {
             System.Collections.Generic.Dictionary<MvwTypes, MvaWrapperModel> mvas =
-                (UnityEngine.Object)CoopState.Data != (UnityEngine.Object)null ? CoopState.Data.Mvas : null;
+                CoopState.Data != null ? CoopState.Data.Mvas : null;
             MvaWrapperModel wrap;
             if (mvas == null || !mvas.TryGetValue(cid, out wrap) || wrap == null) return null;
             MvaAgentCollection3 coll = wrap.GetCollection();
