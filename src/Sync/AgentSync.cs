@@ -724,6 +724,7 @@ namespace AtomicropsOnline.Sync
                     }
             }
         }
+
         private MvaAgentModel3 ApplyAdd(MvwTypes cid, int idx, byte flags, int room, string json)
         {
             try
@@ -755,6 +756,7 @@ namespace AtomicropsOnline.Sync
                 return null;
             }
         }
+
         private void ApplyRemove(MvwTypes cid, int idx, byte kind, UnityEngine.Vector2 dir, float knockback)
         {
             MvaAgentModel3 model = Find(cid, idx);
@@ -768,22 +770,22 @@ namespace AtomicropsOnline.Sync
                 {
                     case RemoveKilled:
                     case RemoveKilledClientLoot:
-                        Atomicrops.Game.EnemySystem.Enemy ke = model.HasOnscreenGo() && model._GetOnscreenComp() != null
+                        Atomicrops.Game.EnemySystem.Enemy enemy = model.HasOnscreenGo() && model._GetOnscreenComp() != null
                             ? model._GetOnscreenComp().GetComponent<Atomicrops.Game.EnemySystem.Enemy>() : null;
-                        Action push = () =>
+                        Action kill = () =>
                         {
-                            if (ke != null && !ke.GetIsDead())
+                            if (enemy != null && !enemy.GetIsDead())
                             {
                                 // AllowKill is raised only around this Kill call and reset in
                                 // finally, so the guest's puppet dies only on the host's order.
                                 AllowKill = true;
-                                try { ke.Kill(dir, knockback, null); }
+                                try { enemy.Kill(dir, knockback, null); }
                                 finally { AllowKill = false; }
                             }
                             else
                             {
                                 if (++_killNoPuppetLogs <= 5)
-                                    Plugin.Log.LogInfo("[AgentSync] Morte de " + cid + "/" + idx + " chegou sem boneco vivo na tela (onscreen=" + model.HasOnscreenGo() + ", morto=" + (ke != null && ke.GetIsDead()) + ").");
+                                    Plugin.Log.LogInfo("[AgentSync] Morte de " + cid + "/" + idx + " chegou sem boneco vivo na tela (onscreen=" + model.HasOnscreenGo() + ", morto=" + (enemy != null && enemy.GetIsDead()) + ").");
                             }
                             // Runs whether or not a puppet was killed, so the model leaves the
                             // collection even when the agent has no puppet on the guest.
@@ -792,8 +794,8 @@ namespace AtomicropsOnline.Sync
                         // Only host-side puppet kills (RemoveKilled) run inside
                         // CoopState.HostLoot(). Kills the host resolved without a puppet run
                         // outside it.
-                        if (kind == RemoveKilledClientLoot) push();
-                        else { using (CoopState.HostLoot()) push(); }
+                        if (kind == RemoveKilledClientLoot) kill();
+                        else { using (CoopState.HostLoot()) kill(); }
                         break;
                     case RemoveRetreat:
                         model.DoRetreat();
@@ -803,10 +805,13 @@ namespace AtomicropsOnline.Sync
                         break;
                 }
             }
-            catch (Exception e) { Plugin.LogOnce("agent-remove", "[AgentSync] Falha removendo agente " + cid + "/" + idx + ": " + e.Message);
+            catch (Exception e)
+            {
+                Plugin.LogOnce("agent-remove", "[AgentSync] Falha removendo agente " + cid + "/" + idx + ": " + e.Message);
                 // Whatever failed, an agent still alive is removed, so the slot is free for the
                 // next add or census.
-                if (model.IsAlive()) model.GetCollection()?.Remove(model); }
+                if (model.IsAlive()) model.GetCollection()?.Remove(model);
+            }
         }
 
         private void ApplyStates(BinaryReader r)
@@ -998,11 +1003,11 @@ namespace AtomicropsOnline.Sync
         internal static void DisableClientOffscreenSimulation()
         {
             if (!CoopState.ClientFollower) return;
-            Atomicrops.Game.Mvw4.MvwRunner me = SharedLib.SingletonSceneScope<Atomicrops.Game.Mvw4.MvwRunner>.I;
-            if (me == null) return;
-            System.Collections.Generic.Dictionary<MvwTypes, MvaController3> mvaC = ControllersRef(me);
-            if (mvaC == null) return;
-            foreach (MvaController3 c in mvaC.Values)
+            Atomicrops.Game.Mvw4.MvwRunner runner = SharedLib.SingletonSceneScope<Atomicrops.Game.Mvw4.MvwRunner>.I;
+            if (runner == null) return;
+            System.Collections.Generic.Dictionary<MvwTypes, MvaController3> controllers = ControllersRef(runner);
+            if (controllers == null) return;
+            foreach (MvaController3 c in controllers.Values)
                 if (c != null) c.DisableOffscreenUpdates = true;
         }
     }
