@@ -319,7 +319,7 @@ namespace AtomicropsOnline.Sync
             if (!CoopState.IsHost || def == null || go == null) return;
             try
             {
-                var hb = new HostBoss
+                var hostBoss = new HostBoss
                 {
                     Id = _nextId++, Go = go, Enemy = go.GetComponent<Enemy>(),
                     Dir = go.GetComponentInChildren<AgentDirection>(),
@@ -332,14 +332,14 @@ namespace AtomicropsOnline.Sync
                     var pos = live != null ? live.GetPosition(season) : null;
                     // Without the manager's position for this season, the player spot falls back
                     // to the boss's own position.
-                    hb.PlayerPos = pos != null && pos.Player != null ? pos.Player.position : go.transform.position;
+                    hostBoss.PlayerPos = pos != null && pos.Player != null ? pos.Player.position : go.transform.position;
                 }
-                _bosses.Add(hb);
-                Plugin.Log.LogInfo("[Boss] Chefão começou no host: " + def.name + " (id " + hb.Id
+                _bosses.Add(hostBoss);
+                Plugin.Log.LogInfo("[Boss] Chefão começou no host: " + def.name + " (id " + hostBoss.Id
                     + ", " + (full ? "luta da estação" : "simples") + ").");
                 // Without replication the boss stays unannounced, and Tick sends it later flagged
                 // StartLate.
-                if (CoopState.HostReplicating) Announce(hb, false);
+                if (CoopState.HostReplicating) Announce(hostBoss, false);
             }
             catch (Exception e) { Plugin.LogOnce("boss-start", "[Boss] Falha anunciando o chefão: " + e.Message); }
         }
@@ -356,7 +356,7 @@ namespace AtomicropsOnline.Sync
                 // 2 is never added twice.
                 if (go == null || go == phase1.gameObject || Find(go) != null) return;
                 var parent = Find(phase1.gameObject);
-                var hb = new HostBoss
+                var hostBoss = new HostBoss
                 {
                     Id = _nextId++, Go = go, Enemy = go.GetComponent<Enemy>(),
                     Dir = go.GetComponentInChildren<AgentDirection>(),
@@ -364,12 +364,12 @@ namespace AtomicropsOnline.Sync
                     DefName = parent != null ? parent.DefName : "",
                     Season = parent != null ? parent.Season : (byte)0,
                 };
-                _bosses.Add(hb);
-                Plugin.Log.LogInfo("[Boss] Fase 2 do chefão no host (id " + hb.Id + ", pai " + hb.ParentId + ").");
+                _bosses.Add(hostBoss);
+                Plugin.Log.LogInfo("[Boss] Fase 2 do chefão no host (id " + hostBoss.Id + ", pai " + hostBoss.ParentId + ").");
                 // A phase 2 is announced now only if its parent was announced, so an OpChild never
                 // reaches the guest ahead of its parent's OpStart. Otherwise it stays unannounced
                 // for Tick's late pass.
-                if (CoopState.HostReplicating && (parent == null || parent.Announced)) Announce(hb, false);
+                if (CoopState.HostReplicating && (parent == null || parent.Announced)) Announce(hostBoss, false);
             }
             catch (Exception e) { Plugin.LogOnce("boss-phase2", "[Boss] Falha anunciando a fase 2: " + e.Message); }
         }
@@ -449,19 +449,19 @@ namespace AtomicropsOnline.Sync
         internal void HostOnKilled(Enemy enemy, UnityEngine.Vector2 dir, float knockback)
         {
             if (!CoopState.IsHost) return;
-            var hb = Find(enemy);
-            if (hb == null) return;
-            _bosses.Remove(hb);
+            var hostBoss = Find(enemy);
+            if (hostBoss == null) return;
+            _bosses.Remove(hostBoss);
             // The boss is removed before this check, so PruneHost never sees it again and no
             // OpDespawn follows. An unannounced boss is dropped without a word to the guest.
-            if (!hb.Announced || !CoopState.HostReplicating) return;
+            if (!hostBoss.Announced || !CoopState.HostReplicating) return;
             MemoryStream ms; BinaryWriter w = PacketIO.Begin(PacketType.BossOps, out ms);
             w.Write(OpKill);
-            w.Write(hb.Id);
+            w.Write(hostBoss.Id);
             PacketIO.WriteVector2(w, dir);
             w.Write(knockback);
             _net.SendToPeer(ms, true);
-            Plugin.Log.LogInfo("[Boss] Corpo " + hb.Id + " do chefão morreu no host.");
+            Plugin.Log.LogInfo("[Boss] Corpo " + hostBoss.Id + " do chefão morreu no host.");
         }
 
         public void Tick()
@@ -593,10 +593,10 @@ namespace AtomicropsOnline.Sync
         // Host: the guest hit one of the host's bosses.
         void HandleRemoteDamage(int id, int amount, float knockback, UnityEngine.Vector2 dir)
         {
-            var hb = FindId(id);
+            var hostBoss = FindId(id);
             // Damage for an unknown id, or for a boss that is dead or inactive, is dropped.
-            if (hb == null || hb.Enemy == null || hb.Enemy.GetIsDead() || !hb.Go.activeInHierarchy) return;
-            hb.Enemy.DoDamage(amount, knockback, dir);
+            if (hostBoss == null || hostBoss.Enemy == null || hostBoss.Enemy.GetIsDead() || !hostBoss.Go.activeInHierarchy) return;
+            hostBoss.Enemy.DoDamage(amount, knockback, dir);
             DamageApplied++;
         }
 
@@ -891,7 +891,7 @@ namespace AtomicropsOnline.Sync
             {
                 AllowKill = true;
                 // AllowKill is cleared in finally, even if Kill throws.
-                try { enemy.Kill(dir, knockback, (DamageInfo)null); }
+                try { enemy.Kill(dir, knockback, null); }
                 catch (Exception e) { Plugin.LogOnce("boss-kill", "[Boss] Falha tocando a morte do chefão: " + e.Message); }
                 finally { AllowKill = false; }
             }
