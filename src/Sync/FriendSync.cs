@@ -306,7 +306,7 @@ namespace AtomicropsOnline.Sync
                 {
                     // FlagSame goes out alone, with no other bits set. The reader compares the
                     // byte for equality, so adding bits to it would break the format.
-                    writer.Write((byte)FlagSame);
+                    writer.Write(FlagSame);
                     continue;
                 }
                 anyChange = true;
@@ -324,8 +324,7 @@ namespace AtomicropsOnline.Sync
                     writer.Write(r.sortingLayerID);
                     writer.Write((short)r.sortingOrder);
                     // Tint plus the game's shader overrides: a state those left while nobody looked must not stay behind.
-                    var c = (Color32)r.color;
-                    writer.Write(c.r); writer.Write(c.g); writer.Write(c.b); writer.Write(c.a);
+                    writer.Write(tint.r); writer.Write(tint.g); writer.Write(tint.b); writer.Write(tint.a);
                     if ((flags & FlagFlat) != 0) { writer.Write(flat.r); writer.Write(flat.g); writer.Write(flat.b); writer.Write(flat.a); }
                     if (spriteChanged)
                     {
@@ -352,54 +351,54 @@ namespace AtomicropsOnline.Sync
         {
             var receiver = want ? go.GetComponentsInChildren<DamageReceiver>(false).FirstOrDefault(d => !d.IsPlayer && d.isActiveAndEnabled) : null;
             var col = receiver != null ? receiver.GetCollider() : null;
-            // Kind 1 is a circle, whose radius is scaled by the collider's world x scale. Kind 2
+            // BoxCircle is a circle, whose radius is scaled by the collider's world x scale. BoxRect
             // is a box, using the world bounds size.
-            byte kind = col is CircleCollider2D ? (byte)1 : col != null ? (byte)2 : (byte)0;
+            byte kind = col is CircleCollider2D ? BoxCircle : col != null ? BoxRect : BoxNone;
             w.Write(kind);
-            if (kind == 0) return;
+            if (kind == BoxNone) return;
             w.Write(col.gameObject.layer);
             w.Write((byte)receiver.DamageLayer_);
             var b = col.bounds;
             PacketIO.WriteVector2(w, (Vector2)b.center - root);
-            if (kind == 1) w.Write(((CircleCollider2D)col).radius * Mathf.Abs(col.transform.lossyScale.x));
+            if (kind == BoxCircle) w.Write(((CircleCollider2D)col).radius * Mathf.Abs(col.transform.lossyScale.x));
             else PacketIO.WriteVector2(w, (Vector2)b.size);
         }
 
         void ReadHitbox(BinaryReader r, int id, Mirror m)
         {
             byte kind = r.ReadByte();
-            if (kind == 0) return;
+            if (kind == BoxNone) return;
             int layer = r.ReadInt32();
             var damageLayer = (DamageLayer)r.ReadByte();
             var off = PacketIO.ReadVector2(r);
             float radius = 0f;
             Vector2 size = Vector2.zero;
-            if (kind == 1) radius = r.ReadSingle(); else size = PacketIO.ReadVector2(r);
+            if (kind == BoxCircle) radius = r.ReadSingle(); else size = PacketIO.ReadVector2(r);
             // The fields are read even when a hitbox already exists, so the reader stays aligned
             // with the stream. The hitbox is built once and never resized.
             if (m.Hitbox != null) return;
-            var h = new GameObject("MirrorHitbox");
+            var hitbox = new GameObject("MirrorHitbox");
             // The object stays inactive until its collider, layer, kinematic body and damage layer
             // are set. The receiver then comes up with its full setup the moment it is activated.
-            h.SetActive(false);
-            h.transform.SetParent(m.Root.transform, false);
-            h.transform.position = (Vector2)m.Root.transform.position + off;
-            h.layer = layer;
-            if (kind == 1) h.AddComponent<CircleCollider2D>().radius = radius;
-            else h.AddComponent<BoxCollider2D>().size = size;
-            h.AddComponent<Rigidbody2D>().isKinematic = true;
-            var receiver = h.AddComponent<DamageReceiver>();
+            hitbox.SetActive(false);
+            hitbox.transform.SetParent(m.Root.transform, false);
+            hitbox.transform.position = (Vector2)m.Root.transform.position + off;
+            hitbox.layer = layer;
+            if (kind == BoxCircle) hitbox.AddComponent<CircleCollider2D>().radius = radius;
+            else hitbox.AddComponent<BoxCollider2D>().size = size;
+            hitbox.AddComponent<Rigidbody2D>().isKinematic = true;
+            var receiver = hitbox.AddComponent<DamageReceiver>();
             receiver.DamageLayer_ = damageLayer;
-            h.SetActive(true);
+            hitbox.SetActive(true);
             // The handler is attached after activation. Every hit taken by this copy is forwarded
             // to the host under the host's instance id.
             receiver.OnDamageReceived += (s, a) => SendMirrorDamage(id, a);
-            m.Hitbox = h;
+            m.Hitbox = hitbox;
         }
 
         void SendMirrorDamage(int id, DamageEventArg a)
         {
-            if ((a?.DamageInfo) == null) return;
+            if (a?.DamageInfo == null) return;
             // Only hits from the local player are forwarded. This keeps other damage to the copy
             // from being echoed back to the host.
             if (!EnemyDoDamagePatch.IsFromLocalPlayer(a)) return;
@@ -620,10 +619,10 @@ namespace AtomicropsOnline.Sync
                 // and is logged once.
                 _nextSpriteScan = Time.unscaledTime + 5f;
                 _sprites = new Dictionary<string, Sprite>();
-                foreach (var all in Resources.FindObjectsOfTypeAll<Sprite>())
+                foreach (var sprite in Resources.FindObjectsOfTypeAll<Sprite>())
                 {
                     // If two sprites share a key, the last one found wins.
-                    if (all != null) _sprites[SpriteKey(all)] = all;
+                    if (sprite != null) _sprites[SpriteKey(sprite)] = sprite;
                 }
                 if (_sprites.TryGetValue(key, out s)) return s;
             }
@@ -639,10 +638,10 @@ namespace AtomicropsOnline.Sync
             {
                 _nextMaterialScan = Time.unscaledTime + 5f;
                 _materials = new Dictionary<string, Material>();
-                foreach (var all in Resources.FindObjectsOfTypeAll<Material>())
+                foreach (var material in Resources.FindObjectsOfTypeAll<Material>())
                 {
                     // If two materials share a name, the first one found wins.
-                    if (all != null && !_materials.ContainsKey(all.name)) _materials[all.name] = all;
+                    if (material != null && !_materials.ContainsKey(material.name)) _materials[material.name] = material;
                 }
                 if (_materials.TryGetValue(name, out m)) return m;
             }
