@@ -333,8 +333,8 @@ namespace AtomicropsOnline.Sync
         {
             // Example: instance id 5 and event type 3 give (5 << 16) ^ 3 = 327683. Types fit in
             // the low 16 bits because they travel as ushort.
-            long g = ((long)go.GetInstanceID() << 16) ^ (int)anim;
-            if (!_methods.TryGetValue(g, out var pair))
+            long cacheKey = ((long)go.GetInstanceID() << 16) ^ (int)anim;
+            if (!_methods.TryGetValue(cacheKey, out var pair))
             {
                 try
                 {
@@ -348,7 +348,7 @@ namespace AtomicropsOnline.Sync
                 }
                 // On failure the default pair has both delegates null, so Call returns early for
                 // this key from then on.
-                _methods[g] = pair;
+                _methods[cacheKey] = pair;
             }
             var m = enter ? pair.Key : pair.Value;
             if (m == null) return;

@@ -175,8 +175,8 @@ namespace AtomicropsOnline.Sync
                 var beam = dealer.GetComponentInParent<Beam>();
                 if (beam != null)
                 {
-                    var remote2 = Plugin.Players?.RemotePlayer;
-                    if (remote2 == null || !beam.transform.IsChildOf(remote2.transform))
+                    var remote = Plugin.Players?.RemotePlayer;
+                    if (remote == null || !beam.transform.IsChildOf(remote.transform))
                         return true;
                 }
 
