@@ -4,7 +4,7 @@ using HarmonyLib;
 namespace AtomicropsOnline.Sync
 {
     [HarmonyPatch(typeof(Beam), "SetGun")]
-    internal static class BeamOnEnablePatch
+    internal static class BeamSetGunPatch
     {
         private static void Postfix(Beam __instance, object[] __args)
         {
