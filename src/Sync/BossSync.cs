@@ -188,8 +188,8 @@ namespace AtomicropsOnline.Sync
 
         static bool IsBossAliveSafe()
         {
-            var live = SharedLib.SingletonSceneScope<BossesManager>.I;
-            return live != null && live.IsBossAlive();
+            var bm = SharedLib.SingletonSceneScope<BossesManager>.I;
+            return bm != null && bm.IsBossAlive();
         }
 
         static List<System.Type> _secondaryTypes, _patternTypes;
@@ -328,8 +328,8 @@ namespace AtomicropsOnline.Sync
                 };
                 if (full)
                 {
-                    var live = SharedLib.SingletonSceneScope<BossesManager>.I;
-                    var pos = live != null ? live.GetPosition(season) : null;
+                    var bm = SharedLib.SingletonSceneScope<BossesManager>.I;
+                    var pos = bm != null ? bm.GetPosition(season) : null;
                     // Without the manager's position for this season, the player spot falls back
                     // to the boss's own position.
                     hostBoss.PlayerPos = pos != null && pos.Player != null ? pos.Player.position : go.transform.position;
@@ -350,8 +350,8 @@ namespace AtomicropsOnline.Sync
             if (!CoopState.IsHost) return;
             try
             {
-                var live = SharedLib.SingletonSceneScope<BossesManager>.I;
-                var go = live != null ? live.GetMainBossObj() : null;
+                var bm = SharedLib.SingletonSceneScope<BossesManager>.I;
+                var go = bm != null ? bm.GetMainBossObj() : null;
                 // Stop when the main boss is still phase 1 or was already registered, so one phase
                 // 2 is never added twice.
                 if (go == null || go == phase1.gameObject || Find(go) != null) return;
