@@ -5,11 +5,11 @@ namespace AtomicropsOnline.Sync;
 [HarmonyPatch(typeof(UpgradeRunner), "ApplyUpgradeList")]
 internal static class ApplyUpgradeListPatch
 {
-	/// <summary>
-	/// Runs after every ApplyUpgradeList so guest world upgrades stack on the host's.
-	/// </summary>
-	private static void Postfix(object paramsObj)
-	{
-		WorldUpgradeSync.AfterApply(paramsObj);
-	}
+    /// <summary>
+    /// Runs after every ApplyUpgradeList so guest world upgrades stack on the host's.
+    /// </summary>
+    private static void Postfix(object paramsObj)
+    {
+        WorldUpgradeSync.AfterApply(paramsObj);
+    }
 }

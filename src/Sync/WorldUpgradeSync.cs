@@ -20,195 +20,195 @@ namespace AtomicropsOnline.Sync;
 /// </summary>
 internal class WorldUpgradeSync
 {
-	private const float CheckInterval = 2f;
+    private const float CheckInterval = 2f;
 
-	internal static WorldUpgradeSync Instance;
+    internal static WorldUpgradeSync Instance;
 
-	private readonly NetSession _net;
+    private readonly NetSession _net;
 
-	private float _nextCheck;
+    private float _nextCheck;
 
-	private int _lastSentHash;
+    private int _lastSentHash;
 
-	/// <summary>
-	/// Host-side copy of the guest's world upgrades, keyed by def with stack count; static so the
-	/// Harmony postfix can read it.
-	/// </summary>
-	private static readonly Dictionary<UpgradeDef, int> Guest = new();
+    /// <summary>
+    /// Host-side copy of the guest's world upgrades, keyed by def with stack count; static so the
+    /// Harmony postfix can read it.
+    /// </summary>
+    private static readonly Dictionary<UpgradeDef, int> Guest = new();
 
-	/// <summary>
-	/// Re-entrancy guard: AfterApply calls ApplyUpgradeList, whose postfix calls AfterApply again.
-	/// </summary>
-	private static bool _applying;
+    /// <summary>
+    /// Re-entrancy guard: AfterApply calls ApplyUpgradeList, whose postfix calls AfterApply again.
+    /// </summary>
+    private static bool _applying;
 
-	internal static int GuestCount => Guest.Count;
+    internal static int GuestCount => Guest.Count;
 
-	public WorldUpgradeSync(NetSession net)
-	{
-		Instance = this;
-		_net = net;
-		_net.OnGamePacket += HandlePacket;
-		_net.OnConnected += () =>
-		{
-			// Zero forces a send on the next check, even for an empty list (its hash is 17), so
-			// the host learns the guest has none.
-			_lastSentHash = 0;
-			SetGuest(new Dictionary<UpgradeDef, int>());
-		};
-		_net.OnPeerLost += () => SetGuest(new Dictionary<UpgradeDef, int>());
-	}
+    public WorldUpgradeSync(NetSession net)
+    {
+        Instance = this;
+        _net = net;
+        _net.OnGamePacket += HandlePacket;
+        _net.OnConnected += () =>
+        {
+            // Zero forces a send on the next check, even for an empty list (its hash is 17), so
+            // the host learns the guest has none.
+            _lastSentHash = 0;
+            SetGuest(new Dictionary<UpgradeDef, int>());
+        };
+        _net.OnPeerLost += () => SetGuest(new Dictionary<UpgradeDef, int>());
+    }
 
-	internal static bool IsWorldPath(string path)
-	{
-		if (!string.IsNullOrEmpty(path))
-		{
-			if (path.StartsWith("Farm.") || path.StartsWith("GameState."))
-			{
-				return true;
-			}
-			if (path.StartsWith("Meta.") && path.Contains("GrowthSpeed"))
-			{
-				return true;
-			}
-			return path == "Player.TimeScale";
-		}
-		return false;
-	}
+    internal static bool IsWorldPath(string path)
+    {
+        if (!string.IsNullOrEmpty(path))
+        {
+            if (path.StartsWith("Farm.") || path.StartsWith("GameState."))
+            {
+                return true;
+            }
+            if (path.StartsWith("Meta.") && path.Contains("GrowthSpeed"))
+            {
+                return true;
+            }
+            return path == "Player.TimeScale";
+        }
+        return false;
+    }
 
-	private static bool IsWorldUpgrade(UpgradeDef def, int stacks)
-	{
-		List<UpgradeParam> obj = (((Object)def != (Object)null) ? def.GetParams(stacks) : null);
-		if (obj != null)
-		{
-			return obj.Any((UpgradeParam p) => (object)p != null && IsWorldPath(p.Path));
-		}
-		return false;
-	}
+    private static bool IsWorldUpgrade(UpgradeDef def, int stacks)
+    {
+        List<UpgradeParam> obj = (((Object)def != (Object)null) ? def.GetParams(stacks) : null);
+        if (obj != null)
+        {
+            return obj.Any((UpgradeParam p) => (object)p != null && IsWorldPath(p.Path));
+        }
+        return false;
+    }
 
-	public void Tick()
-	{
-		if (!CoopState.IsClient || !CoopState.ClientFollower || !(Time.unscaledTime >= _nextCheck))
-		{
-			return;
-		}
-		_nextCheck = Time.unscaledTime + CheckInterval;
-		GameData data = CoopState.Data;
-		if (!((Object)data == (Object)null) && (object)data.Upgrades != null)
-		{
-			// Sorted by id so the hash does not depend on collection order.
-			List<KeyValuePair<int, int>> list = (from kv in data.Upgrades.GetStackCollection()
-				where IsWorldUpgrade(kv.Key, kv.Value)
-				select new KeyValuePair<int, int>(((SoDb2Item)kv.Key).GetId(), kv.Value) into kv
-				orderby kv.Key
-				select kv).ToList();
-			// Change detector, wrapping on overflow. One entry (id 5, 2 stacks) gives 17*31 + 5*7
-			// + 2 = 564.
-			int num = 17;
-			foreach (KeyValuePair<int, int> item in list)
-			{
-				num = num * 31 + item.Key * 7 + item.Value;
-			}
-			if (num != _lastSentHash)
-			{
-				_lastSentHash = num;
-				BinaryWriter writer = PacketIO.Begin(PacketType.GuestUpgrades, out MemoryStream ms);
-				// Count is a ushort, so at most 65535 entries fit.
-				writer.Write((ushort)list.Count);
-				foreach (KeyValuePair<int, int> item2 in list)
-				{
-					writer.Write(item2.Key);
-					writer.Write(item2.Value);
-				}
-				_net.SendToPeer(ms, reliable: true);
-				Plugin.Log.LogInfo((object)$"[Upgrades] Melhorias de mundo enviadas ao host: {list.Count}.");
-			}
-		}
-	}
+    public void Tick()
+    {
+        if (!CoopState.IsClient || !CoopState.ClientFollower || !(Time.unscaledTime >= _nextCheck))
+        {
+            return;
+        }
+        _nextCheck = Time.unscaledTime + CheckInterval;
+        GameData data = CoopState.Data;
+        if (!((Object)data == (Object)null) && (object)data.Upgrades != null)
+        {
+            // Sorted by id so the hash does not depend on collection order.
+            List<KeyValuePair<int, int>> list = (from kv in data.Upgrades.GetStackCollection()
+                where IsWorldUpgrade(kv.Key, kv.Value)
+                select new KeyValuePair<int, int>(((SoDb2Item)kv.Key).GetId(), kv.Value) into kv
+                orderby kv.Key
+                select kv).ToList();
+            // Change detector, wrapping on overflow. One entry (id 5, 2 stacks) gives 17*31 + 5*7
+            // + 2 = 564.
+            int num = 17;
+            foreach (KeyValuePair<int, int> item in list)
+            {
+                num = num * 31 + item.Key * 7 + item.Value;
+            }
+            if (num != _lastSentHash)
+            {
+                _lastSentHash = num;
+                BinaryWriter writer = PacketIO.Begin(PacketType.GuestUpgrades, out MemoryStream ms);
+                // Count is a ushort, so at most 65535 entries fit.
+                writer.Write((ushort)list.Count);
+                foreach (KeyValuePair<int, int> item2 in list)
+                {
+                    writer.Write(item2.Key);
+                    writer.Write(item2.Value);
+                }
+                _net.SendToPeer(ms, reliable: true);
+                Plugin.Log.LogInfo((object)$"[Upgrades] Melhorias de mundo enviadas ao host: {list.Count}.");
+            }
+        }
+    }
 
-	private void HandlePacket(PacketType type, BinaryReader r)
-	{
-		if (type != PacketType.GuestUpgrades)
-		{
-			return;
-		}
-		int num = r.ReadUInt16();
-		Dictionary<UpgradeDef, int> dictionary = new Dictionary<UpgradeDef, int>();
-		List<string> list = new List<string>();
-		// Entries are read even when not host, so the whole packet is consumed. Unknown ids and
-		// non-world upgrades are skipped; for a duplicate id the last one wins.
-		for (int i = 0; i < num; i++)
-		{
-			int id = r.ReadInt32();
-			int value = r.ReadInt32();
-			UpgradeDef item = SoDb2Utils.GetItem<UpgradeDef>(id);
-			if (!((Object)item == (Object)null) && IsWorldUpgrade(item, value))
-			{
-				dictionary[item] = value;
-				list.Add(((Object)item).name + "x" + value);
-			}
-		}
-		if (CoopState.IsHost)
-		{
-			Plugin.Log.LogInfo((object)("[Upgrades] Melhorias de mundo do convidado: " + ((list.Count == 0) ? "nenhuma" : string.Join(", ", list.ToArray())) + "."));
-			SetGuest(dictionary);
-		}
-	}
+    private void HandlePacket(PacketType type, BinaryReader r)
+    {
+        if (type != PacketType.GuestUpgrades)
+        {
+            return;
+        }
+        int num = r.ReadUInt16();
+        Dictionary<UpgradeDef, int> dictionary = new Dictionary<UpgradeDef, int>();
+        List<string> list = new List<string>();
+        // Entries are read even when not host, so the whole packet is consumed. Unknown ids and
+        // non-world upgrades are skipped; for a duplicate id the last one wins.
+        for (int i = 0; i < num; i++)
+        {
+            int id = r.ReadInt32();
+            int value = r.ReadInt32();
+            UpgradeDef item = SoDb2Utils.GetItem<UpgradeDef>(id);
+            if (!((Object)item == (Object)null) && IsWorldUpgrade(item, value))
+            {
+                dictionary[item] = value;
+                list.Add(((Object)item).name + "x" + value);
+            }
+        }
+        if (CoopState.IsHost)
+        {
+            Plugin.Log.LogInfo((object)("[Upgrades] Melhorias de mundo do convidado: " + ((list.Count == 0) ? "nenhuma" : string.Join(", ", list.ToArray())) + "."));
+            SetGuest(dictionary);
+        }
+    }
 
-	private static void SetGuest(Dictionary<UpgradeDef, int> dict)
-	{
-		// Only rebuilds when contents differ, since Recompute resets every live param.
-		if (dict.Count != Guest.Count || dict.Any((KeyValuePair<UpgradeDef, int> kv) => !Guest.TryGetValue(kv.Key, out var value) || value != kv.Value))
-		{
-			Guest.Clear();
-			foreach (KeyValuePair<UpgradeDef, int> item in dict)
-			{
-				Guest[item.Key] = item.Value;
-			}
-			Recompute();
-		}
-	}
+    private static void SetGuest(Dictionary<UpgradeDef, int> dict)
+    {
+        // Only rebuilds when contents differ, since Recompute resets every live param.
+        if (dict.Count != Guest.Count || dict.Any((KeyValuePair<UpgradeDef, int> kv) => !Guest.TryGetValue(kv.Key, out var value) || value != kv.Value))
+        {
+            Guest.Clear();
+            foreach (KeyValuePair<UpgradeDef, int> item in dict)
+            {
+                Guest[item.Key] = item.Value;
+            }
+            Recompute();
+        }
+    }
 
-	private static void Recompute()
-	{
-		Params i = SingletonScriptableObject<Params>.I;
-		if (!((Object)i == (Object)null) && !((Object)SingletonScriptableObject<GameData>.I == (Object)null))
-		{
-			try
-			{
-				i.CopyInitToLiveParamsAndRunUpgrades();
-				TimeManager i2 = SinglePrefab<TimeManager>.I;
-				// Skipped while timeScale is 0, so a pause is not undone.
-				if ((Object)i2 != (Object)null && Time.timeScale > 0f)
-				{
-					i2.SetTimeScale(LiveParams.Player.TimeScale);
-				}
-			}
-			catch (Exception ex)
-			{
-				Plugin.LogOnce("upgrades-recompute", "[Upgrades] Falha recalculando parâmetros: " + ex.Message);
-			}
-		}
-	}
+    private static void Recompute()
+    {
+        Params i = SingletonScriptableObject<Params>.I;
+        if (!((Object)i == (Object)null) && !((Object)SingletonScriptableObject<GameData>.I == (Object)null))
+        {
+            try
+            {
+                i.CopyInitToLiveParamsAndRunUpgrades();
+                TimeManager i2 = SinglePrefab<TimeManager>.I;
+                // Skipped while timeScale is 0, so a pause is not undone.
+                if ((Object)i2 != (Object)null && Time.timeScale > 0f)
+                {
+                    i2.SetTimeScale(LiveParams.Player.TimeScale);
+                }
+            }
+            catch (Exception ex)
+            {
+                Plugin.LogOnce("upgrades-recompute", "[Upgrades] Falha recalculando parâmetros: " + ex.Message);
+            }
+        }
+    }
 
-	internal static void AfterApply(object paramsObj)
-	{
-		if (_applying || Guest.Count == 0 || !CoopState.IsHost)
-		{
-			return;
-		}
-		Params i = SingletonScriptableObject<Params>.I;
-		// Only the live params get guest upgrades, not other params objects.
-		if (!((Object)i == (Object)null) && paramsObj == (object)i.Live)
-		{
-			_applying = true;
-			try
-			{
-				UpgradeRunner.ApplyUpgradeList(new Dictionary<UpgradeDef, int>(Guest), paramsObj);
-			}
-			finally
-			{
-				_applying = false;
-			}
-		}
-	}
+    internal static void AfterApply(object paramsObj)
+    {
+        if (_applying || Guest.Count == 0 || !CoopState.IsHost)
+        {
+            return;
+        }
+        Params i = SingletonScriptableObject<Params>.I;
+        // Only the live params get guest upgrades, not other params objects.
+        if (!((Object)i == (Object)null) && paramsObj == (object)i.Live)
+        {
+            _applying = true;
+            try
+            {
+                UpgradeRunner.ApplyUpgradeList(new Dictionary<UpgradeDef, int>(Guest), paramsObj);
+            }
+            finally
+            {
+                _applying = false;
+            }
+        }
+    }
 }
