@@ -11,7 +11,6 @@ using AtomicropsOnline.Coop;
 using AtomicropsOnline.Net;
 using SharedLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace AtomicropsOnline.Sync;
 /// <summary>
@@ -77,50 +76,50 @@ internal class WorldUpgradeSync
 
     private static bool IsWorldUpgrade(UpgradeDef def, int stacks)
     {
-        List<UpgradeParam> obj = (((Object)def != (Object)null) ? def.GetParams(stacks) : null);
-        if (obj != null)
+        List<UpgradeParam> upgradeParams = def != null ? def.GetParams(stacks) : null;
+        if (upgradeParams != null)
         {
-            return obj.Any((UpgradeParam p) => (object)p != null && IsWorldPath(p.Path));
+            return upgradeParams.Any(p => p != null && IsWorldPath(p.Path));
         }
         return false;
     }
 
     public void Tick()
     {
-        if (!CoopState.IsClient || !CoopState.ClientFollower || !(Time.unscaledTime >= _nextCheck))
+        if (!CoopState.IsClient || !CoopState.ClientFollower || Time.unscaledTime < _nextCheck)
         {
             return;
         }
         _nextCheck = Time.unscaledTime + CheckInterval;
         GameData data = CoopState.Data;
-        if (!((Object)data == (Object)null) && (object)data.Upgrades != null)
+        if (data != null && data.Upgrades != null)
         {
             // Sorted by id so the hash does not depend on collection order.
             List<KeyValuePair<int, int>> list = (from kv in data.Upgrades.GetStackCollection()
                 where IsWorldUpgrade(kv.Key, kv.Value)
-                select new KeyValuePair<int, int>(((SoDb2Item)kv.Key).GetId(), kv.Value) into kv
+                select new KeyValuePair<int, int>(kv.Key.GetId(), kv.Value) into kv
                 orderby kv.Key
                 select kv).ToList();
             // Change detector, wrapping on overflow. One entry (id 5, 2 stacks) gives 17*31 + 5*7
             // + 2 = 564.
-            int num = 17;
-            foreach (KeyValuePair<int, int> item in list)
+            int hash = 17;
+            foreach (KeyValuePair<int, int> entry in list)
             {
-                num = num * 31 + item.Key * 7 + item.Value;
+                hash = hash * 31 + entry.Key * 7 + entry.Value;
             }
-            if (num != _lastSentHash)
+            if (hash != _lastSentHash)
             {
-                _lastSentHash = num;
+                _lastSentHash = hash;
                 BinaryWriter writer = PacketIO.Begin(PacketType.GuestUpgrades, out MemoryStream ms);
                 // Count is a ushort, so at most 65535 entries fit.
                 writer.Write((ushort)list.Count);
-                foreach (KeyValuePair<int, int> item2 in list)
+                foreach (KeyValuePair<int, int> entry in list)
                 {
-                    writer.Write(item2.Key);
-                    writer.Write(item2.Value);
+                    writer.Write(entry.Key);
+                    writer.Write(entry.Value);
                 }
                 _net.SendToPeer(ms, reliable: true);
-                Plugin.Log.LogInfo((object)$"[Upgrades] Melhorias de mundo enviadas ao host: {list.Count}.");
+                Plugin.Log.LogInfo($"[Upgrades] Melhorias de mundo enviadas ao host: {list.Count}.");
             }
         }
     }
@@ -131,26 +130,26 @@ internal class WorldUpgradeSync
         {
             return;
         }
-        int num = r.ReadUInt16();
-        Dictionary<UpgradeDef, int> dictionary = new Dictionary<UpgradeDef, int>();
-        List<string> list = new List<string>();
+        int count = r.ReadUInt16();
+        Dictionary<UpgradeDef, int> upgrades = new Dictionary<UpgradeDef, int>();
+        List<string> names = new List<string>();
         // Entries are read even when not host, so the whole packet is consumed. Unknown ids and
         // non-world upgrades are skipped; for a duplicate id the last one wins.
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < count; i++)
         {
             int id = r.ReadInt32();
             int value = r.ReadInt32();
-            UpgradeDef item = SoDb2Utils.GetItem<UpgradeDef>(id);
-            if (!((Object)item == (Object)null) && IsWorldUpgrade(item, value))
+            UpgradeDef def = SoDb2Utils.GetItem<UpgradeDef>(id);
+            if (def != null && IsWorldUpgrade(def, value))
             {
-                dictionary[item] = value;
-                list.Add(((Object)item).name + "x" + value);
+                upgrades[def] = value;
+                names.Add(def.name + "x" + value);
             }
         }
         if (CoopState.IsHost)
         {
-            Plugin.Log.LogInfo((object)("[Upgrades] Melhorias de mundo do convidado: " + ((list.Count == 0) ? "nenhuma" : string.Join(", ", list.ToArray())) + "."));
-            SetGuest(dictionary);
+            Plugin.Log.LogInfo("[Upgrades] Melhorias de mundo do convidado: " + ((names.Count == 0) ? "nenhuma" : string.Join(", ", names.ToArray())) + ".");
+            SetGuest(upgrades);
         }
     }
 
@@ -170,17 +169,17 @@ internal class WorldUpgradeSync
 
     private static void Recompute()
     {
-        Params i = SingletonScriptableObject<Params>.I;
-        if (!((Object)i == (Object)null) && !((Object)SingletonScriptableObject<GameData>.I == (Object)null))
+        Params gameParams = SingletonScriptableObject<Params>.I;
+        if (gameParams != null && SingletonScriptableObject<GameData>.I != null)
         {
             try
             {
-                i.CopyInitToLiveParamsAndRunUpgrades();
-                TimeManager i2 = SinglePrefab<TimeManager>.I;
+                gameParams.CopyInitToLiveParamsAndRunUpgrades();
+                TimeManager timeManager = SinglePrefab<TimeManager>.I;
                 // Skipped while timeScale is 0, so a pause is not undone.
-                if ((Object)i2 != (Object)null && Time.timeScale > 0f)
+                if (timeManager != null && Time.timeScale > 0f)
                 {
-                    i2.SetTimeScale(LiveParams.Player.TimeScale);
+                    timeManager.SetTimeScale(LiveParams.Player.TimeScale);
                 }
             }
             catch (Exception ex)
@@ -196,9 +195,9 @@ internal class WorldUpgradeSync
         {
             return;
         }
-        Params i = SingletonScriptableObject<Params>.I;
+        Params gameParams = SingletonScriptableObject<Params>.I;
         // Only the live params get guest upgrades, not other params objects.
-        if (!((Object)i == (Object)null) && paramsObj == (object)i.Live)
+        if (gameParams != null && paramsObj == gameParams.Live)
         {
             _applying = true;
             try
