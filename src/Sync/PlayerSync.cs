@@ -103,18 +103,18 @@ namespace AtomicropsOnline.Sync
 
             var def = CurrentDefRef(ctrl);
             int skin = CurSkinIdxRef(ctrl);
-            string ch = def != null ? def.name : "";
+            string character = def != null ? def.name : "";
 
             int gun = CurrentGunDefId();
             // Nothing is sent while the character name is empty. A change in any one of the three
             // values sends all three.
-            if (!string.IsNullOrEmpty(ch) && (ch != _lastSentCharacter || skin != _lastSentSkin || gun != _lastSentGun))
+            if (!string.IsNullOrEmpty(character) && (character != _lastSentCharacter || skin != _lastSentSkin || gun != _lastSentGun))
             {
-                _lastSentCharacter = ch;
+                _lastSentCharacter = character;
                 _lastSentSkin = skin;
                 _lastSentGun = gun;
                 var pw = PacketIO.Begin(PacketType.PlayerSkin, out var ms);
-                pw.Write(ch);
+                pw.Write(character);
                 pw.Write(skin);
                 pw.Write(gun);
                 _session.SendToPeer(ms, reliable: true);
@@ -130,7 +130,7 @@ namespace AtomicropsOnline.Sync
             if (Time.unscaledTime < _nextParticles) return;
             _nextParticles = Time.unscaledTime + 0.2f;
 
-            var skinPs = local.GetComponentInChildren<PlayerArtSwappable>(true);
+            var rig = local.GetComponentInChildren<PlayerArtSwappable>(true);
             var gunCtrl = local.GetComponentInChildren<PlayerGunController>(true);
             var gunGrp = gunCtrl != null ? gunCtrl.GunGrp : null;
             var list = new List<string>();
@@ -147,7 +147,7 @@ namespace AtomicropsOnline.Sync
                 if (parentPs != null && parentPs.transform.IsChildOf(local.transform)) continue;
                 if (gunGrp != null && ps.transform.IsChildOf(gunGrp)) continue;
                 list.Add(RemotePlayer.ParticlePath(local.transform,
-                    skinPs != null ? skinPs.transform : null, ps.transform));
+                    rig != null ? rig.transform : null, ps.transform));
             }
             // Ordinal sorting makes the joined string independent of hierarchy order, so the same
             // set of emitters never counts as a change.
@@ -209,11 +209,11 @@ namespace AtomicropsOnline.Sync
             _remotePlayer.SetWork(state.Work, state.WorkCoord);
             _remotePlayer.SetWatering(state.Watering, state.WaterCoord);
             // Flag bits read here: 4 firing, 8 flying, 16 energized, 32 blinking, 64 invincible.
-            _remotePlayer.SetFiring((state.Flags & 4) != 0);
-            _remotePlayer.SetFlying((state.Flags & 8) != 0);
-            _remotePlayer.SetEnergized((state.Flags & 16) != 0, state.Work != 0);
-            _remotePlayer.SetBlinking((state.Flags & 32) != 0);
-            _remotePlayer.SetInvincible((state.Flags & 64) != 0);
+            _remotePlayer.SetFiring((state.Flags & PlayerStateData.FlagFiring) != 0);
+            _remotePlayer.SetFlying((state.Flags & PlayerStateData.FlagFlying) != 0);
+            _remotePlayer.SetEnergized((state.Flags & PlayerStateData.FlagEnergized) != 0, state.Work != 0);
+            _remotePlayer.SetBlinking((state.Flags & PlayerStateData.FlagBlinking) != 0);
+            _remotePlayer.SetInvincible((state.Flags & PlayerStateData.FlagInvincible) != 0);
             _remotePlayer.SetHealth(state.Health, state.MaxHealth);
 
             // On downed, the mount is not shown.
@@ -309,8 +309,8 @@ namespace AtomicropsOnline.Sync
 
             var pw = PacketIO.Begin(PacketType.PlayerHit, out var ms);
             // A missing argument or DamageInfo is sent as source 0.
-            pw.Write((byte)(arg?.DamageInfo != null
-                ? (byte)arg.DamageInfo.SourceType : (byte)0));
+            pw.Write(arg?.DamageInfo != null
+                ? (byte)arg.DamageInfo.SourceType : (byte)0);
             _session.SendToPeer(ms, reliable: true);
         }
 
