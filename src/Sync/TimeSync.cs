@@ -296,7 +296,7 @@ namespace AtomicropsOnline.Sync
                         var w = PacketIO.Begin(PacketType.TimeAdd, out ms);
                         w.Write(kind); w.Write(amount);
                         Instance._net.SendToPeer(ms, true);
-                        Plugin.Log.LogInfo($"[Time] Tempo do convidado enviado ao host: {(kind == 0 ? "adiantar" : "somar")} {amount:0.##}");
+                        Plugin.Log.LogInfo($"[Time] Tempo do convidado enviado ao host: {(kind == TimeFastForward ? "adiantar" : "somar")} {amount:0.##}");
                     }
                 }
                 return false;
@@ -312,10 +312,10 @@ namespace AtomicropsOnline.Sync
             // The finally block clears the flag even if the call throws. Otherwise later local
             // changes on the host would keep running unchecked.
             _applyingPartnerTime = true;
-            try { if (kind == 0) DayNightUtils.FastForward(amount); else DayNightUtils.AddTime(amount); }
+            try { if (kind == TimeFastForward) DayNightUtils.FastForward(amount); else DayNightUtils.AddTime(amount); }
             finally { _applyingPartnerTime = false; }
             Instance?.SendTime(true);
-            Plugin.Log.LogInfo($"[Time] Tempo do parceiro aplicado: {(kind == 0 ? "adiantar" : "somar")} {amount:0.##}");
+            Plugin.Log.LogInfo($"[Time] Tempo do parceiro aplicado: {(kind == TimeFastForward ? "adiantar" : "somar")} {amount:0.##}");
         }
 
         private static void ApplyTime(float hostTime, DayNightSystem.States hostState, bool endOfDayDawn,
