@@ -416,7 +416,7 @@ namespace AtomicropsOnline.Sync
             w.Write((byte)kind);
             _net.SendToPeer(ms, reliable: true);
             Plugin.Log.LogInfo($"[RunSync] Cena {kind} pronta, avisando o host.");
-            Plugin.LogPlayerFxState($"convidado pronto");
+            Plugin.LogPlayerFxState("convidado pronto");
         }
 
         // ---------------------------- Sair da partida ----------------------------
@@ -647,7 +647,7 @@ namespace AtomicropsOnline.Sync
             RunSyncState.PartnerDowned = downed;
             if (!downed) return;
             Plugin.ShowToast($"{_net.PeerName} caiu!");
-            // Os dois caíram: o host resolve o fim por nós dois (start.md).
+            // Os dois caíram: o host resolve o fim por nós dois.
             if (CoopState.IsHost && RunSyncState.LocalDowned)
             {
                 AllowRealFailure = true;
@@ -711,11 +711,11 @@ namespace AtomicropsOnline.Sync
                 }
 
                 // Refresca o texto do ano na placa da fazenda
-                var placa = UnityEngine.Object.FindObjectOfType<ChangeYearInteractable>();
-                if (placa != null)
+                var sign = UnityEngine.Object.FindObjectOfType<ChangeYearInteractable>();
+                if (sign != null)
                 {
                     var m = AccessTools.Method(typeof(ChangeYearInteractable), "_refresh");
-                    if (m != null) m.Invoke(placa, null);
+                    if (m != null) m.Invoke(sign, null);
                 }
 
                 // Refresca a placa do cartório se estiver aberta
