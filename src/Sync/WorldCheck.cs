@@ -140,13 +140,13 @@ internal class WorldCheck
 
         // Repair counters are checked too: a repair that keeps running on
         // every comparison is flagged even when the counts agree.
-        var fh = Plugin.Farm;
-        if (fh != null)
+        var farm = Plugin.Farm;
+        if (farm != null)
         {
-            CheckFixing("plantas", fh.CropFixes, diff);
-            CheckFixing("terra arada", fh.SoilFixes, diff);
-            CheckFixing("crosta", fh.CrustFixes, diff);
-            CheckFixing("ervas", fh.WeedFixes, diff);
+            CheckFixing("plantas", farm.CropFixes, diff);
+            CheckFixing("terra arada", farm.SoilFixes, diff);
+            CheckFixing("crosta", farm.CrustFixes, diff);
+            CheckFixing("ervas", farm.WeedFixes, diff);
         }
         if (Plugin.Map != null) CheckFixing("objetos do mapa", Plugin.Map.FullFixes, diff);
 
@@ -167,12 +167,12 @@ internal class WorldCheck
         _fixStreak[name] = streak;
         if (streak < 2) return;
         diff.Add(name + " (corrigindo sem parar)");
-        int key;
+        int shown;
         // The "fix:" prefix keeps these limits apart from the part names in the same dictionary.
-        _logged.TryGetValue("fix:" + name, out key);
-        if (key < 3)
+        _logged.TryGetValue("fix:" + name, out shown);
+        if (shown < 3)
         {
-            _logged["fix:" + name] = key + 1;
+            _logged["fix:" + name] = shown + 1;
             Plugin.Log.LogWarning(
                 $"[Divergência] {name}: o resumo do host está corrigindo o convidado a cada conferência (total {total})."
             );
