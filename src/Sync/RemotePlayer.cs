@@ -64,7 +64,7 @@ namespace AtomicropsOnline.Sync
         private ArmParts _arm = new ArmParts();
         private float _lastShotTime = -10f;
         private bool _armShowsGun = true;
-        private WaterParts _water = new WaterParts();
+        private BackArmParts _backArm = new BackArmParts();
 
         // cópias das armas do GunGrp do local dentro do boneco; escondidas quando chega a
         // arma do parceiro
@@ -152,7 +152,7 @@ namespace AtomicropsOnline.Sync
                 List<string> animatedPaths = CollectAnimatedPaths(template);
                 ArmParts armTemplate = ArmParts.Collect(template);
 
-                WaterParts waterTemplate = WaterParts.Collect(template, local);
+                BackArmParts backArmTemplate = BackArmParts.Collect(template, local);
 
                 GunStandardArtController localGunArt = src.GetComponentInChildren<GunStandardArtController>(true);
                 // Muzzle pelo caminho relativo — só quando o boneco é do mesmo prefab do local
@@ -325,7 +325,7 @@ namespace AtomicropsOnline.Sync
                 // Resolve fills the lists from the paths. ApplyArmState and ApplyBackArm then set
                 // a consistent starting pose.
                 _arm = armTemplate.Resolve(clone.transform);
-                _water = waterTemplate.Resolve(clone.transform);
+                _backArm = backArmTemplate.Resolve(clone.transform);
                 if (muzzlePath != null)
                 {
                     _muzzle = clone.transform.Find(muzzlePath);
@@ -336,8 +336,8 @@ namespace AtomicropsOnline.Sync
 
                 Plugin.Log.LogInfo($"[RemotePlayer] Avatar criado com {_puppets.Count} partes animadas, "
                     + $"{_arm.ToolObjects.Count} de ferramenta, regador "
-                    + $"{(_water.CanObjects.Count + _water.CanRenderers.Count > 0 ? "ok" : "ausente")}, "
-                    + $"jato {(_water.StreamPrefab != null ? "ok" : "ausente")}, "
+                    + $"{(_backArm.CanObjects.Count + _backArm.CanRenderers.Count > 0 ? "ok" : "ausente")}, "
+                    + $"jato {(_backArm.StreamPrefab != null ? "ok" : "ausente")}, "
                     + $"clarão {(_muzzle != null ? "ok" : "ausente")}.");
             }
 
@@ -538,7 +538,7 @@ namespace AtomicropsOnline.Sync
             // Any earlier stream is dropped before the new one, so changing cells while watering
             // restarts the stream at the new cell.
             StopStream();
-            if (!watering || _water.StreamPrefab == null || _swappable == null || _swappable.WaterCanMuzzle == null)
+            if (!watering || _backArm.StreamPrefab == null || _swappable == null || _swappable.WaterCanMuzzle == null)
             {
                 return;
             }
@@ -556,7 +556,7 @@ namespace AtomicropsOnline.Sync
             try
             {
                 AimWatercan();
-                var go = SimplePool.Spawn(_water.StreamPrefab, Vector3.zero, Quaternion.identity);
+                var go = SimplePool.Spawn(_backArm.StreamPrefab, Vector3.zero, Quaternion.identity);
                 _stream = go.GetComponent<WaterStream>();
                 if (_stream != null)
                 {
@@ -618,39 +618,39 @@ namespace AtomicropsOnline.Sync
             bool watering = _watering;
             // Exactly one of watering, pistol and rifle is true. Pistol means not watering and
             // either working or holding a short-aim gun; rifle is everything else.
-            bool pistol = !watering && (_isWorking || _water.HoldsPistol);
+            bool pistol = !watering && (_isWorking || _backArm.HoldsPistol);
             bool rifle = !watering && !pistol;
             // Every group not in use is turned off before the chosen one is turned on. An object
             // listed in two groups therefore ends up visible whenever the chosen group includes
             // it.
             if (!watering)
             {
-                Toggle(_water.CanObjects, _water.CanRenderers, false);
+                Toggle(_backArm.CanObjects, _backArm.CanRenderers, false);
             }
 
             if (!rifle)
             {
-                Toggle(_water.RifleObjects, _water.RifleRenderers, false);
+                Toggle(_backArm.RifleObjects, _backArm.RifleRenderers, false);
             }
 
             if (!pistol)
             {
-                Toggle(_water.PixelObjects, _water.PixelRenderers, false);
+                Toggle(_backArm.PixelObjects, _backArm.PixelRenderers, false);
             }
 
             if (watering)
             {
-                Toggle(_water.CanObjects, _water.CanRenderers, true);
+                Toggle(_backArm.CanObjects, _backArm.CanRenderers, true);
             }
 
             if (rifle)
             {
-                Toggle(_water.RifleObjects, _water.RifleRenderers, true);
+                Toggle(_backArm.RifleObjects, _backArm.RifleRenderers, true);
             }
 
             if (pistol)
             {
-                Toggle(_water.PixelObjects, _water.PixelRenderers, true);
+                Toggle(_backArm.PixelObjects, _backArm.PixelRenderers, true);
             }
 
         }
@@ -660,7 +660,7 @@ namespace AtomicropsOnline.Sync
         // Mira o alvo da grade: olha no sentido da célula (scale.y vira).
         private void AimWatercan()
         {
-            var rotator = _water.Rotator;
+            var rotator = _backArm.Rotator;
             if (rotator == null || _waterTarget == null)
             {
                 return;
@@ -673,7 +673,7 @@ namespace AtomicropsOnline.Sync
             {
                 return;
             }
-            float neg = _water.RotatorNegate != null ? _water.RotatorNegate.localScale.x : 1f;
+            float neg = _backArm.RotatorNegate != null ? _backArm.RotatorNegate.localScale.x : 1f;
             // Aiming left flips y, so the can is not drawn upside down after the rotation. The x
             // scale keeps the sign of the negate transform's scale.
             rotator.localScale = Vector2.Dot(dir, Vector2.right) > 0f
@@ -768,7 +768,7 @@ namespace AtomicropsOnline.Sync
                 _arm.GunObjects.Add(_partnerGun);
 
                 // mira curta (pistola) usa o braço de trás animado; as demais, o de rifle
-                _water.HoldsPistol = def.ArmsHoldingType == PlayerGunDef.HoldingType.ShortAim;
+                _backArm.HoldsPistol = def.ArmsHoldingType == PlayerGunDef.HoldingType.ShortAim;
                 BuildFlame(def);
                 BuildBeam(def);
                 // Re-collected from the whole avatar, so tint, blink and the downed colour also
@@ -1340,12 +1340,12 @@ namespace AtomicropsOnline.Sync
 
                 // A downed avatar silences every mirrored emitter, whatever the partner reports.
                 // Stopping only halts emission, so live particles fade out on their own.
-                bool want2 = want.Contains(kv.Key) && !_downed;
-                if (want2 && !ps.isEmitting)
+                bool emit = want.Contains(kv.Key) && !_downed;
+                if (emit && !ps.isEmitting)
                 {
                     ps.Play(true);
                 }
-                else if (!want2 && ps.isEmitting)
+                else if (!emit && ps.isEmitting)
                 {
                     ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);
                 }
@@ -1755,11 +1755,11 @@ namespace AtomicropsOnline.Sync
             ApplyMount();
             try
             {
-                var fb = Fx.Db;
-                if (fb != null && fb.Poof != null)
+                var db = Fx.Db;
+                if (db != null && db.Poof != null)
                 {
-                    Fx.Play(fb.Poof, (Vector2)transform.position + new Vector2(0f, 0.6f));
-                    Fx.Play(fb.Poof, (Vector2)transform.position);
+                    Fx.Play(db.Poof, (Vector2)transform.position + new Vector2(0f, 0.6f));
+                    Fx.Play(db.Poof, (Vector2)transform.position);
                 }
             }
             catch (Exception) { }
@@ -2528,7 +2528,7 @@ namespace AtomicropsOnline.Sync
 
         // ==== braço de trás: regador, rifle e pistola (PlayerBackArmToggler), o rotator
         // do regador e o prefab do jato do AutoWaterer do local ====
-        private class WaterParts
+        private class BackArmParts
         {
             public string RotatorPath;
             public string RotatorNegatePath;
@@ -2549,9 +2549,9 @@ namespace AtomicropsOnline.Sync
             public readonly List<SpriteRenderer> RifleRenderers = new List<SpriteRenderer>();
             public readonly List<SpriteRenderer> PixelRenderers = new List<SpriteRenderer>();
 
-            public static WaterParts Collect(PlayerArtSwappable template, PlayerComp local)
+            public static BackArmParts Collect(PlayerArtSwappable template, PlayerComp local)
             {
-                var parts = new WaterParts();
+                var parts = new BackArmParts();
                 var root = template.transform;
                 void AddObjs(GameObject[] src, List<string> dst)
                 {
@@ -2632,7 +2632,7 @@ namespace AtomicropsOnline.Sync
                 return parts;
             }
 
-            public WaterParts Resolve(Transform root)
+            public BackArmParts Resolve(Transform root)
             {
                 foreach (string p in CanObjPaths)
                 {
