@@ -86,7 +86,6 @@ namespace AtomicropsOnline.Sync
         private HashSet<string> _netParticles = new HashSet<string>();
         private readonly HashSet<string> _flagParticles = new HashSet<string>(); // vêm das flags — entram no emissor continuamente
 
-
         // ==== nome flutuante: TextMesh na altura da cabeça ====
         private TextMesh _tag;
         private TextMesh _tagShadow;
@@ -133,7 +132,6 @@ namespace AtomicropsOnline.Sync
             var src = local.GetComponentInChildren<PlayerArtSwappable>(true);
             if (src != null)
             {
-
                 var template = src; // prefab de origem: skin do parceiro, ou a sua
                 if (partnerDef != null
                     && partnerDef.SwappablePrefab != null)
@@ -175,7 +173,6 @@ namespace AtomicropsOnline.Sync
                         {
                             gunPaths.Add(RelativePath(src.transform, g));
                         }
-
                     }
                 }
 
@@ -194,15 +191,14 @@ namespace AtomicropsOnline.Sync
                             {
                                 flyOnlyPaths.Add(RelativePath(src.transform, obj.transform));
                             }
-
                         }
                     }
-                    if (fly.RigRoot != null && fly.RigRoot.IsChildOf(src.transform)) {
-
+                    if (fly.RigRoot != null && fly.RigRoot.IsChildOf(src.transform))
+                    {
                         flyRigPath = RelativePath(src.transform, fly.RigRoot);
                     }
-                    if (fly.HorseRigSetup != null && fly.HorseRigSetup.IsChildOf(src.transform)) {
-
+                    if (fly.HorseRigSetup != null && fly.HorseRigSetup.IsChildOf(src.transform))
+                    {
                         flyHorsePath = RelativePath(src.transform, fly.HorseRigSetup);
                     }
                     _flyOffset = fly.FlyingRigRootOffset;
@@ -211,7 +207,6 @@ namespace AtomicropsOnline.Sync
                 var srcArt = template.ArtController != null ? template.ArtController : template.GetComponent<PlayerArtController>();
                 string legsPath = srcArt != null && srcArt.Legs != null && srcArt.Legs.transform.IsChildOf(template.transform)
                         ? RelativePath(template.transform, srcArt.Legs.transform) : null;
-
 
                 // Placed like the local swappable (placeLike), not like the template, because the
                 // partner prefab asset has no meaningful scene position.
@@ -228,7 +223,6 @@ namespace AtomicropsOnline.Sync
 
                 foreach (Transform t in clone.GetComponentsInChildren<Transform>(true))
                 {
-
                     // When the local lists nothing in ShowOnlyFlying, every child with "Wings"
                     // in its name starts hidden and becomes a flight part; otherwise only the
                     // listed paths are (so the parts under a listed wing keep their own flags).
@@ -239,7 +233,6 @@ namespace AtomicropsOnline.Sync
 
                     t.gameObject.SetActive(false);
                     _flyParts.Add(t.gameObject);
-
                 }
                 foreach (string p in flyOnlyPaths)
                 {
@@ -249,7 +242,6 @@ namespace AtomicropsOnline.Sync
                         t.gameObject.SetActive(false);
                         _flyParts.Add(t.gameObject);
                     }
-
                 }
                 _flyRigRoot = FindIn(clone.transform, flyRigPath);
                 _flyHorse = FindIn(clone.transform, flyHorsePath);
@@ -296,7 +288,6 @@ namespace AtomicropsOnline.Sync
                     {
                         _directionParts.AgentPosition = transform;
                     }
-
                 }
                 // partes animadas do avatar, pelo mesmo caminho relativo do prefab
                 foreach (string path in animatedPaths)
@@ -309,7 +300,6 @@ namespace AtomicropsOnline.Sync
                     {
                         _puppets.Add(puppet);
                     }
-
                 }
 
                 // cópias das armas do local (caminho relativo enquanto a instância de origem ainda vive)
@@ -320,7 +310,6 @@ namespace AtomicropsOnline.Sync
                     {
                         _copiedGuns.Add(t.gameObject);
                     }
-
                 }
                 // Resolve fills the lists from the paths. ApplyArmState and ApplyBackArm then set
                 // a consistent starting pose.
@@ -515,7 +504,6 @@ namespace AtomicropsOnline.Sync
             {
                 _arm.Gator.SetActive(gator);
             }
-
         }
 
         // ==== regar espelhado: o jato usa o prefab do AutoWaterer do local e termina no
@@ -588,16 +576,15 @@ namespace AtomicropsOnline.Sync
                 {
                     SimplePool.Despawn(_stream.gameObject, false);
                 }
-
             }
 
             _stream = null;
         }
 
-        private void ApplyBackArm() {
-
-            void Toggle(List<GameObject> objs, List<SpriteRenderer> srs, bool on) {
-
+        private void ApplyBackArm()
+        {
+            void Toggle(List<GameObject> objs, List<SpriteRenderer> srs, bool on)
+            {
                 foreach (var go in objs)
                 {
                     if (go != null && go.activeSelf != on)
@@ -652,7 +639,6 @@ namespace AtomicropsOnline.Sync
             {
                 Toggle(_backArm.PixelObjects, _backArm.PixelRenderers, true);
             }
-
         }
 
         // contraparte do WatercanRotator, que não roda no boneco: sem isto o regador
@@ -712,7 +698,6 @@ namespace AtomicropsOnline.Sync
             {
                 UnityEngine.Object.Destroy(_arrowRoot);
             }
-
         }
 
         // PlayerDef do personagem do parceiro usada para montar o avatar
@@ -799,7 +784,6 @@ namespace AtomicropsOnline.Sync
             return null;
         }
 
-
         /// <summary>
         /// Matches children by name, and the first child with that name wins. For each pair it
         /// copies the active flag, the local position, the renderer's enabled flag, a cleared
@@ -870,9 +854,7 @@ namespace AtomicropsOnline.Sync
                 UnityEngine.Object.Destroy(_flame);
             }
 
-
             _flame = null; _flamePart = null; _flameMuzzle = null;
-
 
             var flame = def.GunPrefab.GetComponentInChildren<FlameThrower>(true);
             if (flame == null || flame.UnparentAndConstrain == null || flame.ArtPart == null)
@@ -898,12 +880,12 @@ namespace AtomicropsOnline.Sync
             // The collision part is removed, leaving only the art emitter.
             if (!string.IsNullOrEmpty(colPath))
             {
-                var col = _flame.transform.Find(colPath); if (col != null)
+                var col = _flame.transform.Find(colPath);
+                if (col != null)
                 {
                     UnityEngine.Object.Destroy(col.gameObject);
                 }
             }
-
 
             var artTr = artPath.Length == 0 ? _flame.transform : _flame.transform.Find(artPath);
             _flamePart = artTr != null ? artTr.GetComponent<ParticleSystem>() : null;
@@ -922,7 +904,6 @@ namespace AtomicropsOnline.Sync
 
         private void BuildBeam(PlayerGunDef def)
         {
-
             // Old beams and their muzzle and flash references are cleared first, so a gun without
             // a BeamGun leaves no beam state behind.
             ClearBeams(); _beamPrefab = null; _beamMuzzle = null; _beamFlash = null;
@@ -931,7 +912,6 @@ namespace AtomicropsOnline.Sync
             {
                 return;
             }
-
 
             _beamPrefab = beam.BeamPrefab;
             Transform prefabTr = def.GunPrefab.transform;
@@ -947,8 +927,6 @@ namespace AtomicropsOnline.Sync
                     var f = _partnerGun.transform.Find(RelativePath(prefabTr, beam.MuzzleFlash.transform));
                     _beamFlash = f != null ? f.gameObject : null;
                 }
-
-
             }
             // The beam count is one plus Attr1 rounded and floored at zero, so Attr1 2.4 gives 3
             // beams. The beam length comes from the x of the projectile range.
@@ -964,7 +942,6 @@ namespace AtomicropsOnline.Sync
             {
                 _beamFlash.SetActive(false);
             }
-
         }
         private void UpdateBeam()
         {
@@ -983,9 +960,9 @@ namespace AtomicropsOnline.Sync
             {
                 while (_beams.Count < _beamCount)
                 {
-
                     var go = UnityEngine.Object.Instantiate(_beamPrefab, transform.position, Quaternion.identity);
-                    var beam = go.GetComponent<Beam>(); if (beam == null)
+                    var beam = go.GetComponent<Beam>();
+                    if (beam == null)
                     {
                         UnityEngine.Object.Destroy(go);
                         break;
@@ -1030,7 +1007,6 @@ namespace AtomicropsOnline.Sync
                 {
                     _beamFlash.SetActive(true);
                 }
-
             }
             catch (Exception ex) { Plugin.LogOnce("remote-beam", "[RemotePlayer] Raio do parceiro falhou: " + ex.Message); _beamPrefab = null; ClearBeams(); }
         }
@@ -1043,7 +1019,6 @@ namespace AtomicropsOnline.Sync
                 return;
             }
 
-
             Transform origin = _flameMuzzle != null ? _flameMuzzle
                 : _muzzle != null ? _muzzle
                 : _gunRotGrp;
@@ -1051,7 +1026,6 @@ namespace AtomicropsOnline.Sync
             {
                 _flame.transform.position = origin.position;
             }
-
 
             // A near-zero aim keeps the last rotation.
             if (_targetAim.sqrMagnitude > 0.01f)
@@ -1081,7 +1055,6 @@ namespace AtomicropsOnline.Sync
                 return;
             }
 
-
             // At most one flash every 0.05 s, which is 20 per second.
             _nextFlash = Time.time + 0.05f;
             // Aiming left flips the flash vertically, so it is not drawn upside down.
@@ -1098,7 +1071,6 @@ namespace AtomicropsOnline.Sync
                 // The pooled flash follows the muzzle until it disables.
                 go.GetOrAddComponent<PointConstraint>().SetParentTillDisable(_muzzle);
             }
-
         }
 
         // caminhos das partes animadas do prefab (animators, puppets e pernas do ArtController)
@@ -1126,7 +1098,6 @@ namespace AtomicropsOnline.Sync
                     {
                         RecordComponent(a);
                     }
-
                 }
                 if (art.PuppetsStandardTags != null)
                 {
@@ -1134,7 +1105,6 @@ namespace AtomicropsOnline.Sync
                     {
                         RecordComponent(p);
                     }
-
                 }
                 RecordComponent(art.Legs);
             }
@@ -1149,7 +1119,6 @@ namespace AtomicropsOnline.Sync
                     {
                         RecordComponent(mb);
                     }
-
                 }
             }
 
@@ -1158,7 +1127,6 @@ namespace AtomicropsOnline.Sync
 
         private IEnumerator LogVisibleParts(string who)
         {
-
             // Waiting one second lets the animator set a pose before the visible parts are logged.
             yield return new WaitForSeconds(1f); // deixa o animator armar uma pose
 
@@ -1166,7 +1134,6 @@ namespace AtomicropsOnline.Sync
             {
                 yield break;
             }
-
 
             var ownVisible = _swappable.GetComponentsInChildren<SpriteRenderer>(false).Where(r => r.enabled && r.sprite != null && r.color.a > 0.01f).Select(r => $"{r.name}({r.sprite.name} {r.sortingLayerName}:{r.sortingOrder} z{r.transform.position.z:0.0})").ToArray();
             Plugin.Log.LogInfo($"[RemotePlayer] Avatar {who}: {ownVisible.Length} partes visíveis: {string.Join(", ", ownVisible)}");
@@ -1177,7 +1144,6 @@ namespace AtomicropsOnline.Sync
             {
                 yield break;
             }
-
 
             var localVisible = localSwappable.GetComponentsInChildren<SpriteRenderer>(false).Where(r => r.enabled && r.sprite != null && r.color.a > 0.01f).Select(r => $"{r.name}({r.sprite.name} {r.sortingLayerName}:{r.sortingOrder} z{r.transform.position.z:0.0})").ToArray();
             Plugin.Log.LogInfo($"[RemotePlayer] Jogador local: {localVisible.Length} partes visíveis: {string.Join(", ", localVisible)}");
@@ -1327,7 +1293,6 @@ namespace AtomicropsOnline.Sync
                     _mirrorPs[p] = made;
                     Plugin.Log.LogInfo("[RemotePlayer] Partícula do parceiro espelhada: " + p);
                 }
-
             }
 
             foreach (var kv in _mirrorPs)
@@ -1349,7 +1314,6 @@ namespace AtomicropsOnline.Sync
                 {
                     ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);
                 }
-
             }
         }
 
@@ -1421,7 +1385,6 @@ namespace AtomicropsOnline.Sync
                         {
                             _flagParticles.Add(RigPath(p.transform));
                         }
-
                     }
                 }
             }
@@ -1474,7 +1437,6 @@ namespace AtomicropsOnline.Sync
             {
                 ApplyTint(1f);
             }
-
         }
         private void UpdateBlink()
         {
@@ -1482,7 +1444,6 @@ namespace AtomicropsOnline.Sync
             {
                 return;
             }
-
 
             // Alternates every 0.1 s, a full cycle of 0.2 s. At t 0.25 the step is 2 (even) and
             // the avatar is hidden; at t 0.35 the step is 3 and it shows.
@@ -1501,16 +1462,14 @@ namespace AtomicropsOnline.Sync
                 {
                     r.color = c;
                 }
-
-
             }
         }
 
         private GameObject _invincibleGfx; // cópia da InvincibilityGraphic do local
         private bool _invincibleTried;
 
-        public void SetInvincible(bool on) {
-
+        public void SetInvincible(bool on)
+        {
             // clona uma vez só, na primeira vez que liga
 
             if (on && _invincibleGfx == null && !_invincibleTried)
@@ -1620,7 +1579,6 @@ namespace AtomicropsOnline.Sync
                 // activation.
                 main.playOnAwake = false;
                 p.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-
             }
 
             return ps;
