@@ -75,43 +75,44 @@ namespace AtomicropsOnline
         private static string _toast = "";
         private static float _toastUntil;
         private static readonly HashSet<string> _loggedOnce = new HashSet<string>();
+
         private void Awake()
-{
-    Instance = this;
-    Log = Logger;
-
-    ToggleOverlayKey = Config.Bind("General", "ToggleOverlay",
-        new KeyboardShortcut(KeyCode.F8), "Tecla para mostrar/esconder o painel do mod.");
-    DumpKey = Config.Bind("Debug", "DumpPlayer",
-        new KeyboardShortcut(KeyCode.F9), "Escreve a hierarquia do jogador no log (depuração).");
-    DirectPort = Config.Bind("Direct", "Port", 27777,
-        "Porta TCP para jogar por IP direto (LAN, ZeroTier/Hamachi ou duas janelas no mesmo PC).");
-    JoinAddress = Config.Bind("Direct", "LastAddress", "127.0.0.1",
-        "Último endereço usado em 'Entrar por IP' (aceita ip ou ip:porta).");
-    // The text field starts from the saved last address and is written back only when a join is
-    // attempted.
-    _joinAddressField = JoinAddress.Value;
-
-    Balance.Bind(Config);
-
-    // Patches go in before the arguments are read, so test flags that only set static state on
-    // patch classes, such as the spawn diagnostic, take effect as soon as they are read.
-    ApplyPatches();
-
-    var args = Environment.GetCommandLineArgs();
-    // The loop stops one short of the end so args[i + 1] always exists. If +connect_lobby appears
-    // more than once, the last valid id wins.
-    for (var i = 0; i < args.Length - 1; i++)
-    {
-        if (args[i] == "+connect_lobby" && ulong.TryParse(args[i + 1], out var lobbyId))
         {
-            _pendingLobbyFromCmdLine = lobbyId;
-        }
-    }
+            Instance = this;
+            Log = Logger;
 
-    ReadTestArgs(args);
-    Log.LogInfo($"{PluginName} v{PluginVersion} carregado. Pressione F8 para o painel.");
-}
+            ToggleOverlayKey = Config.Bind("General", "ToggleOverlay",
+                new KeyboardShortcut(KeyCode.F8), "Tecla para mostrar/esconder o painel do mod.");
+            DumpKey = Config.Bind("Debug", "DumpPlayer",
+                new KeyboardShortcut(KeyCode.F9), "Escreve a hierarquia do jogador no log (depuração).");
+            DirectPort = Config.Bind("Direct", "Port", 27777,
+                "Porta TCP para jogar por IP direto (LAN, ZeroTier/Hamachi ou duas janelas no mesmo PC).");
+            JoinAddress = Config.Bind("Direct", "LastAddress", "127.0.0.1",
+                "Último endereço usado em 'Entrar por IP' (aceita ip ou ip:porta).");
+            // The text field starts from the saved last address and is written back only when a join is
+            // attempted.
+            _joinAddressField = JoinAddress.Value;
+
+            Balance.Bind(Config);
+
+            // Patches go in before the arguments are read, so test flags that only set static state on
+            // patch classes, such as the spawn diagnostic, take effect as soon as they are read.
+            ApplyPatches();
+
+            var args = Environment.GetCommandLineArgs();
+            // The loop stops one short of the end so args[i + 1] always exists. If +connect_lobby appears
+            // more than once, the last valid id wins.
+            for (var i = 0; i < args.Length - 1; i++)
+            {
+                if (args[i] == "+connect_lobby" && ulong.TryParse(args[i + 1], out var lobbyId))
+                {
+                    _pendingLobbyFromCmdLine = lobbyId;
+                }
+            }
+
+            ReadTestArgs(args);
+            Log.LogInfo($"{PluginName} v{PluginVersion} carregado. Pressione F8 para o painel.");
+        }
 
         /// <summary>
         /// Patches em métodos com parâmetros de assemblies ausentes derrubavam o mod
