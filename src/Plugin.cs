@@ -1321,40 +1321,40 @@ namespace AtomicropsOnline
 
             if (RunSyncState.LocalDowned || player.IsDead())
             {
-                state.Flags |= 1;
+                state.Flags |= PlayerStateData.FlagDowned;
             }
 
             var gunController = player.GetComponentInChildren<Atomicrops.Game.Player.PlayerGun.PlayerGunController>();
             var currentGun = gunController != null ? gunController.GetCurrentGun() : null;
             if (currentGun != null && currentGun.IsTriggerDown())
             {
-                state.Flags |= 4;
+                state.Flags |= PlayerStateData.FlagFiring;
             }
 
             if (ParamsSystem.LiveParams.Player.IsFlying)
             {
-                state.Flags |= 8;
+                state.Flags |= PlayerStateData.FlagFlying;
             }
 
             if (grid != null && grid.IsEnergized())
             {
-                state.Flags |= 16;
+                state.Flags |= PlayerStateData.FlagEnergized;
             }
 
             if (IsBlinkingRef(player))
             {
-                state.Flags |= 32;
+                state.Flags |= PlayerStateData.FlagBlinking;
             }
 
             if (player.InvincibilityGraphic != null && player.InvincibilityGraphic.activeSelf)
             {
-                state.Flags |= 64;
+                state.Flags |= PlayerStateData.FlagInvincible;
             }
 
             // A default SceneKind counts as outside a run, so bit 2 is set only in a run scene.
             if (RunSync.CurrentSceneKind() != default(SceneKind))
             {
-                state.Flags |= 2; // numa cena de partida
+                state.Flags |= PlayerStateData.FlagInRun; // numa cena de partida
             }
 
             var horse = player.GetComponentInChildren<PlayerHorseController>();
