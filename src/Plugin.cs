@@ -487,8 +487,8 @@ namespace AtomicropsOnline
                 {
                     _testForage = false;
                     var me = SingletonSceneScope<PlayerComp>.I;
-                    var sc = CoopState.Data;
-                    var weed = sc?.Weeds?.GetAll()
+                    var data = CoopState.Data;
+                    var weed = data?.Weeds?.GetAll()
                         ?.Where(w => w.GetWeedType() == WeedTypeEnum.Forageable)
                         ?.OrderBy(w => (GridCollectionUtils.GridCoordToWorldCoord(w.Coord) - (Vector2)me.transform.position).sqrMagnitude)
                         ?.FirstOrDefault();
@@ -504,7 +504,7 @@ namespace AtomicropsOnline
                     {
                         // Fallback used when no forageable weed model exists: the nearest
                         // Forageable component in the scene.
-                        var nearest = (Forageable)null;
+                        Forageable nearest = null;
                         var best = float.MaxValue;
                         foreach (var fg in UnityEngine.Object.FindObjectsOfType<Forageable>())
                         {
@@ -675,14 +675,14 @@ namespace AtomicropsOnline
                     {
                         _testBossStep++;
                         var go = bosses != null ? bosses.GetMainBossObj() : null;
-                        var en = go != null ? go.GetComponent<Enemy>() : null;
-                        Log.LogInfo($"[Teste] Chefão: {(go != null ? go.name : "nenhum")} vida {(en != null ? en.Health.ToString() : "-")} em {(go != null ? go.transform.position.ToString() : "-")}.");
-                        if (_testBossStep == 9 && en != null)
+                        var enemy = go != null ? go.GetComponent<Enemy>() : null;
+                        Log.LogInfo($"[Teste] Chefão: {(go != null ? go.name : "nenhum")} vida {(enemy != null ? enemy.Health.ToString() : "-")} em {(go != null ? go.transform.position.ToString() : "-")}.");
+                        if (_testBossStep == 9 && enemy != null)
                         {
                             Log.LogInfo("[Teste] Chefão: matando o chefão.");
                             // The damage value is far above any health value and is meant to kill
                             // the boss in one hit.
-                            en.DoDamage(99999, 1f, Vector2.right);
+                            enemy.DoDamage(99999, 1f, Vector2.right);
                             _testBoss = false;
                         }
                     }
@@ -787,7 +787,7 @@ namespace AtomicropsOnline
             if (_testAbility && CoopState.IsClient && RunSync.ClientSceneReady && RunSync.CurrentSceneKind() == SceneKind.Farm)
             {
                 var me = SingletonSceneScope<PlayerComp>.I;
-                var pp = ParamsSystem.LiveParams.Player;
+                var playerParams = ParamsSystem.LiveParams.Player;
                 if (_testAbilityAt < 0f) _testAbilityAt = Time.unscaledTime + 8f;
                 else if (me != null && Time.unscaledTime >= _testAbilityAt)
                 {
@@ -796,8 +796,8 @@ namespace AtomicropsOnline
                     // steps; this matches the cap of 8 tiles below.
                     if (elapsed < 4f)
                     {
-                        pp.IsFlying = true;
-                        pp.RunToTill = true;
+                        playerParams.IsFlying = true;
+                        playerParams.RunToTill = true;
                         // Um passo a cada 0,5 s.
                         if (elapsed >= _testAbilityStep * 0.5f)
                         {
@@ -843,12 +843,12 @@ namespace AtomicropsOnline
                     }
                     else
                     {
-                        pp.IsFlying = false;
-                        pp.RunToTill = false;
+                        playerParams.IsFlying = false;
+                        playerParams.RunToTill = false;
                         if (_testRunToTill != null) UnityEngine.Object.Destroy(_testRunToTill);
                         _testAbility = false;
-                        var cc = SingletonSceneScope<Atomicrops.Crops.CropsController>.I;
-                        Log.LogInfo($"[Teste] Habilidade: terra arada agora em {_testAbilityCoords.Count(c => cc != null && cc.GetSoil(c) != null)} de {_testAbilityCoords.Count} passos.");
+                        var crops = SingletonSceneScope<Atomicrops.Crops.CropsController>.I;
+                        Log.LogInfo($"[Teste] Habilidade: terra arada agora em {_testAbilityCoords.Count(c => crops != null && crops.GetSoil(c) != null)} de {_testAbilityCoords.Count} passos.");
                         Log.LogInfo("[Teste] Habilidade: perdendo 10 s (Botanist) e ganhando 5 s (ampulheta).");
                         // This takes 10 s off the day and then gives 5 s back, one call after the
                         // other.
@@ -941,7 +941,7 @@ namespace AtomicropsOnline
                 else if (Time.unscaledTime >= _testShopAt)
                 {
                     _testShop = false;
-                    if (!RunShopTest()) Log.LogInfo($"[Teste] Nenhuma loja com estoque.");
+                    if (!RunShopTest()) Log.LogInfo("[Teste] Nenhuma loja com estoque.");
                 }
             }
 
@@ -958,7 +958,7 @@ namespace AtomicropsOnline
                         LootItemFuncs.DropAutoPickup(crop[0], 1, me.transform.position, light: true);
                     Atomicrops.Game.Player.PlayerUtils.AddHealth(0);
                     InGameText.FloatUpFromPlayer("Teste");
-                    var enemy = (Atomicrops.Game.EnemySystem.Enemy)null;
+                    Enemy enemy = null;
                     var best = 14f * 14f;
                     foreach (var e in UnityEngine.Object.FindObjectsOfType<Atomicrops.Game.EnemySystem.Enemy>())
                     {
@@ -970,7 +970,7 @@ namespace AtomicropsOnline
                     if (enemy != null)
                     {
                         Log.LogInfo($"[Teste] Matando {enemy.name}.");
-                        (SingletonSceneScopeAutoLoad<GroundSplats>.I)?.EmiteSplatDrop(enemy.transform.position, 6);
+                        SingletonSceneScopeAutoLoad<GroundSplats>.I?.EmiteSplatDrop(enemy.transform.position, 6);
                         enemy.Kill(Vector2.right, 2f);
                     }
                     Log.LogInfo("[Teste] Adubo solto aos pés do host, coração e texto tocados.");
