@@ -1530,7 +1530,7 @@ namespace AtomicropsOnline
                 {
                     return "Você é o host. Parceiro no mesmo mundo.";
                 }
-                if (!GameStateManagerInRun())
+                if (!InRunScene())
                 {
                     return "Você é o host. Inicie ou continue uma partida.";
                 }
@@ -1549,7 +1549,7 @@ namespace AtomicropsOnline
             return "Convidado: aguardando o host entrar numa partida.";
         }
 
-        private static bool GameStateManagerInRun()
+        private static bool InRunScene()
         {
             // Any exception while reading the scene kind counts as not in a run.
             try
