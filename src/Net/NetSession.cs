@@ -38,7 +38,7 @@ namespace AtomicropsOnline.Net
         /// This is true only while the TCP transport is the active one. StopTcp switches the
         /// transport back to Steam.
         /// </summary>
-        public bool IsDirect => _tcp != null && _transport == (ITransport)_tcp;
+        public bool IsDirect => _tcp != null && _transport == _tcp;
         public LoopbackTransport Loopback { get; private set; }
         public bool IsSimulated => Loopback != null;
 
@@ -259,7 +259,7 @@ namespace AtomicropsOnline.Net
             Lobby = new CSteamID(res.m_ulSteamIDLobby);
             // Joiners check this "mod" tag in OnLobbyEntered. The value 23 in "proto" matches the
             // protocol number that SendHello writes and HandleHello checks.
-            SteamMatchmaking.SetLobbyData(Lobby, "mod", "galderio.atomicrops.online");
+            SteamMatchmaking.SetLobbyData(Lobby, "mod", Plugin.PluginGuid);
             SteamMatchmaking.SetLobbyData(Lobby, "proto", 23.ToString());
             SetStatus(NetStatus.WaitingForPlayer, "Lobby criado. Convide seu amigo.");
             InviteFriend();
@@ -282,7 +282,7 @@ namespace AtomicropsOnline.Net
 
             string modTag = SteamMatchmaking.GetLobbyData(Lobby, "mod");
             // Any lobby whose tag differs is refused before contacting its owner.
-            if (modTag != "galderio.atomicrops.online")
+            if (modTag != Plugin.PluginGuid)
             {
                 Fail("Esse lobby não é do Atomicrops Online.");
                 return;
@@ -311,7 +311,7 @@ namespace AtomicropsOnline.Net
             // The Hello layout is int protocol, string mod version, string persona name.
             // HandleHello reads the fields in this order, and 23 must equal its check.
             w.Write(23);
-            w.Write("0.8.0");
+            w.Write(Plugin.PluginVersion);
             w.Write(MyPersonaName());
             Send(ms, reliable: true);
         }
@@ -488,7 +488,7 @@ namespace AtomicropsOnline.Net
             }
             if (protocol != 23)
             {
-                SendReject(sender, $"Versão diferente do mod (host 0.8.0, você {modVersion}).");
+                SendReject(sender, $"Versão diferente do mod (host {Plugin.PluginVersion}, você {modVersion}).");
                 return;
             }
 
