@@ -106,7 +106,7 @@ internal static class OptionsMenuVideoResChangePatch
         if (menu == null) yield break;
 
         // Resolve the list; bail if it is missing or the index is out of range.
-        var resField = HarmonyLib.AccessTools.Field(typeof(OptionsMenuVideo), "_resolutions");
+        var resField = AccessTools.Field(typeof(OptionsMenuVideo), "_resolutions");
         // The field is looked up by name, so if it is absent the coroutine ends without changing
         // anything.
         var resList = resField?.GetValue(menu) as Resolution[];
@@ -139,7 +139,7 @@ internal static class OptionsMenuVideoResChangePatch
         yield return null;
         // _refresh runs one frame after the cameras are told, as in the vanilla order, and is
         // skipped if the method is not found.
-        var refreshMethod = HarmonyLib.AccessTools.Method(typeof(OptionsMenuVideo), "_refresh");
+        var refreshMethod = AccessTools.Method(typeof(OptionsMenuVideo), "_refresh");
         refreshMethod?.Invoke(menu, null);
     }
 }
@@ -157,22 +157,22 @@ internal static class OptionsMenuVideoSubmitPatch
 
         // Read the selected dropdown's idx and run the matching callback
         // manually so the game applies it.
-        var dd = HarmonyLib.AccessTools.Field(typeof(OptionsMenuVideo), "ResolutionDropDown")?.GetValue(__instance) as UiEleHorizontalSelect;
-        var wt = HarmonyLib.AccessTools.Field(typeof(OptionsMenuVideo), "WindowTypeDropDown")?.GetValue(__instance) as UiEleHorizontalSelect;
+        var resolutionDropDown = AccessTools.Field(typeof(OptionsMenuVideo), "ResolutionDropDown")?.GetValue(__instance) as UiEleHorizontalSelect;
+        var windowTypeDropDown = AccessTools.Field(typeof(OptionsMenuVideo), "WindowTypeDropDown")?.GetValue(__instance) as UiEleHorizontalSelect;
 
         // One dropdown is handled per press, and resolution takes precedence if both report
         // selected.
-        if (dd != null && dd.IsSelected())
+        if (resolutionDropDown != null && resolutionDropDown.IsSelected())
         {
-            int idx = dd.GetIdx();
+            int idx = resolutionDropDown.GetIdx();
             // resChangedCallback starts resChangeCo, so this ends up in the replacement coroutine
             // above.
-            HarmonyLib.AccessTools.Method(typeof(OptionsMenuVideo), "resChangedCallback")?.Invoke(__instance, new object[] { idx });
+            AccessTools.Method(typeof(OptionsMenuVideo), "resChangedCallback")?.Invoke(__instance, new object[] { idx });
         }
-        else if (wt != null && wt.IsSelected())
+        else if (windowTypeDropDown != null && windowTypeDropDown.IsSelected())
         {
-            int idx = wt.GetIdx();
-            HarmonyLib.AccessTools.Method(typeof(OptionsMenuVideo), "windowTypeCallback")?.Invoke(__instance, new object[] { idx });
+            int idx = windowTypeDropDown.GetIdx();
+            AccessTools.Method(typeof(OptionsMenuVideo), "windowTypeCallback")?.Invoke(__instance, new object[] { idx });
         }
     }
 }
@@ -193,19 +193,19 @@ internal static class UiEleHorizontalSelectSetIdxPatch
         var menu = __instance.GetComponentInParent<OptionsMenuVideo>();
         if (menu == null) return;
 
-        var dd = HarmonyLib.AccessTools.Field(typeof(OptionsMenuVideo), "ResolutionDropDown")?.GetValue(menu) as UiEleHorizontalSelect;
-        var wt = HarmonyLib.AccessTools.Field(typeof(OptionsMenuVideo), "WindowTypeDropDown")?.GetValue(menu) as UiEleHorizontalSelect;
+        var resolutionDropDown = AccessTools.Field(typeof(OptionsMenuVideo), "ResolutionDropDown")?.GetValue(menu) as UiEleHorizontalSelect;
+        var windowTypeDropDown = AccessTools.Field(typeof(OptionsMenuVideo), "WindowTypeDropDown")?.GetValue(menu) as UiEleHorizontalSelect;
 
         // Reference comparison with the menu's own fields tells which dropdown this is. Any other
         // dropdown in the menu does nothing.
-        if (__instance == dd)
+        if (__instance == resolutionDropDown)
         {
             // As a postfix, GetIdx already returns the index SetIdx just stored.
-            HarmonyLib.AccessTools.Method(typeof(OptionsMenuVideo), "resChangedCallback")?.Invoke(menu, new object[] { __instance.GetIdx() });
+            AccessTools.Method(typeof(OptionsMenuVideo), "resChangedCallback")?.Invoke(menu, new object[] { __instance.GetIdx() });
         }
-        else if (__instance == wt)
+        else if (__instance == windowTypeDropDown)
         {
-            HarmonyLib.AccessTools.Method(typeof(OptionsMenuVideo), "windowTypeCallback")?.Invoke(menu, new object[] { __instance.GetIdx() });
+            AccessTools.Method(typeof(OptionsMenuVideo), "windowTypeCallback")?.Invoke(menu, new object[] { __instance.GetIdx() });
         }
     }
 }
