@@ -52,7 +52,7 @@ namespace AtomicropsOnline.Ui
                     // Regex.Escape turns "{0}" into "\{0}", which this replacement makes into a
                     // lazy named group. Example: "{0} entrou!" becomes "^(?<a0>.*?)\ entrou!$".
                     // Only single-digit placeholders are recognised.
-                    var pattern = "^" + System.Text.RegularExpressions.Regex.Replace(Regex.Escape(row[0]), @"\\\{(\d)\}", "(?<a$1>.*?)") + "$";
+                    var pattern = "^" + Regex.Replace(Regex.Escape(row[0]), @"\\\{(\d)\}", "(?<a$1>.*?)") + "$";
                     // Singleline lets a captured argument span line breaks.
                     _templates.Add(new KeyValuePair<Regex, string[]>(new Regex(pattern, RegexOptions.Singleline), row));
                 }
@@ -119,9 +119,9 @@ namespace AtomicropsOnline.Ui
             Init();
             int i = (int)_lang;
             // Exact matches win over templates. A string found in neither comes back as given.
-            if (_exact.TryGetValue(pt, out var ex))
+            if (_exact.TryGetValue(pt, out var row))
             {
-                return ex[i];
+                return row[i];
             }
             // Templates are tried in table order, and the first match wins.
             foreach (var pair in _templates)
@@ -131,7 +131,7 @@ namespace AtomicropsOnline.Ui
                 {
                     continue;
                 }
-                var outTplFallback = pair.Value[i];
+                var translated = pair.Value[i];
                 // Looks up groups a0 to a9. A group absent from the pattern reports no success,
                 // and its placeholder is left as it stands.
                 for (int g = 0; g < 10; g++)
@@ -143,10 +143,10 @@ namespace AtomicropsOnline.Ui
                         // Example in English: "Vídeo: 1920x1080 (janela)" captures "1920", "1080"
                         // and "janela", because the lazy groups stop at the first "x" and at " (".
                         // The result is "Video: 1920x1080 (window)".
-                        outTplFallback = outTplFallback.Replace("{" + g + "}", T(capture.Value));
+                        translated = translated.Replace("{" + g + "}", T(capture.Value));
                     }
                 }
-                return outTplFallback;
+                return translated;
             }
             return pt;
         }
@@ -173,9 +173,9 @@ namespace AtomicropsOnline.Ui
                 }
                 // Plain rows without {0} are also accepted as format strings. They are checked
                 // after the templates, so an equal exact key takes precedence.
-                if (_exact.TryGetValue(ptTemplate, out var ex))
+                if (_exact.TryGetValue(ptTemplate, out var row))
                 {
-                    fmt = ex[(int)_lang];
+                    fmt = row[(int)_lang];
                 }
             }
             // argumentos string vindos do sistema (nomes de golpe, modificador de linha…) também são traduzidos
