@@ -81,7 +81,6 @@ namespace AtomicropsOnline.Ui
                 // font draws with the skin's default font.
                 var body = pixel ? Named("Helvegica_White", "Helvegica") : null;
                 var gold = pixel ? Named("Atomitype_Gold", "Atomitype_White", "atomitype") : null;
-                var options = body;
                 var buttonBg = Sp("BackgroundPopupDialog");
                 var buttonSel = Sp("MenuItemBg");
                 var field = Sp("DialogThinBordersGreenA") ?? Sp("InfoRegionBackground");
@@ -104,7 +103,7 @@ namespace AtomicropsOnline.Ui
                 Title = Text(gold ?? body, Lime);
                 Label = Text(body, Cream);
                 Label.wordWrap = true;
-                Small = Text(options ?? body, Cream);
+                Small = Text(body, Cream);
                 Small.wordWrap = true;
                 Button = new GUIStyle(GUI.skin.button)
                 {
