@@ -499,9 +499,9 @@ namespace AtomicropsOnline.Net
             PeerName = !string.IsNullOrEmpty(clientPersona) ? clientPersona : SteamFriends.GetFriendPersonaName(sender);
             _lastReceived = Time.unscaledTime;
 
-            var bw = PacketIO.Begin(PacketType.Welcome, out var w);
-            bw.Write(MyPersonaName());
-            Send(w, reliable: true);
+            var w = PacketIO.Begin(PacketType.Welcome, out var ms);
+            w.Write(MyPersonaName());
+            Send(ms, reliable: true);
 
             if (!reconnect) SetStatus(NetStatus.Connected, PeerName + " entrou!");
         }
