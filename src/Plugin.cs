@@ -870,12 +870,12 @@ namespace AtomicropsOnline
                     // Each shot sets the next one 0.5 s later.
                     _testShootAt = Time.unscaledTime + 0.5f;
                     var me = SingletonSceneScope<PlayerComp>.I;
-                    var gun = me != null ? me.GetComponentInChildren<Atomicrops.Game.Player.PlayerGun.PlayerGunController>()?.GetCurrentGun() : null;
+                    var gun = me != null ? me.GetComponentInChildren<PlayerGunController>()?.GetCurrentGun() : null;
                     if (gun != null)
                     {
                         var dir = Vector2.right;
                         var best = 144f; // raio de 12 unidades
-                        foreach (var enemy in UnityEngine.Object.FindObjectsOfType<Atomicrops.Game.EnemySystem.Enemy>())
+                        foreach (var enemy in UnityEngine.Object.FindObjectsOfType<Enemy>())
                         {
                             if (enemy == null || enemy.GetIsDead()) continue;
                             var d = (Vector2)enemy.transform.position - (Vector2)me.transform.position;
@@ -956,11 +956,11 @@ namespace AtomicropsOnline
                     var crop = Atomicrops.Crops.CropDefLoader.GetCrops();
                     if (crop != null && crop.Count > 0)
                         LootItemFuncs.DropAutoPickup(crop[0], 1, me.transform.position, light: true);
-                    Atomicrops.Game.Player.PlayerUtils.AddHealth(0);
+                    PlayerUtils.AddHealth(0);
                     InGameText.FloatUpFromPlayer("Teste");
                     Enemy enemy = null;
                     var best = 14f * 14f;
-                    foreach (var e in UnityEngine.Object.FindObjectsOfType<Atomicrops.Game.EnemySystem.Enemy>())
+                    foreach (var e in UnityEngine.Object.FindObjectsOfType<Enemy>())
                     {
                         // Only enemies that AgentSync has a world model for count as targets.
                         if (e == null || e.GetIsDead() || !AgentSync.TryGetWorldModel(e, out _)) continue;
@@ -1324,7 +1324,7 @@ namespace AtomicropsOnline
                 state.Flags |= PlayerStateData.FlagDowned;
             }
 
-            var gunController = player.GetComponentInChildren<Atomicrops.Game.Player.PlayerGun.PlayerGunController>();
+            var gunController = player.GetComponentInChildren<PlayerGunController>();
             var currentGun = gunController != null ? gunController.GetCurrentGun() : null;
             if (currentGun != null && currentGun.IsTriggerDown())
             {
