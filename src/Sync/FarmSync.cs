@@ -341,8 +341,7 @@ namespace AtomicropsOnline.Sync
 
         private void SendDigest()
         {
-            var cs = CoopState.Data?.CropSystemData;
-            var grid = cs?.Crops;
+            var grid = CoopState.Data?.CropSystemData?.Crops;
             if (grid == null) return;
             var list = grid.GetAll();
             var w = PacketIO.Begin(PacketType.CropDigest, out var ms);
@@ -373,9 +372,9 @@ namespace AtomicropsOnline.Sync
             var crust = data?.SoilCrustCollection;
             if (soil == null || crust == null) return;
             var w = PacketIO.Begin(PacketType.FarmGrid, out var ms);
-            var sp = soil.GetAll();
-            w.Write((ushort)sp.Count);
-            foreach (var m in sp)
+            var fields = soil.GetAll();
+            w.Write((ushort)fields.Count);
+            foreach (var m in fields)
             {
                 PacketIO.WriteInt2(w, m.Coord);
                 // UsedTimes goes in the low 7 bits (clamped to 0..127) and moisture in bit 7. For
@@ -397,10 +396,10 @@ namespace AtomicropsOnline.Sync
                     }
 
             w.Write(bits);
-            var wl = data.Weeds?.GetAll();
-            w.Write((ushort)(wl?.Count ?? 0));
-            if (wl != null)
-                foreach (var m in wl) PacketIO.WriteInt2(w, m.Coord);
+            var weeds = data.Weeds?.GetAll();
+            w.Write((ushort)(weeds?.Count ?? 0));
+            if (weeds != null)
+                foreach (var m in weeds) PacketIO.WriteInt2(w, m.Coord);
 
             _net.SendToPeer(ms, true);
         }
