@@ -127,11 +127,11 @@ namespace AtomicropsOnline.Sync
         // O que no mapa ainda não avisou quando muda: diagnóstico.
         internal static string DescribeUnsent()
         {
-            var s = Instance;
+            var sync = Instance;
             MvgCollection coll = Live();
             // Empty when there is no instance or no live map. At most 5 differing objects are
             // listed.
-            if (s == null || coll == null) return "";
+            if (sync == null || coll == null) return "";
             var sb = new System.Text.StringBuilder();
             int n = 0;
             foreach (var m in coll.GetAllModels())
@@ -139,7 +139,7 @@ namespace AtomicropsOnline.Sync
                 if (m == null) continue;
                 var now = Read(m);
                 Rec before;
-                if (!s._known.TryGetValue(Key(m.Coord), out before)) sb.Append($" {m.Def?.name}@{m.Coord.x},{m.Coord.y}(sem combinado)");
+                if (!sync._known.TryGetValue(Key(m.Coord), out before)) sb.Append($" {m.Def?.name}@{m.Coord.x},{m.Coord.y}(sem combinado)");
                 else if (!before.Equals(now)) sb.Append($" {m.Def?.name}@{m.Coord.x},{m.Coord.y}(estado {before.State}->{now.State}, marcas {before.Flags}->{now.Flags}, int1 {before.Int1}->{now.Int1}, listas {(before.Lists == now.Lists ? "=" : "≠")})");
                 else continue;
                 if (++n >= 5) break;
@@ -169,20 +169,20 @@ namespace AtomicropsOnline.Sync
         {
             // Bit layout shared with ApplyState: Bool1..Bool4 are bits 0-3, then MushActive 16
             // through DontReplaceSitch 512. Ten bits fit in the ushort.
-            int f = (m.Bool1 ? 1 : 0) | (m.Bool2 ? 2 : 0) | (m.Bool3 ? 4 : 0) | (m.Bool4 ? 8 : 0)
+            int flags = (m.Bool1 ? 1 : 0) | (m.Bool2 ? 2 : 0) | (m.Bool3 ? 4 : 0) | (m.Bool4 ? 8 : 0)
                   | (m.MushActive ? 16 : 0) | (m.HasGoldenChestMap ? 32 : 0) | (m.HasRoseDrop ? 64 : 0)
                   | (m.DidCampClearSound ? 128 : 0) | (m.DidClearedTransition ? 256 : 0) | (m.DontReplaceSitch ? 512 : 0);
             // Upgrades are hashed before loot, and order inside each list matters. Null and empty
             // lists both multiply by 7 (upgrades) or 11 (loot), so they compare equal. Both empty
             // gives 17 * 7 * 11 = 1309.
-            int l = 17;
+            int hash = 17;
             if (m.UpgradeDefsCheckedOut != null && m.UpgradeDefsCheckedOut.Count > 0)
-                foreach (var d in m.UpgradeDefsCheckedOut) l = unchecked(l * 31 + IdOf(d));
-            else l *= 7;
+                foreach (var d in m.UpgradeDefsCheckedOut) hash = unchecked(hash * 31 + IdOf(d));
+            else hash *= 7;
             if (m.LootDefs != null && m.LootDefs.Count > 0)
-                foreach (var d in m.LootDefs) l = unchecked(l * 31 + (d != null ? d.GetId() : 0));
-            else l *= 11;
-            return new Rec { State = (byte)m.GetState(), Flags = (ushort)f, Int1 = m.Int1, Lists = l };
+                foreach (var d in m.LootDefs) hash = unchecked(hash * 31 + (d != null ? d.GetId() : 0));
+            else hash *= 11;
+            return new Rec { State = (byte)m.GetState(), Flags = (ushort)flags, Int1 = m.Int1, Lists = hash };
         }
         private static int IdOf(Atomicrops.Core.Loot.ILootDef d) { var s = d?.GetThisSoDb2Item(); return s != null ? s.GetId() : 0; }
         private static void WriteIds<T>(BinaryWriter w, List<T> list, Func<T, int> id)
@@ -220,12 +220,12 @@ namespace AtomicropsOnline.Sync
                 // either player. This lets objects near the guest wake up on the host too.
                 if (CoopState.IsHost && m.GetQueuedStateChange() != default(MvgModel.States))
                 {
-                    var wp0 = Atomicrops.Core.GridCollectionUtils.GridCoordToWorldCoord(m.Coord,
+                    var worldPos = Atomicrops.Core.GridCollectionUtils.GridCoordToWorldCoord(m.Coord,
                         default(Atomicrops.Core.GridCollectionUtils.Pivot));
                     bool near = false;
-                    var hosted = SingletonSceneScope<Atomicrops.Game.Player.PlayerComp>.I;
-                    if (hosted != null && (wp0 - (Vector2)hosted.transform.position).sqrMagnitude < 40f * 40f) near = true;
-                    if (!near && TryGetPartnerPos(out var hp) && (wp0 - hp).sqrMagnitude < 40f * 40f) near = true;
+                    var hostPlayer = SingletonSceneScope<Atomicrops.Game.Player.PlayerComp>.I;
+                    if (hostPlayer != null && (worldPos - (Vector2)hostPlayer.transform.position).sqrMagnitude < 40f * 40f) near = true;
+                    if (!near && TryGetPartnerPos(out var partnerPos) && (worldPos - partnerPos).sqrMagnitude < 40f * 40f) near = true;
                     if (near)
                     {
                         m.CommitQueuedStateChange();
@@ -287,12 +287,12 @@ namespace AtomicropsOnline.Sync
         }
         private static int ListsHash(List<int> upgrades, List<int> loot)
         {
-            int l = 17;
-            if (upgrades != null && upgrades.Count > 0) foreach (var id in upgrades) l = unchecked(l * 31 + id);
-            else l *= 7;
-            if (loot != null && loot.Count > 0) foreach (var id in loot) l = unchecked(l * 31 + id);
-            else l *= 11;
-            return l;
+            int hash = 17;
+            if (upgrades != null && upgrades.Count > 0) foreach (var id in upgrades) hash = unchecked(hash * 31 + id);
+            else hash *= 7;
+            if (loot != null && loot.Count > 0) foreach (var id in loot) hash = unchecked(hash * 31 + id);
+            else hash *= 11;
+            return hash;
         }
         private static float _lastPlayerAction = -100f;
         internal static void MarkPlayerAction() => _lastPlayerAction = Time.unscaledTime;
@@ -310,8 +310,8 @@ namespace AtomicropsOnline.Sync
             var pos = Atomicrops.Core.GridCollectionUtils.GridCoordToWorldCoord(m.Coord,
                 default(Atomicrops.Core.GridCollectionUtils.Pivot));
             long k = Key(m.Coord);
-            float g;
-            if (Instance != null && Instance._granted.TryGetValue(k, out g) && Time.unscaledTime < g) return true;
+            float grantedUntil;
+            if (Instance != null && Instance._granted.TryGetValue(k, out grantedUntil) && Time.unscaledTime < grantedUntil) return true;
             if (m.IsRevealByProximityToPlayer() || (m.Def != null && m.Def.IsGoldenChest))
             {
                 float d = m.GetRevealByProximityDist() + 4f;
@@ -375,36 +375,36 @@ namespace AtomicropsOnline.Sync
             if (!CoopState.IsHost || Time.unscaledTime < _nextArea) return;
             _nextArea = Time.unscaledTime + ScanInterval;
             var view = FindView(coll);
-            var vp = SingletonSceneScope<TileViewport>.I;
-            if (view == null || vp == null || !TryGetPartnerPos(out var pos)) return;
+            var viewport = SingletonSceneScope<TileViewport>.I;
+            if (view == null || viewport == null || !TryGetPartnerPos(out var pos)) return;
 
             var center = Atomicrops.Core.GridCollectionUtils.WorldPointToGridCoord(pos);
             // Adds a 10-cell margin to the camera size. Example: a 30x20 view becomes 40x30, with
             // halves 20 and 15, so 41x31 cells are scanned around the guest.
-            var size = vp.CalculateSizeBasedOnCamera() + new Int2(10, 10);
+            var size = viewport.CalculateSizeBasedOnCamera() + new Int2(10, 10);
             int halfX = size.x / 2;
             int halfY = size.y / 2;
             var wanted = new HashSet<Int2>();
             for (int x = center.x - halfX; x <= center.x + halfX; x++)
                 for (int y = center.y - halfY; y <= center.y + halfY; y++)
                 {
-                    var g = new Int2(x, y);
+                    var cell = new Int2(x, y);
                     // Only occupied cells are kept in the area.
-                    if (coll.IsCoordInRange(g) && coll.GetNoRangeCheck(g) != null)
-                        wanted.Add(g);
+                    if (coll.IsCoordInRange(cell) && coll.GetNoRangeCheck(cell) != null)
+                        wanted.Add(cell);
                 }
             try
             {
                 int n = 0;
-                foreach (var g in wanted)
-                    if (!_clientArea.Contains(g)) { ViewSetInView(view, g); n++; }
+                foreach (var cell in wanted)
+                    if (!_clientArea.Contains(cell)) { ViewSetInView(view, cell); n++; }
                 if (n > 0 && ++_areaLogs <= 5)
                     Plugin.Log.LogInfo($"[MapSync] Área do convidado: {n} células de objetos do mapa ativas no host perto dele.");
                 // While this is set KeepForClient returns false, which covers the release loop
                 // below.
                 _releasing = true;
-                foreach (var g in _clientArea)
-                    if (!wanted.Contains(g) && !vp.IsCoordVisible(g)) ViewSetNotInView(view, g);
+                foreach (var cell in _clientArea)
+                    if (!wanted.Contains(cell) && !viewport.IsCoordVisible(cell)) ViewSetNotInView(view, cell);
             }
             catch (Exception ex) { Plugin.LogOnce("map-area", "[MapSync] Falha atualizando a área do convidado: " + ex.Message); }
             finally { _releasing = false; }
@@ -417,13 +417,13 @@ namespace AtomicropsOnline.Sync
             var m = item.GetModel();
             if (m == null || m.GetQueuedStateChange() == default(MvgModel.States)
                 || !TryGetPartnerPos(out var partner)) return;
-            var wp = Atomicrops.Core.GridCollectionUtils.GridCoordToWorldCoord(m.Coord,
+            var worldPos = Atomicrops.Core.GridCollectionUtils.GridCoordToWorldCoord(m.Coord,
                 default(Atomicrops.Core.GridCollectionUtils.Pivot));
             bool near;
             if (m.IsRevealByProximityToPlayer())
             {
                 // Proximity objects measure from half a unit above the guest's position.
-                near = Vector2.Distance(partner + new Vector2(0f, 0.5f), wp) < m.GetRevealByProximityDist();
+                near = Vector2.Distance(partner + new Vector2(0f, 0.5f), worldPos) < m.GetRevealByProximityDist();
             }
             else
             {
@@ -431,10 +431,10 @@ namespace AtomicropsOnline.Sync
                 // The viewport is shrunk by the configured percent and centred on the guest.
                 // Example: with 0.1 and a 20x12 view, the inner rect is 18x10.8. The size is the
                 // local camera's, not the guest's.
-                float k = 1f - SharedLib.SingletonScriptableObject<ConfigGame>.I
+                float scale = 1f - SharedLib.SingletonScriptableObject<ConfigGame>.I
                     .MvgViewOnscreenStateChangeViewportConstrictPercent;
-                var inner = new Rect(partner - rect.size * k / 2f, rect.size * k);
-                near = inner.Contains(wp);
+                var inner = new Rect(partner - rect.size * scale / 2f, rect.size * scale);
+                near = inner.Contains(worldPos);
             }
             if (!near) return;
             m.CommitQueuedStateChange();
@@ -625,9 +625,9 @@ namespace AtomicropsOnline.Sync
             int n = r.ReadUInt16();
             // Ops are read in full even when they are not applied, because they are packed back to
             // back. A skipped field would misalign every op after it.
-            bool norm = _baselined && Active;          // mundo normal, com a imagem pronta
-            bool inw = InWorld;                        // mundo do jogo (inclui dungeon)
-            var coll = norm ? Live() : null;
+            bool farmReady = _baselined && Active;     // mundo normal, com a imagem pronta
+            bool inWorld = InWorld;                    // mundo do jogo (inclui dungeon)
+            var coll = farmReady ? Live() : null;
             for (int i = 0; i < n; i++)
             {
                 var op = (Op)r.ReadByte();
@@ -672,7 +672,7 @@ namespace AtomicropsOnline.Sync
                             string json = op == Op.ShopSet ? r.ReadString() : null;
                             // Shop ops only need a game world, so they also apply outside the farm
                             // scene.
-                            if (inw) ApplyShop(op, coord.x, key, json);
+                            if (inWorld) ApplyShop(op, coord.x, key, json);
                             break;
                         }
                         case Op.Ask:
@@ -736,10 +736,10 @@ namespace AtomicropsOnline.Sync
             _applying = true;
             try
             {
-                int f = rec.Flags;
-                m.Bool1 = (f & 1) != 0; m.Bool2 = (f & 2) != 0; m.Bool3 = (f & 4) != 0; m.Bool4 = (f & 8) != 0;
-                m.MushActive = (f & 16) != 0; m.HasGoldenChestMap = (f & 32) != 0; m.HasRoseDrop = (f & 64) != 0;
-                m.DidCampClearSound = (f & 128) != 0; m.DidClearedTransition = (f & 256) != 0; m.DontReplaceSitch = (f & 512) != 0;
+                int flags = rec.Flags;
+                m.Bool1 = (flags & 1) != 0; m.Bool2 = (flags & 2) != 0; m.Bool3 = (flags & 4) != 0; m.Bool4 = (flags & 8) != 0;
+                m.MushActive = (flags & 16) != 0; m.HasGoldenChestMap = (flags & 32) != 0; m.HasRoseDrop = (flags & 64) != 0;
+                m.DidCampClearSound = (flags & 128) != 0; m.DidClearedTransition = (flags & 256) != 0; m.DontReplaceSitch = (flags & 512) != 0;
                 m.Int1 = rec.Int1;
                 // A null list from the wire keeps the local list (or an empty one). Ids that no
                 // longer resolve are dropped.
