@@ -51,9 +51,9 @@ internal class WorldFxSync
     {
         if (type == PacketType.WorldFx)
         {
-            var k = r.ReadByte();
+            var kind = r.ReadByte();
             // The kind byte is read even when it is unknown, and unknown kinds play nothing.
-            if (k == (byte)Kind.Well) PlayWell();
+            if (kind == (byte)Kind.Well) PlayWell();
         }
         else if (type == PacketType.DangerZone)
         {
@@ -94,7 +94,7 @@ internal class WorldFxSync
         // If there is no well in the current scene, nothing is played.
         var well = SharedLib.SingletonSceneScope<Atomicrops.Game.Scenes.Farm.Devices.WellUnlimited>.I;
         if (well == null) return;
-        var p = well.transform.position;
+        var pos = well.transform.position;
         if (well._puppet != null)
         {
             well._puppet.Play("Action_nr", () =>
@@ -107,9 +107,9 @@ internal class WorldFxSync
             });
         }
         if (well._puppetUpper != null) well._puppetUpper.Play("Action_nr");
-        if (well.Bucket != null) well.Bucket.PlayOneShot(p);
+        if (well.Bucket != null) well.Bucket.PlayOneShot(pos);
         if (well._wellSplash != null)
-            SimplePool.Spawn(well._wellSplash, p + new Vector3(0, 0.5f, 0), Quaternion.identity);
+            SimplePool.Spawn(well._wellSplash, pos + new Vector3(0, 0.5f, 0), Quaternion.identity);
     }
 
 }
@@ -158,7 +158,7 @@ internal static class PantherAChannel0SwipePatch
     {
         if (!CoopState.IsHost || __instance == null) return;
         // Pairs with Exit in the postfix, so targeting only uses this position while Go runs.
-        AiTargeting.Enter((Vector2)__instance.transform.position);
+        AiTargeting.Enter(__instance.transform.position);
     }
 
     private static void Postfix()
