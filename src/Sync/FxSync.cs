@@ -179,7 +179,7 @@ namespace AtomicropsOnline.Sync
             _w.Write(prefab.name);
             // Effects on the player are sent relative to the player, so the receiver can re-anchor
             // them on its avatar.
-            PacketIO.WriteVector2(_w, onPlayer ? (Vector2)pos - (Vector2)player.transform.position : (Vector2)pos);
+            PacketIO.WriteVector2(_w, onPlayer ? pos - (Vector2)player.transform.position : pos);
             _w.Write(onPlayer);
             _w.Write(fx.transform.eulerAngles.z);
             // Stored as Int16: for example, 40000 becomes 32767 and -5 becomes -1.
@@ -284,13 +284,13 @@ namespace AtomicropsOnline.Sync
                 if (kind == Kind.FxStop)
                 {
                     int id = r.ReadInt32();
-                    if (_remoteForever.TryGetValue(id, out FxComp fxs))
+                    if (_remoteForever.TryGetValue(id, out FxComp fx))
                     {
                         _remoteForever.Remove(id);
                         // Only stopped if it is still active in the hierarchy.
-                        if (fxs != null && fxs.gameObject.activeInHierarchy)
+                        if (fx != null && fx.gameObject.activeInHierarchy)
                         {
-                            fxs.Stop();
+                            fx.Stop();
                         }
                     }
                     continue;
@@ -331,23 +331,23 @@ namespace AtomicropsOnline.Sync
 
                 if (kind == Kind.Fire)
                 {
-                    int n2 = r.ReadByte();
+                    int pointCount = r.ReadByte();
                     int mult = r.ReadByte();
-                    // The buffer only ever grows and is reused. Slots past n2 keep stale points,
-                    // and PlayFire reads only the first n2.
-                    if (_fireIn.Length < n2)
+                    // The buffer only ever grows and is reused. Slots past pointCount keep stale
+                    // points, and PlayFire reads only the first pointCount.
+                    if (_fireIn.Length < pointCount)
                     {
-                        _fireIn = new Vector2[n2];
+                        _fireIn = new Vector2[pointCount];
                     }
 
-                    for (int k = 0; k < n2; k++)
+                    for (int k = 0; k < pointCount; k++)
                     {
                         _fireIn[k] = PacketIO.ReadQPos(r);
                     }
 
                     if (canPlay && CoopState.IsClient)
                     {
-                        PlayFire(_fireIn, n2, mult);
+                        PlayFire(_fireIn, pointCount, mult);
                     }
 
                     continue;
@@ -395,14 +395,14 @@ namespace AtomicropsOnline.Sync
                 }
 
                 // Any kind not handled above is read as a Text entry.
-                TextKind tk = (TextKind)r.ReadByte();
+                TextKind textKind = (TextKind)r.ReadByte();
                 string text = r.ReadString();
-                Vector2 p = PacketIO.ReadVector2(r);
+                Vector2 textPos = PacketIO.ReadVector2(r);
                 bool fromPlayer = r.ReadBoolean();
                 bool bg = r.ReadBoolean();
                 if (canPlay)
                 {
-                    PlayText(tk, text, p, fromPlayer, bg, remote);
+                    PlayText(textKind, text, textPos, fromPlayer, bg, remote);
                 }
             }
         }
@@ -650,8 +650,8 @@ namespace AtomicropsOnline.Sync
             _applying = true;
             try
             {
-                StatusEffects se = StatusEffects.I;
-                if (se == null)
+                StatusEffects effects = StatusEffects.I;
+                if (effects == null)
                 {
                     // Returning inside the try still runs the finally and clears _applying.
                     return;
@@ -661,7 +661,7 @@ namespace AtomicropsOnline.Sync
                 {
                     for (int i = 0; i < n; i++)
                     {
-                        se.EmiteFire(points[i], mult);
+                        effects.EmiteFire(points[i], mult);
                     }
                 }
 
@@ -805,7 +805,6 @@ namespace AtomicropsOnline.Sync
         // ---------- sons (AudioEvent) ----------
 
         internal void OnLocalSound(SoundItem sound, Vector2 pos, Transform attached, float volume, float pitch)
-
         {
             string path = sound?.GetPath();
             if (string.IsNullOrEmpty(path))
