@@ -130,17 +130,17 @@ internal class LootSync
         // The scene kind lets the receiver ignore batches meant for another scene.
         writer.Write((byte)RunSync.CurrentSceneKind());
         writer.Write((ushort)ready.Count);
-        foreach (KeyValuePair<Pending, string> p in ready)
+        foreach (KeyValuePair<Pending, string> entry in ready)
         {
-            LootItem item = p.Key.Item;
+            LootItem item = entry.Key.Item;
             // Ids are assigned only at send time, so unsent items never get one.
             uint id = NewId();
             Register(id, item);
 
             writer.Write(id);
-            writer.Write(p.Value);
-            PacketIO.WriteVector2(writer, p.Key.Center);
-            PacketIO.WriteVector2(writer, p.Key.Offset);
+            writer.Write(entry.Value);
+            PacketIO.WriteVector2(writer, entry.Key.Center);
+            PacketIO.WriteVector2(writer, entry.Key.Offset);
             // Bit 1 is no magnet and bit 2 is no vanish. Both set gives 3.
             writer.Write((byte)((item.ForceNoMagnet ? 1 : 0) | (item.ForceNoVanish ? 2 : 0)));
         }
