@@ -68,10 +68,10 @@ namespace AtomicropsOnline.Sync
 
             public static Res Read(BinaryReader r)
             {
-                Res x = new Res { Money = r.ReadInt32(), Roses = r.ReadInt32(), Keys = r.ReadInt32(), Fert = r.ReadInt32() };
+                Res res = new Res { Money = r.ReadInt32(), Roses = r.ReadInt32(), Keys = r.ReadInt32(), Fert = r.ReadInt32() };
                 int n = r.ReadUInt16();
-                for (int i = 0; i < n; i++) x.Inv[r.ReadInt32()] = r.ReadInt32();
-                return x;
+                for (int i = 0; i < n; i++) res.Inv[r.ReadInt32()] = r.ReadInt32();
+                return res;
             }
         }
 
@@ -247,7 +247,7 @@ namespace AtomicropsOnline.Sync
                 case PacketType.Resources:
                 {
                     int ack = r.ReadInt32();
-                    Res d = Res.Read(r);
+                    Res host = Res.Read(r);
                     if (CoopState.ClientInRun && RunSync.ClientSceneReady && _hasBaseline)
                     {
                         // Deltas up to the acked seq are already inside the host state. Keeping
@@ -257,7 +257,7 @@ namespace AtomicropsOnline.Sync
                         // Truth is the host's acknowledged state plus every delta the host hasn't
                         // acked yet. With host money 100, acks up to seq 3 and seq 4 carrying +10
                         // still in flight, truth money is 110.
-                        Res truth = d.Clone();
+                        Res truth = host.Clone();
                         foreach (KeyValuePair<int, Res> kv in _inflight) truth.Add(kv.Value);
                         // Local changes not yet sent must be read before Write below, since Write
                         // overwrites the game values this diff depends on.
@@ -276,11 +276,11 @@ namespace AtomicropsOnline.Sync
                 case PacketType.ResourceDelta:
                 {
                     int seq = r.ReadInt32();
-                    Res d = Res.Read(r);
+                    Res delta = Res.Read(r);
                     if (CoopState.IsHost && InSyncedScene)
                     {
                         Res cur = Read();
-                        cur.Add(d);
+                        cur.Add(delta);
                         Write(cur);
                         // The client drops every in-flight delta with seq at or below this value.
                         _ackSeq = seq;
