@@ -63,8 +63,8 @@ internal class GunShopReroll : MonoBehaviour
         var gamble = FindObjectOfType<GambleShop>();
         if (gamble != null)
         {
-            var grs = gamble.GetComponentInChildren<SpriteRenderer>();
-            if (grs != null) sr.sprite = grs.sprite;
+            var gambleRenderer = gamble.GetComponentInChildren<SpriteRenderer>();
+            if (gambleRenderer != null) sr.sprite = gambleRenderer.sprite;
         }
         sr.sortingLayerName = "Objects";
         sr.color = new Color(1f, 0.9f, 0.5f, 1f);
@@ -85,8 +85,7 @@ internal class GunShopReroll : MonoBehaviour
             _rerollsToday = 0;
         }
 
-        int cost = GetCost();
-        _tooltip.SetText("Roletar Armas", cost.ToString());
+        _tooltip.SetText("Roletar Armas", GetCost().ToString());
     }
 
     private void OnInteract()
