@@ -55,8 +55,7 @@ internal static class FloatTextPatch
                 break;
             // Both player-anchored variants share this block. The position is rebuilt from the
             // local player because the call carries only an offset.
-            case nameof(InGameText.FloatUpFromPlayer)
-            when __originalMethod.Name != "FloatUpFromPlayerLocalized":
+            case nameof(InGameText.FloatUpFromPlayer):
             case "FloatUpFromPlayerLocalized":
                 PlayerComp local = SingletonSceneScope<PlayerComp>.I;
                 if (local == null)
